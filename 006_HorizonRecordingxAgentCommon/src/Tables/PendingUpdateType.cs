@@ -1,0 +1,9 @@
+namespace Horizon.Recording.xAgent.Common.Tables
+{
+    public enum PendingUpdateType
+    {
+        Session,
+        Segment,
+        Recording
+    }
+}
