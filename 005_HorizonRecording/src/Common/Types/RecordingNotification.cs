@@ -1,0 +1,11 @@
+namespace Horizon.Recording.Common.Types
+{
+    public enum RecordingNotification
+    {
+        Switch,
+        NewData,
+        End,
+        RecordingInProgress,
+        RecordingComplete
+    }
+}

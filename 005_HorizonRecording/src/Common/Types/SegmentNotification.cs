@@ -1,0 +1,8 @@
+namespace Horizon.Recording.Common.Types
+{
+    public enum SegmentNotification
+    {
+        Start,
+        End
+    }
+}

@@ -1,0 +1,9 @@
+namespace Horizon.Recording.Common.Types
+{
+    public enum SessionNotification
+    {
+        Discovered,
+        Finished,
+        Failed
+    }
+}
