@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using Horizon.Recording.Common.Bootstrap;
 using Horizon.Recording.WebAPI.InstallCustomActions;
 using Microsoft.Deployment.WindowsInstaller;
 
@@ -32,6 +34,13 @@ foreach (string arg in args.Skip(1))
     }
 
     properties[arg.Substring(0, eq)] = arg.Substring(eq + 1);
+}
+
+// Off Windows the server keeps its product data (bootstrap.dat, keys.dat) beside its program, which
+// the installer knows as INSTALLFOLDER.
+if (!OperatingSystem.IsWindows() && properties.TryGetValue("INSTALLFOLDER", out string installFolder))
+{
+    BootstrapCredentialPaths.ProductDataDirectoryPath = Path.Combine(installFolder, "ProductData");
 }
 
 var given = new Dictionary<string, string>(properties);
