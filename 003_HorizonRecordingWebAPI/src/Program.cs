@@ -394,8 +394,8 @@ namespace Horizon.Recording.WebAPI
         {
             // The store arrives opened ReadOnly by ValidateCertificatePath, so it is reopened
             // ReadWrite here before the new certificate can be added.
-            machineStore.Close();
-            machineStore.Open(OpenFlags.ReadWrite);
+            machineStore?.Close();
+            machineStore?.Open(OpenFlags.ReadWrite);
             SubjectAlternativeNameBuilder sanBuilder = new SubjectAlternativeNameBuilder();
             sanBuilder.AddIpAddress(IPAddress.Loopback);
             sanBuilder.AddIpAddress(IPAddress.IPv6Loopback);
@@ -426,14 +426,17 @@ namespace Horizon.Recording.WebAPI
                 // still accept it, and runs 730 days, about two years; after that no new
                 // certificate is made while this one still carries the friendly name.
                 var certificate = request.CreateSelfSigned(new DateTimeOffset(DateTime.UtcNow.AddDays(-1)), new DateTimeOffset(DateTime.UtcNow.AddDays(730)));
-                certificate.FriendlyName = "HorizonSessionRecordingServer";
+                if (OperatingSystem.IsWindows())
+                {
+                    certificate.FriendlyName = "HorizonSessionRecordingServer";
+                }
 
                 // Exporting to PFX and re-importing with PersistKeySet keeps the private key after
                 // the store is closed; the in-memory key from CreateSelfSigned would not survive.
                 // The empty string is only the export/import password pairing and protects
                 // nothing.
                 X509Certificate2 sslCertificate = new X509Certificate2(certificate.Export(X509ContentType.Pfx), "", X509KeyStorageFlags.PersistKeySet);
-                machineStore.Add(sslCertificate);
+                machineStore?.Add(sslCertificate);
                 return sslCertificate;
             }
         }
@@ -441,6 +444,21 @@ namespace Horizon.Recording.WebAPI
         public static X509Certificate2 ValidateCertificatePath()
         {
             X509Certificate2 sslCertificate = null;
+            if (!OperatingSystem.IsWindows())
+            {
+                // LocalMachine\My and FriendlyName exist only on Windows: here the same
+                // self-signed certificate is kept as an owner-only PFX file in the working directory.
+                string pfxPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "HorizonSessionRecordingServer.pfx");
+                if (System.IO.File.Exists(pfxPath))
+                {
+                    return X509CertificateLoader.LoadPkcs12FromFile(pfxPath, "");
+                }
+                LogManager.GetCurrentClassLogger().Warn("No ssl Certificate found, creating a new one.");
+                sslCertificate = BuildSelfSignedServerCertificate(null);
+                System.IO.File.WriteAllBytes(pfxPath, sslCertificate.Export(X509ContentType.Pfx, ""));
+                System.IO.File.SetUnixFileMode(pfxPath, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserWrite);
+                return sslCertificate;
+            }
             using (X509Store machineStore = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
                 machineStore.Open(OpenFlags.ReadOnly);

@@ -1,7 +1,5 @@
 using Horizon.Recording.Common;
-using Horizon.Recording.Common.Sensitive;
 using Horizon.Recording.MP4Parser;
-using Horizon.Recording.WebAPI.Audit;
 using Horizon.Recording.WebAPI.Authorization;
 using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
@@ -11,7 +9,7 @@ using Horizon.Recording.WebAPI.Localize;
 using Horizon.Recording.WebAPI.Models;
 using Horizon.Recording.WebAPI.Rbac;
 using Horizon.Recording.WebAPI.Runtime;
-using Horizon.Recording.WebAPI.Scheduler.SchedulerCore;
+using static Horizon.Recording.WebAPI.Scheduler.SchedulerCore;
 using Horizon.Recording.WebAPI.Services;
 using Horizon.Recording.WebAPI.Services.RBAC;
 using Horizon.Recording.WebAPI.SpaExtensions;
@@ -122,8 +120,10 @@ namespace Horizon.Recording.WebAPI
                     opts.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
                 });
 
-            // Register localized SPA static files
-            services.AddLocalizedSpaStaticFiles(SpaLocales);
+            // Register localized SPA static files; the user's language is read from the current
+            // request.
+            services.AddHttpContextAccessor();
+            services.AddLocalizedSpaStaticFiles(SpaLocales, "dist");
 
             NLog.LogManager.GetCurrentClassLogger().Info("Instantiating Database.");
             var serviceSettings = ServiceConfiguration.GetConfig();
@@ -134,6 +134,7 @@ namespace Horizon.Recording.WebAPI
             switch (serviceSettings.DBType)
             {
                 case Models.ServiceSettings.DatabaseType.SQLite:
+                case Models.ServiceSettings.DatabaseType.Local:
                     services.AddDbContext<AppDBContext>();
                     break;
                 case Models.ServiceSettings.DatabaseType.PostgreSQL:
@@ -439,7 +440,7 @@ namespace Horizon.Recording.WebAPI
             else
             {
                 // Use localized SPA static files for production
-                app.UseLocalizedSpaStaticFiles();
+                app.UseLocalizedSpaStaticFiles("index.html");
 
                 // In production the request culture is taken from the Accept-Language header only,
                 // limited to the supported cultures.

@@ -164,12 +164,12 @@ namespace Horizon.Recording.WebAPI.Authorization
         /// Returns an empty list for null or empty input and returns only the sessions that exist,
         /// so the caller detects missing ids by comparing counts.
         /// </summary>
-        protected virtual async Task<List<Session>> GetSessions(List<int> ids, AppDBContext db)
+        protected virtual async Task<List<DB.Session>> GetSessions(List<int> ids, AppDBContext db)
         {
             if (ids == null || ids.Count == 0)
             {
                 logger.Debug(localize?["Access_GetSessionsNoIds"] ?? "GetSessions invoked with no IDs.");
-                return new List<Session>();
+                return new List<DB.Session>();
             }
             var distinctIds = ids.Distinct().ToList();
             if (distinctIds.Count != ids.Count)
@@ -196,7 +196,7 @@ namespace Horizon.Recording.WebAPI.Authorization
         /// Every session must pass at least one level; the first session that passes none denies
         /// the whole request.
         /// </summary>
-        protected virtual bool CheckAuthorization(List<Session> sessions, EffectiveAccessToken token, string userId)
+        protected virtual bool CheckAuthorization(List<DB.Session> sessions, EffectiveAccessToken token, string userId)
         {
             var globalAccess = token?.AccessLevels.Contains(AccessLevelType.GLOBAL.ToString()) == true;
             var selfAccess = token?.AccessLevels.Contains(AccessLevelType.SELF.ToString()) == true;

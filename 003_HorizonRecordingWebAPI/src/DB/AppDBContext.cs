@@ -124,7 +124,7 @@ namespace Horizon.Recording.WebAPI.DB
             {
                 // The stored configuration is read again every time a context is configured, so a
                 // changed connection string is picked up by the next context created.
-                ServiceSettings? config = ServiceConfiguration.GetConfig();
+                Models.ServiceSettings? config = ServiceConfiguration.GetConfig();
 
                 if (config != null)
                 {

@@ -3,7 +3,7 @@ using Horizon.Recording.Common;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers.Crypto;
 using Horizon.Recording.WebAPI.Localize;
-using Horizon.Recording.WebAPI.Models.ServiceSettings;
+using static Horizon.Recording.WebAPI.Models.ServiceSettings;
 using Horizon.Recording.WebAPI.ViewModels;
 using Microsoft.Extensions.Localization;
 
@@ -227,7 +227,7 @@ namespace Horizon.Recording.WebAPI.Helpers
                         byte[] salt = KeyDerivation.GenerateSalt();
                         // forceOverwrite replaces any wrap the copied data brought along, so the
                         // database matches the newly generated salt.
-                        KeyRecoverySettingsHelper.WriteWrappedKeySalt(cryptoContext, salt, value.DatabaseRecoveryPassword, forceOverwrite: true);
+                        KeyRecoverySettingsHelper.WriteWrappedKeySalt(cryptoContext, salt, value.DatabaseRecoveryPassword, overwriteExisting: true);
                         byte[] newAesKeyV1 = KeyDerivation.DeriveAesKey(salt);
                         V1SecretMigrationHelper.MigrateClusterSaltCiphertextToNewClusterKey(cryptoContext, oldAesKeyV1, newAesKeyV1);
                         EncryptionInitializer.InitializeFromSalt(System.Convert.ToBase64String(salt));

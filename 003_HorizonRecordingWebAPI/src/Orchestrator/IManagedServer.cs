@@ -25,16 +25,6 @@ public interface IManagedServer
 }
 
 /// <summary>
-/// Names where proxied traffic goes: the agent, the frontend or both.
-/// </summary>
-public enum ProxyTarget
-{
-    Agent,
-    Frontend,
-    Both
-}
-
-/// <summary>
 /// Lifecycle states of a managed server; Restarting lies apart from Starting.
 /// </summary>
 public enum ServerState

@@ -51,7 +51,7 @@ namespace Horizon.Recording.WebAPI.Services
                     {
                         try
                         {
-                            var user = LDAP.Logon(username, password);
+                            var ldapUser = LDAP.Logon(username, password);
                             // Only directory logons write an audit entry in this method; local
                             // logons add none.
                             this._dbContext.AuditTrail.Add(new DB.AuditItem()
@@ -64,7 +64,7 @@ namespace Horizon.Recording.WebAPI.Services
 
                             this._dbContext.SaveChanges();
                             
-                            return user;
+                            return ldapUser;
                         }
                         catch (Exception ex)
                         {

@@ -1,5 +1,4 @@
 using Horizon.Recording.WebAPI.DB;
-using Horizon.Recording.WebAPI.DB.Extensions;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

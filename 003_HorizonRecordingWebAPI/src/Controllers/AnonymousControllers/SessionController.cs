@@ -45,22 +45,22 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers
                         // response does not roll it back.
                         var entity = await _context.Sessions.AddAsync(new Session()
                         {
-                            BrokerURL = ((SessionDetail)value.SessionDetails).BrokerURL,
-                            ClientIP = ((SessionDetail)value.SessionDetails).ClientIP,
-                            ClientName = ((SessionDetail)value.SessionDetails).ClientName,
-                            ClientType = ((SessionDetail)value.SessionDetails).ClientType,
+                            BrokerURL = ((SessionDetails)value.SessionDetails).BrokerURL,
+                            ClientIP = ((SessionDetails)value.SessionDetails).ClientIP,
+                            ClientName = ((SessionDetails)value.SessionDetails).ClientName,
+                            ClientType = ((SessionDetails)value.SessionDetails).ClientType,
                             StartTime = value.UpdateTime,
-                            FarmOrPoolName = ((SessionDetail)value.SessionDetails).FarmOrPoolName,
-                            IsExternal = ((SessionDetail)value.SessionDetails).IsExternal,
-                            MachineName = ((SessionDetail)value.SessionDetails).MachineName,
-                            LaunchID = ((SessionDetail)value.SessionDetails).LaunchID,
+                            FarmOrPoolName = ((SessionDetails)value.SessionDetails).FarmOrPoolName,
+                            IsExternal = ((SessionDetails)value.SessionDetails).IsExternal,
+                            MachineName = ((SessionDetails)value.SessionDetails).MachineName,
+                            LaunchID = ((SessionDetails)value.SessionDetails).LaunchID,
                             ObjectState = SessionState.Active,
                             TotalSegments = 0,
-                            UserName = ((SessionDetail)value.SessionDetails).UserName
+                            UserName = ((SessionDetails)value.SessionDetails).UserName
                         });
 
                         // Any session type other than Desktop is stored as Application.
-                        if (((SessionDetail)value.SessionDetails).SessionType == Common.Types.SessionType.Desktop)
+                        if (((SessionDetails)value.SessionDetails).SessionType == Common.Types.SessionType.Desktop)
                             entity.Entity.SessionType = DB.SessionType.Desktop;
                         else
                             entity.Entity.SessionType = DB.SessionType.Application;

@@ -55,7 +55,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             // The download is audited before the state and file checks, so attempts that fail
             // afterwards are still recorded. With no session, a different key is logged with no
             // affected object.
-            Session? session = await _context.Sessions.Where(x => x.ID == Recording.SessionID).FirstOrDefaultAsync();
+            DB.Session? session = await _context.Sessions.Where(x => x.ID == Recording.SessionID).FirstOrDefaultAsync();
 
             if (session != null)
             {

@@ -56,7 +56,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
 
             // The audit entry uses the same keys as a recording download, so both endpoints show
             // up alike in the trail.
-            Session? session = await _context.Sessions.Where(x => x.ID == Recording.SessionID).FirstOrDefaultAsync();
+            DB.Session? session = await _context.Sessions.Where(x => x.ID == Recording.SessionID).FirstOrDefaultAsync();
             if (session != null)
             {
                 var userid = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);

@@ -10,7 +10,6 @@ using Orchestrator.Common;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Horizon.Recording.WebAPI.Types;
 using Swashbuckle.AspNetCore.Annotations;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;

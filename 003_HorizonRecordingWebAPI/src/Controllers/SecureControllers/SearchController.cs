@@ -1,7 +1,6 @@
 using Horizon.Recording.WebAPI.Localize;
 using Horizon.Recording.WebAPI.ViewModels;
 using Orchestrator;
-using Horizon.Recording.Common.Directory.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -10,7 +9,6 @@ using Horizon.Recording.WebAPI.DB;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Horizon.Recording.WebAPI.RecordingServices;
 using Horizon.Recording.WebAPI.Authorization;
 using System.Security.Claims;
 using Microsoft.Extensions.Localization;

@@ -1,10 +1,8 @@
 using Orchestrator;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Authorization;
-using Horizon.Recording.WebAPI.Exceptions;
 using Horizon.Recording.WebAPI.Helpers;
 using Horizon.Recording.WebAPI.Localize;
-using Horizon.Recording.WebAPI.RecordingServices;
 using Horizon.Recording.WebAPI.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -76,7 +76,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
 
                 DBConfiguration dbHelper = new DBConfiguration(_context);
 
-                ServiceSettings dbServiceSettings = await _context.ServiceSettings.FirstOrDefaultAsync();
+                DB.ServiceSettings dbServiceSettings = await _context.ServiceSettings.FirstOrDefaultAsync();
 
                 // Stored settings are read only to carry over the LDAP config and recordings
                 // folder; every other field comes from the request.

@@ -1,4 +1,3 @@
-using Horizon.Recording.WebAPI.Interface;
 using Horizon.Recording.WebAPI.Localize;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -31,7 +30,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             string workingDirectory = Directory.GetCurrentDirectory();
             // The path is built from the process working directory, not the assembly location, so
             // the file is found only when the service runs from its binary folder.
-            string binaryMetadataPath = workingDirectory + "\\Horizon.Recording.WebAPI.dll";
+            string binaryMetadataPath = Path.Combine(workingDirectory, "Horizon.Recording.WebAPI.dll");
 
 			if (System.IO.File.Exists(binaryMetadataPath))
 			{

@@ -1,5 +1,5 @@
 using Horizon.Recording.WebAPI.DB;
-using Horizon.Recording.WebAPI.Models.ServiceSettings;
+using static Horizon.Recording.WebAPI.Models.ServiceSettings;
 using Horizon.Recording.WebAPI.Runtime;
 using Microsoft.EntityFrameworkCore;
 
@@ -31,7 +31,7 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
                     return false;
             }
 
-            ServiceSettings config = ServiceConfiguration.GetConfig();
+            Models.ServiceSettings config = ServiceConfiguration.GetConfig();
             DatabaseType dbType = config?.DBType ?? DatabaseType.SQLite;
             return dbType != DatabaseType.SQLite;
         }

@@ -98,7 +98,7 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
             EncryptionInitializer.InitializeFromSalt(Convert.ToBase64String(unwrappedSalt));
             // The bootstrap file holding the recovery password is removed only after the key has
             // been initialized from it.
-            BootstrapCredentialStore.TryDeleteBootstrapFileIfPresent(allowRuntimeFallback: true);
+            BootstrapCredentialStore.TryDeleteBootstrapFileIfPresent(includeRecoveryOnly: true);
             // Runs after the cluster key exists, since that migration returns false without one.
             V1SecretMigrationHelper.MigrateLocalSaltCiphertextToClusterKey(context);
             Log.Info("Startup provisioning completed successfully.");

@@ -79,7 +79,7 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
         {
             bool changed = false;
 
-            ServiceSettings? settings = context.ServiceSettings.FirstOrDefault();
+            DB.ServiceSettings? settings = context.ServiceSettings.FirstOrDefault();
             if (settings != null && !string.IsNullOrEmpty(settings.ServiceConfigJson))
             {
                 DBServiceSettings? config = JsonConvert.DeserializeObject<DBServiceSettings>(settings.ServiceConfigJson);

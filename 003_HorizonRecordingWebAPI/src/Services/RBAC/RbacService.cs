@@ -1,30 +1,21 @@
 using FluentScheduler;
-using Horizon.Recording.Common.ViewModels;
 using Horizon.Recording.MP4Parser;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
-using Horizon.Recording.WebAPI.JobScheduler;
 using Horizon.Recording.WebAPI.Localize;
-using Horizon.Recording.WebAPI.ViewModels.audit;
-using Horizon.Recording.WebAPI.ViewModels.filter;
 using Horizon.Recording.WebAPI.ViewModels.rbac;
-using Horizon.Recording.WebAPI.ViewModels.report;
-using Horizon.Recording.WebAPI.ViewModels.system;
-using Horizon.Recording.WebAPI.ViewModels.user;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.SqlServer.Query.Internal;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Localization;
 using Newtonsoft.Json;
 using NLog;
-using Novell.Directory.Ldap;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using static Horizon.Recording.WebAPI.Helpers.RequestHelpers;
 
 namespace Horizon.Recording.WebAPI.Services.RBAC
 {

@@ -8,7 +8,6 @@ using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.EventCounter;
 using Horizon.Recording.WebAPI.Helpers;
-using Horizon.Recording.WebAPI.Middleware;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

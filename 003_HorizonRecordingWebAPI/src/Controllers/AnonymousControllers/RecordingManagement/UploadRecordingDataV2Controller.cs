@@ -13,7 +13,6 @@ using Horizon.Recording.Common.Types;
 using Newtonsoft.Json;
 using NLog;
 using Horizon.Recording.WebAPI.DB;
-using Horizon.Recording.Common.Interfaces;
 using Horizon.Recording.WebAPI.Helpers;
 
 namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingManagement

@@ -19,7 +19,7 @@ using Horizon.Recording.WebAPI.Models;
 using Horizon.Recording.WebAPI.Helpers;
 using System.Runtime;
 
-namespace Horizon.Recording.WebAPI.Controllers.SecureControllers.Machine
+namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
 {
     /// <summary>
     /// Serves agents the names of the directory groups whose members are recorded, cached for all

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Localize;
-using Horizon.Recording.WebAPI.Orchestrator;
+using Orchestrator;
 using Horizon.Recording.WebAPI.ViewModels.rbac;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
