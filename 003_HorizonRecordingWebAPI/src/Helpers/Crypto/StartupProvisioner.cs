@@ -97,7 +97,8 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
             byte[] unwrappedSalt = KeyRecoverySettingsHelper.UnwrapKeySaltFromSettings(context, recoveryPassword!);
             EncryptionInitializer.InitializeFromSalt(Convert.ToBase64String(unwrappedSalt));
             // The bootstrap file holding the recovery password is removed only after the key has
-            // been initialized from it.
+            // been initialized from it, and after the built-in accounts it also holds are seeded.
+            DBHelpers.SeedDatabase(context);
             BootstrapCredentialStore.TryDeleteBootstrapFileIfPresent(includeRecoveryOnly: true);
             // Runs after the cluster key exists, since that migration returns false without one.
             V1SecretMigrationHelper.MigrateLocalSaltCiphertextToClusterKey(context);
