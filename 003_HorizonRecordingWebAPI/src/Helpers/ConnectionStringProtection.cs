@@ -12,7 +12,7 @@ namespace Horizon.Recording.WebAPI.Helpers
     {
         public static string GetPlainConnectionString(Models.ServiceSettings settings)
         {
-            string stored = settings?.DBConnectionString ?? string.Empty;
+            string stored = settings.DBConnectionString ?? string.Empty;
             if (!settings.ConnectionStringIsEncrypted || stored.Length == 0)
             {
                 return stored;

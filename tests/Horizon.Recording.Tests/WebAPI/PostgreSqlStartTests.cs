@@ -1,0 +1,71 @@
+using System.Net.Http.Json;
+using System.Text;
+using Horizon.Recording.Common.Bootstrap;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+
+namespace Horizon.Recording.Tests.WebAPI;
+
+/// <summary>
+/// The server started against PostgreSQL (the server .ci/run starts; HREC_TEST_POSTGRES names
+/// another one), with the installer's bootstrap file holding the built-in and recovery passwords.
+/// </summary>
+[Collection("Server process")]
+public class PostgreSqlStartTests
+{
+    private static readonly string Server = Environment.GetEnvironmentVariable("HREC_TEST_POSTGRES")
+        ?? "Host=localhost;Username=horizon;Password=horizon";
+
+    [Fact]
+    public void StartMigratesSeedsAndLetsTheAdministratorLogOn()
+    {
+        string database = "hrec_test_" + Guid.NewGuid().ToString("N")[..12];
+        using var server = new ServerProcess();
+        try
+        {
+            server.Run("--?");
+            var settings = JObject.Parse(File.ReadAllText(server.SettingsFile));
+            int port = WebApiHost.FreePort();
+            settings["AgentPort"] = port;
+            settings["DBType"] = 2;
+            // A plain string, as older settings files hold it; the start encrypts it.
+            settings["DBConnectionString"] = $"{Server};Database={database}";
+            settings["ConnectionStringIsEncrypted"] = false;
+            File.WriteAllText(server.SettingsFile, settings.ToString());
+
+            string bootstrap = Path.Combine(server.Folder, "ProductData", "bootstrap.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(bootstrap));
+            var payload = new BootstrapLocalCredentialsPayload
+            {
+                CreatedUtc = DateTime.UtcNow,
+                AdministratorPassword = WebApiHost.AdminPassword,
+                ViewerPassword = WebApiHost.ViewerPassword,
+                RecoveryPassword = "Recovery!Pass1"
+            };
+            DpapiProtectedFile.Write(bootstrap, Encoding.UTF8.GetBytes(BootstrapPayloadJson.Serialize(payload)));
+
+            server.WhileRunning(port, client =>
+            {
+                var logon = client.PostAsJsonAsync("/api/Logon", new { username = "admin", password = WebApiHost.AdminPassword }).Result;
+                Assert.True(logon.IsSuccessStatusCode);
+                Assert.False(string.IsNullOrEmpty((string)JObject.Parse(logon.Content.ReadAsStringAsync().Result)["token"]));
+            }, "--console");
+
+            Assert.False(File.Exists(bootstrap));
+            Assert.True(JObject.Parse(File.ReadAllText(server.SettingsFile)).Value<bool>("ConnectionStringIsEncrypted"));
+            using var connection = new NpgsqlConnection($"{Server};Database={database}");
+            connection.Open();
+            using var command = new NpgsqlCommand("SELECT \"KeyRecoveryWrappedSalt\" FROM \"ServiceSettings\"", connection);
+            Assert.False(string.IsNullOrEmpty(command.ExecuteScalar() as string));
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            using var connection = new NpgsqlConnection($"{Server};Database=postgres");
+            connection.Open();
+            using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS {database} WITH (FORCE)", connection);
+            drop.ExecuteNonQuery();
+        }
+    }
+}

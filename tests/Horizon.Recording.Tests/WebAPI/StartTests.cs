@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Horizon.Recording.Common.Bootstrap;
+using Horizon.Recording.WebAPI.DB;
+using Horizon.Recording.WebAPI.Runtime;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Horizon.Recording.Tests.WebAPI;
+
+[Collection(WebApiServerCollection.Name)]
+public class StartTests(WebApiHost server)
+{
+    [Fact]
+    public async Task PlainStartOnSqliteServesTheApi()
+    {
+        // Settings file, keys, schema, seed and the built-in accounts from the bootstrap file.
+        Assert.True(File.Exists(Path.Combine(server.Folder, "ServiceSettings.JSON")));
+        Assert.True(File.Exists(EncryptionKeysPaths.KeysFilePath));
+        Assert.False(File.Exists(BootstrapCredentialPaths.BootstrapFilePath));
+        using (var db = DBHelpers.GetDBContext())
+        {
+            Assert.Equal(PrivilegeList.All.Length, db.Privileges.Count());
+            Assert.Equal(new[] { "admin", "viewer" }, db.LocalUsers.OrderBy(u => u.UserName).Select(u => u.UserName).ToArray());
+        }
+        Assert.False(SharedObjects.ConversionManagerTask.IsFaulted);
+
+        Assert.Equal(Environment.MachineName, await server.Client.GetStringAsync("/api/CheckOnline"));
+        Assert.Equal(Environment.MachineName, await server.Client.GetStringAsync("/de/api/CheckOnline"));
+
+        var missing = await server.Client.GetAsync("/api/NoSuchThing");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        var body = JObject.Parse(await missing.Content.ReadAsStringAsync());
+        Assert.Equal("NotFound", (string)body["error"]);
+        Assert.Equal("/api/NoSuchThing", (string)body["path"]);
+    }
+
+    [Fact]
+    public async Task VersionIsTheServerFileVersion()
+    {
+        var logon = await server.Client.PostAsJsonAsync("/api/Logon", new { username = "admin", password = WebApiHost.AdminPassword });
+        logon.EnsureSuccessStatusCode();
+        string token = (string)JObject.Parse(await logon.Content.ReadAsStringAsync())["token"];
+        var request = new HttpRequestMessage(HttpMethod.Get, "/api/Version");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var response = await server.Client.SendAsync(request);
+
+        string expected = FileVersionInfo.GetVersionInfo(Path.Combine(server.Folder, "Horizon.Recording.WebAPI.dll")).FileVersion;
+        Assert.Equal("\"" + expected + "\"", await response.Content.ReadAsStringAsync());
+    }
+
+    [Theory]
+    [InlineData("de", "lang=\"de\"")]
+    [InlineData("pt-BR", "lang=\"en\"")]
+    public async Task BrowserClientFileFollowsTheLanguage(string language, string expected)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, "/");
+        request.Headers.AcceptLanguage.ParseAdd(language);
+        var response = await server.Client.SendAsync(request);
+        Assert.Contains(expected, await response.Content.ReadAsStringAsync());
+    }
+}
