@@ -10,9 +10,10 @@ namespace Horizon.Recording.Tests.WebAPI;
 public sealed class ServerProcess : IDisposable
 {
     private const string Launcher = "Horizon.Recording.WebAPI";
-    // The launcher runs under a name of its own, so that the options that refuse to run beside
-    // another instance of the program do not see a server that runs elsewhere on this machine.
-    private const string TestLauncher = "hrec-test-server";
+    // The launcher runs under a name of this install's own, so that the options that refuse to
+    // run beside another instance of the program do not see a server that runs elsewhere on this
+    // machine.
+    private string TestLauncher => "hrec-" + Path.GetFileName(Folder).Split('-')[^1];
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("hrec-install-").FullName;
 
