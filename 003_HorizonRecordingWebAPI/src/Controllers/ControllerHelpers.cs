@@ -244,7 +244,7 @@ namespace Horizon.Recording.WebAPI.Controllers
             {
                 var AllRecordings = await Context.Recordings.Where(x => x.SessionID == SessionID).ToListAsync();
                 // State rules: with no recordings the session is Active. Any finalised recording
-                // moves PendingActivation or ActiveWithPartialSegments to
+                // moves Active or ActiveWithPartialSegments to
                 // ActiveWithFinishedRecordings, and any other state is kept. Otherwise, any
                 // recording with chunks gives ActiveWithPartialSegments. If none of these apply,
                 // the state is unchanged.
@@ -255,7 +255,7 @@ namespace Horizon.Recording.WebAPI.Controllers
 
                     if (FinishedRecordings.Count > 0)
                     {
-                        if (Session.ObjectState== SessionState.PendingActivation || Session.ObjectState == SessionState.ActiveWithPartialSegments)
+                        if (Session.ObjectState== SessionState.Active || Session.ObjectState == SessionState.ActiveWithPartialSegments)
                         {
                             Session.ObjectState = SessionState.ActiveWithFinishedRecordings;
                         }

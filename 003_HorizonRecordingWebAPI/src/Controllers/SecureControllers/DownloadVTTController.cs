@@ -94,7 +94,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 {
                     // Only periods with no activity become cues, and each cue has a timing line
                     // and no text.
-                    if (item.Status == MP4Parser.mp4Header.ActivityStatus.NoActivity)
+                    if (item.Status == MP4Parser.mp4Header.ActivityStatus.Idle)
                     {
                         // Times are cast to whole seconds, so every cue shows .000 milliseconds.
                         // For example, 3725 s becomes "01:02:05.000".

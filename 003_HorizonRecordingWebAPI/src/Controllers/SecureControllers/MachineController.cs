@@ -66,7 +66,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 try
                 {
                     //remove AuthTokens related to the machine
-                    if (value.taskType == MachineTaskType.Remove)
+                    if (value.taskType == MachineTask.TaskType.Delete)
                     {
                         List<TokenObject> tokens = new List<TokenObject>();
                         DB.TokenType FilterType = DB.TokenType.machine;

@@ -72,7 +72,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             {
                 // Username is a case-insensitive substring match and "*" means any user. Pool and
                 // launch filters need an exact case-insensitive match and have no wildcard.
-                if (filter.FilterType == SearchFilterType.Username && filter.Value != "*")
+                if (filter.FilterType == SearchFilterType.User && filter.Value != "*")
                     SessionList = SessionList.Where(x => x.UserName.ToLower().Contains(filter.Value.ToLower())).ToList();
 
                 if (filter.FilterType == SearchFilterType.Pool)
