@@ -9,7 +9,7 @@ namespace Horizon.Recording.Tests.MP4Parser
 {
     public class Mp4HeaderTests
     {
-        private static byte[] Atom(string name, params byte[][] parts)
+        internal static byte[] Atom(string name, params byte[][] parts)
         {
             int size = 8 + parts.Sum(p => p.Length);
             var atom = new byte[size];
@@ -35,7 +35,7 @@ namespace Horizon.Recording.Tests.MP4Parser
         }
 
         /// <summary>A minimal video MP4 header: one stts entry and one stsz size per frame, times in milliseconds.</summary>
-        private static byte[] BuildHeader(uint creationTime, uint[] deltas, uint[] sizes, ushort width, ushort height)
+        internal static byte[] BuildHeader(uint creationTime, uint[] deltas, uint[] sizes, ushort width, ushort height)
         {
             byte[] mvhd = Atom("mvhd", new byte[4], U32(creationTime, creationTime, 1000, (uint)deltas.Sum(d => (long)d)), new byte[80]);
             var visual = new byte[78];
