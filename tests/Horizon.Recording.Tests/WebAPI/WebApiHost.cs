@@ -71,11 +71,11 @@ public sealed class WebApiHost : IAsyncLifetime
 }
 
 /// <summary>
-/// The server moves BootstrapCredentialPaths.ProductDataDirectoryPath, so its tests share the
-/// collection of the other tests that do.
+/// The server moves BootstrapCredentialPaths.ProductDataDirectoryPath, so the other tests that
+/// move it join this collection too.
 /// </summary>
 [CollectionDefinition(Name)]
 public class WebApiServerCollection : ICollectionFixture<WebApiHost>
 {
-    public const string Name = "ProductDataDirectory";
+    public const string Name = "WebAPI server";
 }
