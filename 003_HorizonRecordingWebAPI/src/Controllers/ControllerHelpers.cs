@@ -480,7 +480,7 @@ namespace Horizon.Recording.WebAPI.Controllers
                 case SegmentState.ActiveWithPartialSegments:
                     return localize["SessionStateActiveWithData"];
                      default:
-                    return localize["SessioNStateUnknown"];
+                    return localize["SessionStateUnknown"];
             }
         }
         public static ViewModels.Segment GetSegmentDetail(IStringLocalizer<Resource> localize, DB.Segment segment)
