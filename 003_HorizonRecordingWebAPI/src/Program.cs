@@ -23,7 +23,7 @@ namespace Horizon.Recording.WebAPI
     {
         public static string GetWorkingDirectory()
         {
-            return System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\";
+            return System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + System.IO.Path.DirectorySeparatorChar;
         }
 
         /// <summary>

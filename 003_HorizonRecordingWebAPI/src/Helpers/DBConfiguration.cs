@@ -95,7 +95,8 @@ namespace Horizon.Recording.WebAPI.Helpers
                     InternalPort = service.InternalPort
                 }
             };
-            // The stored LDAP bind password never leaves the server.
+            // A non-empty password posted back to api/Settings is taken as a new plain one, so the
+            // stored (encrypted) one is not handed out.
             if (model.ServiceSettings.ldapConfig != null)
             {
                 model.ServiceSettings.ldapConfig.EncryptedPassword = string.Empty;
