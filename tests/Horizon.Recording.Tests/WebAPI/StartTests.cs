@@ -25,7 +25,8 @@ public class StartTests(WebApiHost server)
             Assert.Equal(PrivilegeList.All.Length, db.Privileges.Count());
             Assert.Equal(new[] { "admin", "viewer" }, db.LocalUsers.OrderBy(u => u.UserName).Select(u => u.UserName).ToArray());
         }
-        Assert.False(SharedObjects.ConversionManagerTask.IsFaulted);
+        // The conversion worker runs until the service stops.
+        Assert.False(SharedObjects.ConversionManagerTask.IsCompleted);
 
         Assert.Equal(Environment.MachineName, await server.Client.GetStringAsync("/api/CheckOnline"));
         Assert.Equal(Environment.MachineName, await server.Client.GetStringAsync("/de/api/CheckOnline"));
