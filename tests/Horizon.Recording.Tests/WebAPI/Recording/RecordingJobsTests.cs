@@ -148,6 +148,7 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Contains("DeskA", await Get<List<string>>("api/ResourceList"));
 
             var play = await Raw(HttpMethod.Get, "api/Play/" + ids.ID);
+            Assert.Equal(HttpStatusCode.OK, play.StatusCode);
             Assert.Equal(mp4, await play.Content.ReadAsByteArrayAsync());
             var part = await Raw(HttpMethod.Get, "api/Play/" + ids.ID, "bytes=0-99");
             Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);

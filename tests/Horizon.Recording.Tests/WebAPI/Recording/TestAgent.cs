@@ -13,7 +13,8 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
     /// </summary>
     internal class TestAgent
     {
-        public static readonly DateTime Time = new DateTime(2024, 1, 1, 10, 0, 0, DateTimeKind.Utc);
+        // Now, so that the cleanup jobs of the shared server see fresh sessions and recordings.
+        public static readonly DateTime Time = DateTime.UtcNow;
         private readonly HttpClient http;
         private readonly string token;
 
