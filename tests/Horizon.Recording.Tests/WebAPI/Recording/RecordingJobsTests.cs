@@ -123,7 +123,12 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             var recording = (await Get<SessionDetail>("api/Sessions/" + ids.SessionID)).Recordings.Single();
             Assert.Equal("1920x1080", recording.Resolution);
             Assert.Equal(new[] { ActivityStatus.Active, ActivityStatus.Idle, ActivityStatus.Active }, recording.Activity.Select(a => a.Status));
-            Assert.True(File.Exists(Path.Combine(root, user, ids.SessionID.ToString(), ids.SegmentID + "_0_activity.json")));
+            string folder = Path.Combine(root, user, ids.SessionID.ToString());
+            Assert.True(File.Exists(Path.Combine(folder, ids.SegmentID + "_0_activity.json")));
+            // Recordings are encrypted by default: the final file holds the bytes under the recording's key.
+            byte[] stored = File.ReadAllBytes(Path.Combine(folder, ids.SegmentID + "_0.bin"));
+            Assert.Equal(mp4.Length, stored.Length);
+            Assert.NotEqual(mp4, stored);
         }
 
         [Fact]
@@ -183,7 +188,10 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.True((await Task("unlock")).Single().result.Result);
             Assert.True((await TestAgent.Send<ActionResponse>(client, HttpMethod.Delete, "api/Sessions/" + ids.SessionID, adminToken)).Result);
             Assert.False(Directory.Exists(folder));
-            Assert.Equal(HttpStatusCode.BadRequest, (await Raw(HttpMethod.Get, "api/Sessions/" + ids.SessionID)).StatusCode);
+            using (var db = DBHelpers.GetDBContext())
+            {
+                Assert.False(db.Sessions.Any(x => x.ID == ids.SessionID) || db.Segments.Any(x => x.SessionID == ids.SessionID) || db.Recordings.Any(x => x.SessionID == ids.SessionID));
+            }
         }
 
         [Fact]
