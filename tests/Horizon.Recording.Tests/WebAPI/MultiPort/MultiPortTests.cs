@@ -62,9 +62,12 @@ public sealed class MultiPortTests(WebApiHost fixture) : IDisposable
             sessionDetails = new { userName = "multiport", machineName = "VM1", farmOrPoolName = "Pool1", launchID = "Desk1", brokerURL = "https://cs", clientIP = "10.0.0.5", clientName = "PC", clientType = "Windows", isExternal = false, sessionType = "Desktop" },
             rawDetails = "{}"
         };
-        var session = await SendAsync(HttpMethod.Post, _agentPort, "api/Session", machineToken, discovered);
-        Assert.True((bool)JObject.Parse(await session.Content.ReadAsStringAsync())["result"]);
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, _adminPort, "api/Session", machineToken, discovered)).StatusCode);
+        var session = JObject.Parse(await (await SendAsync(HttpMethod.Post, _agentPort, "api/Session", machineToken, discovered)).Content.ReadAsStringAsync());
+        Assert.True((bool)session["result"]);
+        // Ended again, so that no open session holds back another test's agent-port change.
+        var finished = new { type = "Finished", id = (int)session["itemID"], updateTime = DateTime.UtcNow, discovered.sessionDetails, discovered.rawDetails };
+        Assert.True((bool)JObject.Parse(await (await SendAsync(HttpMethod.Post, _agentPort, "api/Session", machineToken, finished)).Content.ReadAsStringAsync())["result"]);
     }
 
     [Fact]
