@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
+using System.Diagnostics.Tracing;
 using System.Security.Cryptography;
 using Horizon.Recording.Common;
 using Horizon.Recording.Tests.MP4Parser;
 using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
+using Horizon.Recording.WebAPI.Runtime;
 using Horizon.Recording.WebAPI.Scheduler;
 using Newtonsoft.Json;
 using Xunit;
@@ -200,5 +203,38 @@ public class BackgroundJobTests(WebApiHost server)
 
         Eventually(() => !Directory.Exists(orphan) && !Directory.Exists(stranger));
         Assert.True(Directory.Exists(kept));
+    }
+
+    /// <summary>Reads the server's counters as dotnet-counters would, once a second.</summary>
+    private sealed class CounterListener : EventListener
+    {
+        public readonly ConcurrentDictionary<string, double> Values = new();
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "Renvivan.HorizonRecording")
+            {
+                EnableEvents(source, EventLevel.Verbose, EventKeywords.All, new Dictionary<string, string> { ["EventCounterIntervalSec"] = "1" });
+            }
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventName == "EventCounters" && e.Payload[0] is IDictionary<string, object> counter && counter.TryGetValue("Mean", out object mean))
+            {
+                Values[(string)counter["Name"]] = Convert.ToDouble(mean);
+            }
+        }
+    }
+
+    [Fact]
+    public void EventCountersReadTheConversionQueueAndThreads()
+    {
+        using var listener = new CounterListener();
+        // The counters exist from the server's first counted event, here a queued id of no recording.
+        PendingConversionTable.Add(-2);
+        Eventually(() => new[] { "ConversionQueueDepth", "ConversionThreadCount", "FreeConversionThreadCount" }.All(listener.Values.ContainsKey));
+        // Active and free workers add up to the configured count.
+        Assert.Equal(SharedObjects.ConversionThreadCount, listener.Values["ConversionThreadCount"] + listener.Values["FreeConversionThreadCount"]);
     }
 }
