@@ -16,7 +16,7 @@ namespace Horizon.Recording.Tests.WebAPI.MultiPort;
 /// server is built a second time in this process, beside the collection's single-port one, with
 /// its settings, database and certificate; each test puts the single-port settings back.
 /// </summary>
-[Collection("WebAPI server")]
+[Collection(WebApiServerCollection.Name)]
 public sealed class MultiPortTests(WebApiHost fixture) : IDisposable
 {
     private readonly HttpClient _client = fixture.NewClient();
