@@ -50,6 +50,10 @@ public sealed class MultiPortTests(WebApiHost fixture) : IDisposable
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, _adminPort, "api/Settings", token)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, _agentPort, "api/Settings", token)).StatusCode);
 
+        // A path outside api (the browser client) passes only the admin proxy.
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, _adminPort, "")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, _agentPort, "")).StatusCode);
+
         // Session is an Agent route, called with the machine token an agent gets.
         var machine = new { name = "MULTIPORT-AGENT", isTemplate = false, refreshToken = "" };
         var registered = JObject.Parse(await (await SendAsync(HttpMethod.Post, _agentPort, "api/RegisterMachine", token, machine)).Content.ReadAsStringAsync());
