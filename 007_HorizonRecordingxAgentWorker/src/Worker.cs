@@ -155,7 +155,7 @@ namespace Horizon.Recording.xAgent.Worker
                     rc.MachineToken = token.JWT;
                     if (!machine.IsTemplate && !string.Equals(machine.Name, host, StringComparison.OrdinalIgnoreCase))
                     {
-                        string newName = rc.RenameMachine(new Common.Types.RenameMachine() { Name = machine.Name, NewName = host, RefreshToken = token.RefreshToken });
+                        string newName = rc.RenameMachine(new Horizon.Recording.Common.Types.RenameMachine() { Name = machine.Name, NewName = host, RefreshToken = token.RefreshToken });
                         Log.Info("Renaming machine {0} to {1}: {2}", machine.Name, host, newName != null);
                         machine.Name = newName ?? machine.Name;
                     }

@@ -62,7 +62,9 @@ namespace Horizon.Recording.xAgent.Common.Helpers
         /// <returns>Fully Qualified Path to the applications binaries ending with the directory separator character</returns>
         public static string GetWorkingDirectory()
         {
-            return $"{Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)}{Path.DirectorySeparatorChar}";
+            // The process's main module is the dotnet host when started as "dotnet app.dll", so
+            // the application's own folder is taken instead.
+            return AppContext.BaseDirectory;
         }
 
         /// <summary>
