@@ -31,7 +31,8 @@ namespace Horizon.Recording.PowerShell
                 cmdlet.WriteVerbose("Awaiting Response");
                 var Response = sr.ReadLine();
                 cmdlet.WriteVerbose(string.Format("Response was: {0}", Response));
-                clientStream.WaitForPipeDrain();
+                // Windows only: elsewhere it throws after the exchange has already happened.
+                if (OperatingSystem.IsWindows()) clientStream.WaitForPipeDrain();
                 clientStream.Dispose();
                 return JsonConvert.DeserializeObject<PipeResponse>(Response);
             }

@@ -15,9 +15,10 @@ namespace Horizon.Recording.xAgent.Worker
     /// The agent's service: connects with the saved pairing, takes each session the recorder
     /// reports that the recording criteria select, writes its streams to chunk files and sends
     /// sessions, segments, recordings and chunks to the server through per-session queues.
-    /// All state is changed on the service loop; the recorder's callbacks only queue their data.
+    /// The recorder's callbacks only queue their data; the service loop and the pipe's requests
+    /// take turns on the state under one lock.
     /// </summary>
-    public class Worker : BackgroundService
+    public partial class Worker : BackgroundService
     {
         private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
         private static readonly TimeSpan ConfigurationLifetime = TimeSpan.FromMinutes(10);
@@ -32,6 +33,8 @@ namespace Horizon.Recording.xAgent.Worker
         private RestConnector rc;
         private MachineToken token;
         private DateTime configurationFetched;
+        private readonly object state = new object();
+        private long updatesSent, updatesRefused, updatesFailed, chunksUploaded, bytesUploaded;
 
         private class PendingUpdate
         {
@@ -61,7 +64,11 @@ namespace Horizon.Recording.xAgent.Worker
             public int ID;
             public BlastSessionInfo Info;
             public SessionDetails Details;
+            // Recorded: a segment is open; Reported: the server knows the session.
             public bool Recorded;
+            public bool Reported;
+            public bool StopRequested;
+            public bool FinishQueued;
             public bool LoggedOff;
             public SessionRecordingThreadState.State State = SessionRecordingThreadState.State.Pending;
             public int ServerID = -1;
@@ -74,15 +81,16 @@ namespace Horizon.Recording.xAgent.Worker
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             xDirectoryHelpers.InitRecordingFolder();
-            pairing = RuntimeObjects.GetPairingData();
-            if (pairing == null)
-            {
-                Log.Error("This machine is not registered: run the agent with -register first ({0} is missing)", RuntimeObjects.PairingDataPath);
-                return;
-            }
             HTTPHelpers.InvalidCertificateHandler();
-            HTTPHelpers.TrustedThumbPrint = pairing.ThumbPrint;
-            rc = new RestConnector(pairing.ConnectionURI);
+            SystemPairingData saved = RuntimeObjects.GetPairingData();
+            if (saved == null)
+            {
+                Log.Error("This machine is not registered: run the agent with -register or Set-HRConnection ({0} is missing)", RuntimeObjects.PairingDataPath);
+            }
+            else
+            {
+                UsePairing(saved);
+            }
 
             callback = (ref SessionRecorderDatav2 data) =>
             {
@@ -90,21 +98,25 @@ namespace Horizon.Recording.xAgent.Worker
                 received.Enqueue(item);
             };
             Helper.SR_Initialize(callback);
+            Task pipe = ServePipe(stoppingToken);
 
             while (!stoppingToken.IsCancellationRequested)
             {
                 try
                 {
-                    if (Connect())
+                    lock (state)
                     {
-                        PollSessions();
-                    }
-                    DrainCallbacks();
-                    CutChunksByTime();
-                    FinishSessions();
-                    if (token != null)
-                    {
-                        SendPending();
+                        if (pairing != null && Connect())
+                        {
+                            PollSessions();
+                        }
+                        DrainCallbacks();
+                        CutChunksByTime();
+                        FinishSessions();
+                        if (token != null)
+                        {
+                            SendPending();
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -120,6 +132,15 @@ namespace Horizon.Recording.xAgent.Worker
                 }
             }
             Helper.SR_Shutdown();
+            await pipe;
+        }
+
+        private void UsePairing(SystemPairingData saved)
+        {
+            pairing = saved;
+            HTTPHelpers.TrustedThumbPrint = saved.ThumbPrint;
+            rc = new RestConnector(saved.ConnectionURI);
+            token = null;
         }
 
         /// <summary>
@@ -226,23 +247,31 @@ namespace Horizon.Recording.xAgent.Worker
         /// </summary>
         private bool StartRecording(RecordedSession session)
         {
-            session.Details = TypeConversion.ConvertActiveSessionDetails(session.Info);
-            session.Details.SessionType = session.Info.Launch_SessionType == "DESKTOP" ? SessionType.Desktop : SessionType.Application;
-            session.Directory = xDirectoryHelpers.GetUserRecordingDirectory(session.Info.Broker_UserName, session.ID);
-            Directory.CreateDirectory(session.Directory);
+            if (!session.Reported)
+            {
+                session.Details = TypeConversion.ConvertActiveSessionDetails(session.Info);
+                session.Details.SessionType = session.Info.Launch_SessionType == "DESKTOP" ? SessionType.Desktop : SessionType.Application;
+                session.Directory = xDirectoryHelpers.GetUserRecordingDirectory(session.Info.Broker_UserName, session.ID);
+                Directory.CreateDirectory(session.Directory);
+                string rawDetails = JsonConvert.SerializeObject(session.Info);
+                Enqueue(session, PendingUpdateType.Session, "Session Discovered",
+                    () => rc.UpdateSession(new SessionUpdate() { Type = SessionNotification.Discovered, UpdateTime = session.Details.StartTime, SessionDetails = session.Details, RawDetails = rawDetails }),
+                    r => session.ServerID = r.ItemID);
+                session.Reported = true;
+            }
+            // Each start opens a new segment whose screens get new recordings.
             session.Recorded = true;
+            session.Screens.Clear();
             session.State = SessionRecordingThreadState.State.PendingRecording;
-            string rawDetails = JsonConvert.SerializeObject(session.Info);
-            Enqueue(session, PendingUpdateType.Session, "Session Discovered",
-                () => rc.UpdateSession(new SessionUpdate() { Type = SessionNotification.Discovered, UpdateTime = session.Details.StartTime, SessionDetails = session.Details, RawDetails = rawDetails }),
-                r => session.ServerID = r.ItemID);
+            DateTime segmentStart = DateTime.UtcNow;
             Enqueue(session, PendingUpdateType.Segment, "Segment Start",
-                () => rc.UpdateSegment(new SegmentUpdate() { Type = SegmentNotification.Start, SessionID = session.ServerID, UpdateTime = session.Details.StartTime }),
+                () => rc.UpdateSegment(new SegmentUpdate() { Type = SegmentNotification.Start, SessionID = session.ServerID, UpdateTime = segmentStart }),
                 r => session.SegmentID = r.ItemID);
             if (Helper.SR_StartRecording(session.ID) != 0)
             {
                 Log.Error("SessionID: {0} - The recorder did not start recording", session.ID);
                 session.State = SessionRecordingThreadState.State.Failed;
+                session.Recorded = false;
                 return false;
             }
             return true;
@@ -357,6 +386,8 @@ namespace Horizon.Recording.xAgent.Worker
                 }, header, rawData);
             }, r =>
             {
+                chunksUploaded++;
+                bytesUploaded += new FileInfo(rawFile).Length;
                 if (RuntimeObjects.GetMachineConfiguration()?.deleteFinishedRecordingParts == true)
                 {
                     File.Delete(headerFile);
@@ -390,24 +421,40 @@ namespace Horizon.Recording.xAgent.Worker
         }
 
         /// <summary>
-        /// A logged off session ends its streams, its segment and itself once all data has arrived;
-        /// it is forgotten when its queue is empty.
+        /// A recording that was stopped, or whose session logged off, ends its segment once all its
+        /// screens have ended; a logged off session is then finished, and forgotten when its queue
+        /// is empty.
         /// </summary>
         private void FinishSessions()
         {
-            foreach (RecordedSession session in sessions.Values.Where(x => x.LoggedOff).ToList())
+            foreach (RecordedSession session in sessions.Values.Where(x => x.LoggedOff || x.StopRequested).ToList())
             {
-                if (session.Recorded && session.State != SessionRecordingThreadState.State.PendingFinished && session.State != SessionRecordingThreadState.State.Failed)
+                if (session.Recorded)
                 {
-                    foreach (RecordedScreen screen in session.Screens.Values.Where(x => x.State != SessionRecordingScreenState.State.Finished && x.State != SessionRecordingScreenState.State.Failed))
+                    List<RecordedScreen> open = session.Screens.Values.Where(x => x.State != SessionRecordingScreenState.State.Finished && x.State != SessionRecordingScreenState.State.Failed).ToList();
+                    if (session.LoggedOff)
                     {
-                        EndScreen(session, screen);
+                        open.ForEach(x => EndScreen(session, x));
+                    }
+                    if (open.Any(x => x.State != SessionRecordingScreenState.State.Finished))
+                    {
+                        continue;
                     }
                     Enqueue(session, PendingUpdateType.Segment, "Segment End",
                         () => rc.UpdateSegment(new SegmentUpdate() { Type = SegmentNotification.End, ID = session.SegmentID, SessionID = session.ServerID, UpdateTime = DateTime.UtcNow }));
+                    session.Recorded = false;
+                    session.StopRequested = false;
+                    session.State = session.LoggedOff ? SessionRecordingThreadState.State.PendingFinished : SessionRecordingThreadState.State.Finished;
+                }
+                if (!session.LoggedOff)
+                {
+                    continue;
+                }
+                if (session.Reported && !session.FinishQueued)
+                {
                     Enqueue(session, PendingUpdateType.Session, "Session Finished",
                         () => rc.UpdateSession(new SessionUpdate() { Type = SessionNotification.Finished, ID = session.ServerID, UpdateTime = DateTime.UtcNow }));
-                    session.State = SessionRecordingThreadState.State.PendingFinished;
+                    session.FinishQueued = true;
                 }
                 if (session.Queue.Count == 0)
                 {
@@ -435,22 +482,26 @@ namespace Horizon.Recording.xAgent.Worker
                     }
                     catch (Exception ex)
                     {
+                        updatesFailed++;
                         Log.Warn("SessionID: {0} - {1} not sent: {2}", session.ID, update.Description, ex.Message);
                         update.NextAttempt = DateTime.UtcNow + RetryDelay;
                         break;
                     }
                     if (response == null)
                     {
+                        updatesFailed++;
                         TokenRefused();
                         update.NextAttempt = DateTime.UtcNow + RetryDelay;
                         break;
                     }
                     if (response.Result)
                     {
+                        updatesSent++;
                         update.OnSuccess?.Invoke(response);
                         session.Queue.RemoveAt(0);
                         continue;
                     }
+                    updatesRefused++;
                     Log.Warn("SessionID: {0} - {1} ({2} update) refused: {3}", session.ID, update.Description, update.Type, response.FailureResolution);
                     if (response.FailureResolution == FailureResolution.None)
                     {
@@ -461,6 +512,8 @@ namespace Horizon.Recording.xAgent.Worker
                     {
                         session.Queue.Clear();
                         session.State = SessionRecordingThreadState.State.Failed;
+                        session.Recorded = false;
+                        session.Reported = false;
                         Helper.SR_StopRecording(session.ID);
                         break;
                     }
