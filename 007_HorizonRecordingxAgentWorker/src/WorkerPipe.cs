@@ -23,30 +23,46 @@ namespace Horizon.Recording.xAgent.Worker
         {
             while (!stoppingToken.IsCancellationRequested)
             {
+                // The next instance listens before the connected one is closed, so that a client
+                // arriving in between is not refused.
+                NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
-                    using (NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    await pipe.WaitForConnectionAsync(stoppingToken);
+                    _ = Serve(pipe, stoppingToken);
+                }
+                catch (Exception ex)
+                {
+                    pipe.Dispose();
+                    if (!(ex is OperationCanceledException))
                     {
-                        await pipe.WaitForConnectionAsync(stoppingToken);
-                        StreamReader reader = new StreamReader(pipe);
-                        StreamWriter writer = new StreamWriter(pipe) { AutoFlush = true };
-                        string line = await reader.ReadLineAsync(stoppingToken);
-                        PipeResponse response;
-                        try
-                        {
-                            PipeRequest request = JsonConvert.DeserializeObject<PipeRequest>(line);
-                            Log.Info("Pipe request: {0} {1}", request.Action, request.SessionID);
-                            response = await Task.Run(() => Answer(request));
-                        }
-                        catch (Exception ex)
-                        {
-                            response = new PipeResponse() { Result = false, ErrorReason = ex.Message };
-                        }
-                        await writer.WriteLineAsync(JsonConvert.SerializeObject(response, Formatting.None));
+                        Log.Warn("Pipe failed: {0}", ex.Message);
                     }
                 }
-                catch (OperationCanceledException)
+            }
+        }
+
+        private async Task Serve(NamedPipeServerStream pipe, CancellationToken stoppingToken)
+        {
+            using (pipe)
+            {
+                try
                 {
+                    StreamReader reader = new StreamReader(pipe);
+                    StreamWriter writer = new StreamWriter(pipe) { AutoFlush = true };
+                    string line = await reader.ReadLineAsync(stoppingToken);
+                    PipeResponse response;
+                    try
+                    {
+                        PipeRequest request = JsonConvert.DeserializeObject<PipeRequest>(line);
+                        Log.Info("Pipe request: {0} {1}", request.Action, request.SessionID);
+                        response = await Task.Run(() => Answer(request));
+                    }
+                    catch (Exception ex)
+                    {
+                        response = Failure(ex.Message);
+                    }
+                    await writer.WriteLineAsync(JsonConvert.SerializeObject(response, Formatting.None));
                 }
                 catch (Exception ex)
                 {
