@@ -224,6 +224,8 @@ namespace Horizon.Recording.xAgent.Worker
             SystemPairingData pairingData = new SystemPairingData() { ConnectionURI = request.RemoteURL, MachineInfo = machine, ThumbPrint = HTTPHelpers.TrustedThumbPrint };
             RuntimeObjects.UpdatePairingData(pairingData);
             UsePairing(pairingData);
+            // Connecting now saves the pairing with its machine token.
+            Connect();
             return new PipeResponse() { Result = true };
         }
     }

@@ -42,6 +42,33 @@ namespace Horizon.Recording.Tests.Agent
             return info;
         }
 
+        /// <summary>
+        /// Starts the worker in a folder of its own, with the recorder stand-in shaped by the
+        /// SR_STUB_ variables; what it logs is kept in Log.
+        /// </summary>
+        public static Process StartWorker(IDictionary<string, string> environment, out System.Text.StringBuilder log)
+        {
+            string folder = Directory.CreateTempSubdirectory("hrec-agent-").FullName;
+            Process process = Process.Start(StartInfo(folder, environment));
+            System.Text.StringBuilder output = new System.Text.StringBuilder();
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            log = output;
+            return process;
+        }
+
+        public static void Stop(Process worker)
+        {
+            if (!worker.HasExited)
+            {
+                worker.Kill(true);
+                worker.WaitForExit();
+            }
+            worker.Dispose();
+        }
+
         /// <summary>Runs registration to its end; returns the exit code and what it printed.</summary>
         public static (int ExitCode, string Output) Register(params string[] args)
         {
