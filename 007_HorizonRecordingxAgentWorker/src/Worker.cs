@@ -33,6 +33,7 @@ namespace Horizon.Recording.xAgent.Worker
         private RestConnector rc;
         private MachineToken token;
         private DateTime configurationFetched;
+        private DateTime nextConnectAttempt;
         private readonly object state = new object();
         private long updatesSent, updatesRefused, updatesFailed, chunksUploaded, bytesUploaded;
 
@@ -106,7 +107,7 @@ namespace Horizon.Recording.xAgent.Worker
                 {
                     lock (state)
                     {
-                        if (pairing != null && Connect())
+                        if (pairing != null && TryConnect())
                         {
                             PollSessions();
                         }
@@ -141,6 +142,30 @@ namespace Horizon.Recording.xAgent.Worker
             HTTPHelpers.TrustedThumbPrint = saved.ThumbPrint;
             rc = new RestConnector(saved.ConnectionURI);
             token = null;
+        }
+
+        /// <summary>
+        /// Connect, retried after a pause when the server cannot be reached or refuses.
+        /// </summary>
+        private bool TryConnect()
+        {
+            if (DateTime.UtcNow < nextConnectAttempt)
+            {
+                return token != null && RuntimeObjects.GetMachineConfiguration() != null;
+            }
+            try
+            {
+                if (Connect())
+                {
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("Could not connect to {0}: {1}", pairing.ConnectionURI, ex.Message);
+            }
+            nextConnectAttempt = DateTime.UtcNow + RetryDelay;
+            return false;
         }
 
         /// <summary>
@@ -326,7 +351,7 @@ namespace Horizon.Recording.xAgent.Worker
                     screen.RawLength += item.Data.Length;
                     screen.State = SessionRecordingScreenState.State.Recording;
                     session.State = SessionRecordingThreadState.State.Recording;
-                    long chunkSize = (long)RuntimeObjects.GetMachineConfiguration().chunkSizeMB * 1024 * 1024;
+                    long chunkSize = (long)(RuntimeObjects.GetMachineConfiguration()?.chunkSizeMB ?? 0) * 1024 * 1024;
                     if (chunkSize > 0 && screen.RawLength >= chunkSize)
                     {
                         CutChunk(session, screen, false);
