@@ -459,7 +459,8 @@ namespace Horizon.Recording.xAgent.Worker
                     List<RecordedScreen> open = session.Screens.Values.Where(x => x.State != SessionRecordingScreenState.State.Finished && x.State != SessionRecordingScreenState.State.Failed).ToList();
                     if (session.LoggedOff)
                     {
-                        open.ForEach(x => EndScreen(session, x));
+                        // No header will come after the logoff: what there is gets completed.
+                        open.ForEach(x => CutChunk(session, x, true));
                     }
                     if (open.Any(x => x.State != SessionRecordingScreenState.State.Finished))
                     {

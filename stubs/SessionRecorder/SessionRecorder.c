@@ -3,7 +3,7 @@
  * (006/007) calls through the P/Invoke declarations in SessionRecorderAPI.Helper. The recorder is
  * a device and is not rebuilt; this library reports one made-up session and, once the agent starts
  * recording it, plays the bytes of a file as SR_STREAM_DATA callbacks for each screen (the leading
- * MP4 boxes before the first 'mdat' as header data, the rest as media data), then the stream end
+ * MP4 boxes before the first 'mdat' as header data, possibly empty, the rest as media data), then the stream end
  * of each screen, after which the session logs off.
  *
  * Set through the environment, read by SR_Initialize:
@@ -130,9 +130,11 @@ static void *play(void *arg)
         len = (long)fread(buf, 1, len, f);
         fclose(f);
     }
+    static const unsigned char none = 0;
     long header = header_length(buf, len);
-    for (int s = 0; s < screens && header > 0; s++)
-        emit(SR_STREAM_DATA, SR_DATA_HEADER, s, buf, header, 0);
+    /* Every stream starts with its header, empty when the file has no MP4 boxes before 'mdat'. */
+    for (int s = 0; s < screens; s++)
+        emit(SR_STREAM_DATA, SR_DATA_HEADER, s, buf ? buf : &none, header, 0);
     for (long pos = header; pos < len && !stopRequested; pos += PIECE)
     {
         long n = len - pos < PIECE ? len - pos : PIECE;
