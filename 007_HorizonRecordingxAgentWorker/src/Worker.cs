@@ -179,6 +179,7 @@ namespace Horizon.Recording.xAgent.Worker
             {
                 string host = Environment.MachineName;
                 RegisteredMachine machine = pairing.MachineInfo;
+                MachineToken newToken;
                 if (machine.IsTemplate && !string.Equals(machine.Name, host, StringComparison.OrdinalIgnoreCase))
                 {
                     Log.Info("Host {0} is a clone of template {1}: registering it", host, machine.Name);
@@ -188,27 +189,33 @@ namespace Horizon.Recording.xAgent.Worker
                         return false;
                     }
                     pairing.MachineInfo = clone.MachineInfo;
-                    token = clone.Token;
+                    newToken = clone.Token;
                 }
                 else
                 {
-                    token = rc.RefreshMachineToken(machine);
-                    if (token == null)
+                    newToken = rc.RefreshMachineToken(machine);
+                    if (newToken == null)
                     {
                         return false;
                     }
-                    machine.RefreshToken = token.RefreshToken;
-                    rc.MachineToken = token.JWT;
-                    if (!machine.IsTemplate && !string.Equals(machine.Name, host, StringComparison.OrdinalIgnoreCase))
-                    {
-                        string newName = rc.RenameMachine(new Horizon.Recording.Common.Types.RenameMachine() { Name = machine.Name, NewName = host, RefreshToken = token.RefreshToken });
-                        Log.Info("Renaming machine {0} to {1}: {2}", machine.Name, host, newName != null);
-                        machine.Name = newName ?? machine.Name;
-                    }
+                    machine.RefreshToken = newToken.RefreshToken;
                 }
-                pairing.Token = token;
+                // Saved at once: the server has already replaced the refresh token it accepted.
+                pairing.Token = newToken;
                 RuntimeObjects.UpdatePairingData(pairing);
-                rc.MachineToken = token.JWT;
+                rc.MachineToken = newToken.JWT;
+                if (!pairing.MachineInfo.IsTemplate && !string.Equals(pairing.MachineInfo.Name, host, StringComparison.OrdinalIgnoreCase))
+                {
+                    string newName = rc.RenameMachine(new Horizon.Recording.Common.Types.RenameMachine() { Name = machine.Name, NewName = host, RefreshToken = newToken.RefreshToken });
+                    Log.Info("Renaming machine {0} to {1}: {2}", machine.Name, host, newName != null);
+                    if (newName == null)
+                    {
+                        return false;
+                    }
+                    pairing.MachineInfo.Name = newName;
+                    RuntimeObjects.UpdatePairingData(pairing);
+                }
+                token = newToken;
                 rc.UpdateMachineVersion(new MachineVersion()
                 {
                     machineName = pairing.MachineInfo.Name,

@@ -99,7 +99,9 @@ namespace Horizon.Recording.xAgent.Common.Helpers
         /// <summary>Returns the new name, or null when the server refused.</summary>
         public string RenameMachine(RenameMachine rename)
         {
-            return Post<string>("api/RenameMachine", rename, MachineToken);
+            // The server answers the name as plain text.
+            string body = Send(HttpMethod.Post, "api/RenameMachine", new StringContent(JsonConvert.SerializeObject(rename), Encoding.UTF8, "application/json"), MachineToken);
+            return body != null && body.StartsWith('"') ? JsonConvert.DeserializeObject<string>(body) : body;
         }
 
         public bool UpdateMachineVersion(MachineVersion version)
