@@ -6,7 +6,7 @@ using Xunit;
 namespace Horizon.Recording.Tests.Common
 {
     // Tests that move BootstrapCredentialPaths.ProductDataDirectoryPath share this collection so they never run at once.
-    [Collection("ProductDataDirectory")]
+    [Collection("WebAPI server")]
     public class BootstrapCredentialStoreTests : IDisposable
     {
         private readonly string _originalDir = BootstrapCredentialPaths.ProductDataDirectoryPath;
