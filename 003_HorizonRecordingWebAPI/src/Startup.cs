@@ -114,7 +114,7 @@ namespace Horizon.Recording.WebAPI
             // Register HttpClient factory for ClusterPeer (cross-peer Cluster/Node API calls).
             services.AddHttpClient("ClusterPeer");
 
-            services.AddControllersWithViews(options => options.Filters.Add<ProxyTargetActionFilter>())
+            services.AddControllersWithViews(options => { options.Filters.Add<ProxyTargetActionFilter>(); options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true; })
                 .AddNewtonsoftJson(opts =>
                 {
                     opts.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
