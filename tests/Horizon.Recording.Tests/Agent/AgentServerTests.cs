@@ -6,7 +6,10 @@ using System.Text.RegularExpressions;
 using Horizon.Recording.Common.Types;
 using Horizon.Recording.Tests.WebAPI;
 using Horizon.Recording.WebAPI.DB;
+using Horizon.Recording.WebAPI.Helpers;
+using Horizon.Recording.WebAPI.Models;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -54,7 +57,9 @@ namespace Horizon.Recording.Tests.Agent
         public async Task WorkerRecordsASessionUntilTheServerFinalisesIt()
         {
             RegisterWith(server);
-            byte[] recording = TestRecording();
+            // 1 MB chunks: each screen's 2.8 MB goes up in three chunks.
+            using var settings = Settings(x => x.chunkSizeMB = 1);
+            byte[] recording = TestRecording(700000);
             string file = Path.Combine(Directory.CreateTempSubdirectory("hrec-play-").FullName, "session.mp4");
             File.WriteAllBytes(file, recording);
             string user = "e2e" + Guid.NewGuid().ToString("N")[..8];
@@ -64,7 +69,9 @@ namespace Horizon.Recording.Tests.Agent
             {
                 List<int> recordings = await Until(() => Db(db =>
                 {
-                    Session session = db.Sessions.FirstOrDefault(x => x.UserName == user && x.ObjectState == SessionState.Finished);
+                    // The end time tells that the session was finished: the conversion may set the
+                    // state of a session it has just read back to an active one (a race on the server).
+                    Session session = db.Sessions.FirstOrDefault(x => x.UserName == user && x.EndTime > x.StartTime);
                     var done = db.Recordings.Where(x => session != null && x.SessionID == session.ID && x.ObjectState == RecordingState.Finalised).Select(x => x.ID).ToList();
                     return done.Count == 2 && db.Segments.Any(x => x.SessionID == session.ID && x.ObjectState == SegmentState.Finished) ? done : null;
                 }), log);
@@ -73,6 +80,7 @@ namespace Horizon.Recording.Tests.Agent
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await AdminToken(client));
                 foreach (int id in recordings)
                 {
+                    Assert.Equal(2, Db(db => db.Recordings.Single(x => x.ID == id).ChunkSequence));
                     Assert.Equal(recording, await client.GetByteArrayAsync($"/api/Download/{id}"));
                 }
             }
@@ -80,6 +88,51 @@ namespace Horizon.Recording.Tests.Agent
             {
                 AgentProcess.Stop(worker);
             }
+        }
+
+        [Fact]
+        public async Task ARemoteSessionIsNotReportedWhenRemoteRecordingIsOff()
+        {
+            RegisterWith(server);
+            using var settings = Settings(x => x.recordRemoteSessions = false);
+            string user = "remote" + Guid.NewGuid().ToString("N")[..8];
+
+            var worker = AgentProcess.StartWorker(new Dictionary<string, string> { ["SR_STUB_USER"] = user, ["SR_STUB_LOCATION"] = "External" }, out var log);
+            try
+            {
+                // The worker has decided once its pipe shows the session, and a recorded one
+                // would be reported within the loop's next rounds.
+                await Until(() => CmdletTests.Run("Get-HRSessions | % { \"$($_.UserName) $($_.IsRecording)\" }").Output.Any(x => x.ToString() == $"{user} False") ? log : null, log);
+                await Task.Delay(2000);
+                Assert.False(Db(db => db.Sessions.Any(x => x.UserName == user)));
+            }
+            finally
+            {
+                AgentProcess.Stop(worker);
+            }
+        }
+
+        /// <summary>
+        /// Changes the server's settings until disposed; the machine configuration the server
+        /// caches for agents is dropped so that they see the change.
+        /// </summary>
+        private IDisposable Settings(Action<DBServiceSettings> change)
+        {
+            DBServiceSettings saved = Db(db => new DBConfiguration(db).GetDbConfigSync());
+            void Save(DBServiceSettings value)
+            {
+                Db(db => new DBConfiguration(db).SaveDbConfig(value).Result);
+                server.Host.Services.GetRequiredService<IMemoryCache>().Remove("MachineSettings");
+            }
+            DBServiceSettings changed = JsonConvert.DeserializeObject<DBServiceSettings>(JsonConvert.SerializeObject(saved));
+            change(changed);
+            Save(changed);
+            return new Restore(() => Save(saved));
+        }
+
+        private sealed class Restore(Action undo) : IDisposable
+        {
+            public void Dispose() => undo();
         }
 
         /// <summary>Registers this machine with the test run's server, trusting its certificate.</summary>

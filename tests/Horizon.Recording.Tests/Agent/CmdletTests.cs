@@ -25,7 +25,7 @@ namespace Horizon.Recording.Tests.Agent
         }
 
         /// <summary>Runs a script in PowerShell with the module imported as a user would.</summary>
-        private static (Collection<PSObject> Output, PS Shell) Run(string script)
+        internal static (Collection<PSObject> Output, PS Shell) Run(string script)
         {
             PS shell = PS.Create();
             shell.AddScript($"Import-Module '{Path.Combine(AppContext.BaseDirectory, "Horizon.Recording.PowerShell.dll")}'; {script}");

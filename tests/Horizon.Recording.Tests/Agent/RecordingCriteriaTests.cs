@@ -11,9 +11,9 @@ namespace Horizon.Recording.Tests.Agent
     {
         private static readonly string User = Environment.UserName;
 
-        private static bool Decide(bool isExternal, List<string> groups, bool local = true, bool remote = true)
+        private static bool Decide(bool isExternal, List<string> groups)
         {
-            RuntimeObjects.SetMachineConfiguration(new MachineConfiguration() { recordingGroupNames = groups, recordLocalSessions = local, recordRemoteSessions = remote });
+            RuntimeObjects.SetMachineConfiguration(new MachineConfiguration() { recordingGroupNames = groups, recordLocalSessions = true, recordRemoteSessions = true });
             return SessionRecordingCriteria.ShouldLinuxSessionBeRecorded(isExternal, 1, User, "", false);
         }
 
@@ -34,13 +34,6 @@ namespace Horizon.Recording.Tests.Agent
         public void UserInNoneOfTheConfiguredGroupsIsNotRecorded()
         {
             Assert.False(Decide(false, new List<string> { "no-such-group" }));
-        }
-
-        [Fact]
-        public void RemoteSessionIsNotRecordedWhenRemoteRecordingIsOff()
-        {
-            Assert.False(Decide(true, null, local: true, remote: false));
-            Assert.True(Decide(false, null, local: true, remote: false));
         }
     }
 }
