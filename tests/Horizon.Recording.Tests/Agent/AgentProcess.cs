@@ -66,6 +66,7 @@ namespace Horizon.Recording.Tests.Agent
                 worker.Kill(true);
                 worker.WaitForExit();
             }
+            Directory.Delete(worker.StartInfo.WorkingDirectory, true);
             worker.Dispose();
         }
 
