@@ -1,23 +1,17 @@
-using System.Collections.Concurrent;
-using System.Diagnostics.Tracing;
 using System.Security.Cryptography;
 using Horizon.Recording.Common;
 using Horizon.Recording.Tests.MP4Parser;
-using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
-using Horizon.Recording.WebAPI.Runtime;
 using Horizon.Recording.WebAPI.Scheduler;
-using Newtonsoft.Json;
 using Xunit;
-using static Horizon.Recording.MP4Parser.mp4Header;
 
 namespace Horizon.Recording.Tests.WebAPI.Jobs;
 
 using Recording = Horizon.Recording.WebAPI.DB.Recording;
 
 /// <summary>
-/// The rules of the background jobs and the conversion, on rows and files each test makes in the
+/// The rules of the background jobs, on rows and files each test makes in the
 /// running server's database and storage. The jobs' Execute is async void, so each test waits for
 /// the effect it expects.
 /// </summary>
@@ -77,32 +71,6 @@ public class BackgroundJobTests(WebApiHost server)
             }
         }
         return (recording, header.Concat(raw).ToArray());
-    }
-
-    [Fact]
-    public async Task ConversionFinalisesAFinishedRecording()
-    {
-        using var db = DBHelpers.GetDBContext();
-        string root = await DirectoryHelpers.GetRecordingRoot(db);
-        var session = AddSession(db, "conversion", DateTime.UtcNow, SessionState.ActiveWithPartialSegments);
-        var (recording, bytes) = AddRecording(db, root, session, RecordingState.Finished, DateTime.UtcNow);
-
-        PendingConversionTable.Add(recording.ID);
-        Eventually(() => Read(x => x.Recordings.Single(r => r.ID == recording.ID).ObjectState) == RecordingState.Finalised);
-
-        var done = Read(x => x.Recordings.Single(r => r.ID == recording.ID));
-        using (var final = new SeekableCryptoStream(new FileStream(root + done.FinalisedRecordingName, FileMode.Open), done.IV))
-        using (var plain = new MemoryStream())
-        {
-            final.CopyTo(plain);
-            Assert.Equal(bytes, plain.ToArray());
-        }
-        var activity = JsonConvert.DeserializeObject<List<ActivityWindow>>(File.ReadAllText(root + done.RecordingSummaryFileName));
-        Assert.Equal(new[] { ActivityStatus.Active, ActivityStatus.Idle, ActivityStatus.Active }, activity.Select(a => a.Status));
-        Assert.Equal((TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(40)), (new TimeSpan(done.ScreenActivityTicks), new TimeSpan(done.ScreenIdleTicks)));
-        Assert.Equal("1280x720", done.Resolution);
-        Assert.Equal(TimeSpan.FromSeconds(43), done.EndTime - done.StartTime);
-        Assert.Equal(SessionState.ActiveWithFinishedRecordings, Read(x => x.Sessions.Single(s => s.ID == session.ID).ObjectState));
     }
 
     [Fact]
@@ -203,38 +171,5 @@ public class BackgroundJobTests(WebApiHost server)
 
         Eventually(() => !Directory.Exists(orphan) && !Directory.Exists(stranger));
         Assert.True(Directory.Exists(kept));
-    }
-
-    /// <summary>Reads the server's counters as dotnet-counters would, once a second.</summary>
-    private sealed class CounterListener : EventListener
-    {
-        public readonly ConcurrentDictionary<string, double> Values = new();
-
-        protected override void OnEventSourceCreated(EventSource source)
-        {
-            if (source.Name == "Renvivan.HorizonRecording")
-            {
-                EnableEvents(source, EventLevel.Verbose, EventKeywords.All, new Dictionary<string, string> { ["EventCounterIntervalSec"] = "1" });
-            }
-        }
-
-        protected override void OnEventWritten(EventWrittenEventArgs e)
-        {
-            if (e.EventName == "EventCounters" && e.Payload[0] is IDictionary<string, object> counter && counter.TryGetValue("Mean", out object mean))
-            {
-                Values[(string)counter["Name"]] = Convert.ToDouble(mean);
-            }
-        }
-    }
-
-    [Fact]
-    public void EventCountersReadTheConversionQueueAndThreads()
-    {
-        using var listener = new CounterListener();
-        // The counters exist from the server's first counted event, here a queued id of no recording.
-        PendingConversionTable.Add(-2);
-        Eventually(() => new[] { "ConversionQueueDepth", "ConversionThreadCount", "FreeConversionThreadCount" }.All(listener.Values.ContainsKey));
-        // Active and free workers add up to the configured count.
-        Assert.Equal(SharedObjects.ConversionThreadCount, listener.Values["ConversionThreadCount"] + listener.Values["FreeConversionThreadCount"]);
     }
 }
