@@ -599,12 +599,12 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 // Local migration is a special case: no shared cluster key is persisted for shared connectivity.
                 if (databaseMigrationNeeded && value.dbType == ServiceSettings.DatabaseType.Local)
                 {
-                    // For a Local target the connection settings are saved before the cluster key
-                    // is reverted, and the result of that revert is not checked before saving.
+                    // The connection string is encrypted after the revert, with the local key the
+                    // next start reads it with; the result of the revert is not checked.
+                    SetupResponse.ClusterKeyAction = SetupClusterKeyHelper.RevertToLocalClusterKey(_localize);
                     CurrentConfig.DBType = value.dbType;
                     ConnectionStringProtection.SetEncryptedConnectionString(CurrentConfig, value.ConnectionString);
                     ServiceConfiguration.SaveConfig(CurrentConfig);
-                    SetupResponse.ClusterKeyAction = SetupClusterKeyHelper.RevertToLocalClusterKey(_localize);
                 }
                 else
                 {
