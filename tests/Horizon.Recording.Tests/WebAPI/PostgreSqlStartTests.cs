@@ -20,6 +20,9 @@ public class PostgreSqlStartTests
     [Fact]
     public void StartMigratesSeedsAndLetsTheAdministratorLogOn()
     {
+        // The server's PostgreSQL context sets Npgsql's timestamp switch; it must be in place
+        // before this process first uses Npgsql, as the in-process server shares it.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Horizon.Recording.WebAPI.DB.PostGreSQLDBContext).TypeHandle);
         string database = "hrec_test_" + Guid.NewGuid().ToString("N")[..12];
         using var server = new ServerProcess();
         try

@@ -40,11 +40,29 @@ public sealed class WebApiHost : IAsyncLifetime
         ServiceConfiguration.SaveConfig(config);
         EncryptionInitializer.Initialize();
         ServiceConfiguration.MigrateLegacyConnectionStringIfNeeded();
+        await StartAsync();
+    }
 
+    private async Task StartAsync()
+    {
         Host = Program.CreateHostBuilder(new[] { "--contentRoot", AppContext.BaseDirectory }).Build();
         SharedObjects.HostingService = Host;
         await Host.StartAsync();
         Client = NewClient();
+    }
+
+    /// <summary>
+    /// What the service restart does once ServiceRestartJob has stopped the host: start again on
+    /// the saved settings (keys, database, agent port).
+    /// </summary>
+    public async Task RestartAsync()
+    {
+        Host.Dispose();
+        Client.Dispose();
+        SharedObjects.RestartOnExit = false;
+        Port = ServiceConfiguration.GetConfig().AgentPort;
+        EncryptionInitializer.Initialize();
+        await StartAsync();
     }
 
     public HttpClient NewClient() => new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
