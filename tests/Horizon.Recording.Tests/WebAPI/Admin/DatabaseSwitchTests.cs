@@ -63,6 +63,10 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             var settings = await Json(client, HttpMethod.Get, "api/Settings", admin);
             Assert.Equal("PostgreSQL", (string)settings["dbConnection"]["connectionType"]);
             Assert.Equal(folder, (string)settings["recordingFolder"]);
+            // The new database holds the recovery wrap of the cluster key, which a wrong password does not open.
+            var wrong = await Json(client, HttpMethod.Post, "api/Setup", admin, new { dbType = "PostgreSQL", ConnectionString = target, StorageLocation = folder, DatabaseMode = "ExistingDatabase", DatabaseRecoveryPassword = "Wrong!Passw0rd" });
+            Assert.Contains("not correct", (string)wrong["clusterKeyAction"]["errorReason"]);
+            Assert.True((bool)wrong["databaseAction"]["result"]);
 
             var back = await Json(client, HttpMethod.Post, "api/Setup", admin, new
             {
