@@ -24,7 +24,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             return await client.SendAsync(request);
         }
 
-        public static async Task<JToken> Json(HttpClient client, HttpMethod method, string path, string token = null, object body = null)
+        public static async Task<JToken> SendJson(HttpClient client, HttpMethod method, string path, string token = null, object body = null)
         {
             var response = await Send(client, method, path, token, body);
             string text = await response.Content.ReadAsStringAsync();
@@ -39,7 +39,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
 
         public static async Task<JToken> Logon(HttpClient client, string user, string password)
         {
-            return await Json(client, HttpMethod.Post, "api/Logon", body: new { username = user, password });
+            return await SendJson(client, HttpMethod.Post, "api/Logon", body: new { username = user, password });
         }
 
         public static async Task<string> Token(HttpClient client, string user, string password)

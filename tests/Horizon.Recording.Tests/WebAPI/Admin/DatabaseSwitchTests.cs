@@ -32,17 +32,17 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         {
             var client = _server.Client;
             string admin = await Token(client, "admin", WebApiHost.AdminPassword);
-            string folder = (string)(await Json(client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];
+            string folder = (string)(await SendJson(client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];
             string database = $"hrec_{Guid.NewGuid():N}";
             string target = $"{Postgres};Database={database}";
             int oldPort = _server.Port, newPort = WebApiHost.FreePort();
 
-            var weak = await Json(client, HttpMethod.Post, "api/Setup", admin, new { dbType = "PostgreSQL", ConnectionString = target, StorageLocation = folder, DatabaseMode = "NewDatabase", DatabaseRecoveryPassword = "weak" });
+            var weak = await SendJson(client, HttpMethod.Post, "api/Setup", admin, new { dbType = "PostgreSQL", ConnectionString = target, StorageLocation = folder, DatabaseMode = "NewDatabase", DatabaseRecoveryPassword = "weak" });
             Assert.False((bool)weak["clusterKeyAction"]["result"]);
             Assert.False((bool)weak["databaseAction"]["result"]);
             Assert.False((bool)weak["requiresRestart"]);
 
-            var switched = await Json(client, HttpMethod.Post, "api/Setup", admin, new
+            var switched = await SendJson(client, HttpMethod.Post, "api/Setup", admin, new
             {
                 dbType = "PostgreSQL",
                 ConnectionString = target,
@@ -60,15 +60,15 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             Assert.Equal(newPort, _server.Port);
             client = _server.Client;
             admin = await Token(client, "admin", WebApiHost.AdminPassword);
-            var settings = await Json(client, HttpMethod.Get, "api/Settings", admin);
+            var settings = await SendJson(client, HttpMethod.Get, "api/Settings", admin);
             Assert.Equal("PostgreSQL", (string)settings["dbConnection"]["connectionType"]);
             Assert.Equal(folder, (string)settings["recordingFolder"]);
             // The new database holds the recovery wrap of the cluster key, which a wrong password does not open.
-            var wrong = await Json(client, HttpMethod.Post, "api/Setup", admin, new { dbType = "PostgreSQL", ConnectionString = target, StorageLocation = folder, DatabaseMode = "ExistingDatabase", DatabaseRecoveryPassword = "Wrong!Passw0rd" });
+            var wrong = await SendJson(client, HttpMethod.Post, "api/Setup", admin, new { dbType = "PostgreSQL", ConnectionString = target, StorageLocation = folder, DatabaseMode = "ExistingDatabase", DatabaseRecoveryPassword = "Wrong!Passw0rd" });
             Assert.Contains("not correct", (string)wrong["clusterKeyAction"]["errorReason"]);
             Assert.True((bool)wrong["databaseAction"]["result"]);
 
-            var back = await Json(client, HttpMethod.Post, "api/Setup", admin, new
+            var back = await SendJson(client, HttpMethod.Post, "api/Setup", admin, new
             {
                 dbType = "Local",
                 ConnectionString = "Data Source=Local.db",
@@ -79,7 +79,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             await AwaitRestart();
             client = _server.Client;
             admin = await Token(client, "admin", WebApiHost.AdminPassword);
-            Assert.Equal("Local", (string)(await Json(client, HttpMethod.Get, "api/Settings", admin))["dbConnection"]["connectionType"]);
+            Assert.Equal("Local", (string)(await SendJson(client, HttpMethod.Get, "api/Settings", admin))["dbConnection"]["connectionType"]);
 
             NpgsqlConnection.ClearAllPools();
             using var postgres = new NpgsqlConnection($"{Postgres};Database=postgres");

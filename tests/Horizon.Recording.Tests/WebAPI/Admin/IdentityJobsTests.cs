@@ -16,7 +16,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             var logon = await Logon(_client, "ADMIN", WebApiHost.AdminPassword);
             string token = (string)logon["token"], refresh = (string)logon["refreshToken"];
 
-            var refreshed = await Json(_client, HttpMethod.Post, "api/RefreshToken", body: new { refreshToken = refresh });
+            var refreshed = await SendJson(_client, HttpMethod.Post, "api/RefreshToken", body: new { refreshToken = refresh });
             Assert.Equal(refresh, (string)refreshed["refreshToken"]["refreshToken"]);
             string newToken = (string)refreshed["token"];
 
@@ -26,9 +26,9 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             var cookieResponse = await _client.SendAsync(cookie);
             Assert.Equal("true", await cookieResponse.Content.ReadAsStringAsync());
             Assert.Contains(cookieResponse.Headers, h => h.Key == "Set-Cookie");
-            Assert.False((bool)await Json(_client, HttpMethod.Get, "api/GetDownloadCookie", newToken));
+            Assert.False((bool)await SendJson(_client, HttpMethod.Get, "api/GetDownloadCookie", newToken));
 
-            await Json(_client, HttpMethod.Post, "api/LogOut", newToken, new { refreshToken = refresh });
+            await SendJson(_client, HttpMethod.Post, "api/LogOut", newToken, new { refreshToken = refresh });
             var afterLogOut = await Send(_client, HttpMethod.Post, "api/RefreshToken", body: new { refreshToken = refresh });
             Assert.Equal(HttpStatusCode.Unauthorized, afterLogOut.StatusCode);
             Assert.True(afterLogOut.Headers.Contains("unableToRefreshToken"));
@@ -43,14 +43,14 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task AdminChangesViewerPassword()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var settings = await Json(_client, HttpMethod.Get, "api/Settings", admin);
+            var settings = await SendJson(_client, HttpMethod.Get, "api/Settings", admin);
             int viewerId = (int)settings["localUsers"].First(u => (string)u["userName"] == "viewer")["id"];
 
-            await Json(_client, HttpMethod.Post, "api/AdminChangePassword", admin, new { AccountID = viewerId, NewPassword = "Changed-Passw0rd!" });
+            await SendJson(_client, HttpMethod.Post, "api/AdminChangePassword", admin, new { AccountID = viewerId, NewPassword = "Changed-Passw0rd!" });
             await Logon(_client, "viewer", "Changed-Passw0rd!");
             var old = await Send(_client, HttpMethod.Post, "api/Logon", body: new { username = "viewer", password = WebApiHost.ViewerPassword });
             Assert.Equal(HttpStatusCode.Unauthorized, old.StatusCode);
-            await Json(_client, HttpMethod.Post, "api/AdminChangePassword", admin, new { AccountID = viewerId, NewPassword = WebApiHost.ViewerPassword });
+            await SendJson(_client, HttpMethod.Post, "api/AdminChangePassword", admin, new { AccountID = viewerId, NewPassword = WebApiHost.ViewerPassword });
 
             var unknown = await Send(_client, HttpMethod.Post, "api/AdminChangePassword", admin, new { AccountID = 9999, NewPassword = "x" });
             Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
@@ -60,12 +60,12 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task ViewerReachesRecordingsButNotSettings()
         {
             string viewer = await Token(_client, "viewer", WebApiHost.ViewerPassword);
-            await Json(_client, HttpMethod.Get, "api/Sessions", viewer);
+            await SendJson(_client, HttpMethod.Get, "api/Sessions", viewer);
             var refused = await Send(_client, HttpMethod.Get, "api/Settings", viewer);
             Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
 
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var audit = await Json(_client, HttpMethod.Get, "api/Audit", admin);
+            var audit = await SendJson(_client, HttpMethod.Get, "api/Audit", admin);
             var row = audit.First(a => (string)a["auditType"] == "UnauthorizedRequest");
             Assert.Equal("viewer", (string)row["userName"]);
             Assert.Equal("/api/Settings", (string)row["affectedObject"]);

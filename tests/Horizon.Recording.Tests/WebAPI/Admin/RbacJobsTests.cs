@@ -14,10 +14,10 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task CataloguesAndRoles()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var privileges = await Json(_client, HttpMethod.Get, "api/Privileges", admin);
+            var privileges = await SendJson(_client, HttpMethod.Get, "api/Privileges", admin);
             Assert.Equal(10, privileges.Count());
             Assert.DoesNotContain(privileges, p => ((string)p["description"]).StartsWith("PrivilegeDescription"));
-            var levels = await Json(_client, HttpMethod.Get, "api/AccessLevels", admin);
+            var levels = await SendJson(_client, HttpMethod.Get, "api/AccessLevels", admin);
             Assert.Equal(new[] { "GLOBAL", "POOL", "SELF" }, levels.Select(l => (string)l["name"]).OrderBy(n => n));
 
             var created = await Send(_client, HttpMethod.Post, "api/Roles", admin, new
@@ -36,42 +36,42 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             var noView = await Send(_client, HttpMethod.Post, "api/Roles", admin, new { Name = "lockers", Privileges = new[] { "LOCK_RECORDING" } });
             Assert.Equal(HttpStatusCode.BadRequest, noView.StatusCode);
 
-            var roles = await Json(_client, HttpMethod.Get, "api/Roles", admin);
+            var roles = await SendJson(_client, HttpMethod.Get, "api/Roles", admin);
             Assert.Equal(1, (int)roles.Single(r => (string)r["name"] == "auditors")["permissionsCount"]);
-            Assert.Equal("auditors", (string)(await Json(_client, HttpMethod.Get, $"api/Roles/{roleId}", admin))["name"]);
+            Assert.Equal("auditors", (string)(await SendJson(_client, HttpMethod.Get, $"api/Roles/{roleId}", admin))["name"]);
 
-            await Json(_client, HttpMethod.Post, $"api/Roles/{roleId}/privileges", admin, new[] { "VIEW_RECORDING", "DOWNLOAD_RECORDING" });
-            var rolePrivileges = await Json(_client, HttpMethod.Get, $"api/Roles/{roleId}/privileges", admin);
+            await SendJson(_client, HttpMethod.Post, $"api/Roles/{roleId}/privileges", admin, new[] { "VIEW_RECORDING", "DOWNLOAD_RECORDING" });
+            var rolePrivileges = await SendJson(_client, HttpMethod.Get, $"api/Roles/{roleId}/privileges", admin);
             Assert.Equal(new[] { "DOWNLOAD_RECORDING", "VIEW_RECORDING" }, rolePrivileges.Select(p => (string)p["name"]).OrderBy(n => n));
             string builtIn = (string)roles.First(r => (bool)r["builtIn"])["uuid"];
             var immutable = await Send(_client, HttpMethod.Post, $"api/Roles/{builtIn}/privileges", admin, new[] { "VIEW_RECORDING" });
             Assert.Equal(HttpStatusCode.BadRequest, immutable.StatusCode);
 
-            await Json(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions", admin, new[] { new { Entity = new { Dn = "CN=Jane Doe,OU=Users,DC=example,DC=org" }, AccessLevel = "GLOBAL", IsGroup = false } });
-            var permissions = await Json(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin);
+            await SendJson(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions", admin, new[] { new { Entity = new { Dn = "CN=Jane Doe,OU=Users,DC=example,DC=org" }, AccessLevel = "GLOBAL", IsGroup = false } });
+            var permissions = await SendJson(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin);
             var jane = permissions.Single(p => (string)p["entity"]["name"] == "Jane Doe");
-            var updated = await Json(_client, HttpMethod.Put, $"api/Roles/{roleId}/permissions/{jane["uuid"]}", admin, new { AccessLevel = "SELF" });
+            var updated = await SendJson(_client, HttpMethod.Put, $"api/Roles/{roleId}/permissions/{jane["uuid"]}", admin, new { AccessLevel = "SELF" });
             Assert.Equal("SELF", (string)updated["accessLevel"]);
             var empty = await Send(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions", admin, Array.Empty<object>());
             Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
 
-            var tokens = await Json(_client, HttpMethod.Get, "api/Entities/tokens", admin);
+            var tokens = await SendJson(_client, HttpMethod.Get, "api/Entities/tokens", admin);
             var janeTokens = tokens.Single(t => (string)t["entityName"] == "Jane Doe");
             Assert.Equal("SELF", (string)janeTokens["roles"].Single()["accessLevels"].Single());
-            var access = await Json(_client, HttpMethod.Get, $"api/Entities/tokens/{janeTokens["entityId"]}", admin);
+            var access = await SendJson(_client, HttpMethod.Get, $"api/Entities/tokens/{janeTokens["entityId"]}", admin);
             Assert.Equal(2, access["roles"].Single()["privileges"].Count());
             Assert.Equal(HttpStatusCode.NotFound, (await Send(_client, HttpMethod.Get, $"api/Entities/tokens/{Guid.NewGuid()}", admin)).StatusCode);
 
-            await Json(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions/delete", admin, new[] { (string)jane["uuid"] });
-            Assert.Single(await Json(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin));
+            await SendJson(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions/delete", admin, new[] { (string)jane["uuid"] });
+            Assert.Single(await SendJson(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin));
             var foreign = await Send(_client, HttpMethod.Post, $"api/Roles/{roleId}/permissions/delete", admin, new[] { Guid.NewGuid() });
             Assert.Equal(HttpStatusCode.BadRequest, foreign.StatusCode);
 
             var builtInDelete = await Send(_client, HttpMethod.Post, "api/Roles/delete", admin, new[] { builtIn });
             Assert.Equal(HttpStatusCode.BadRequest, builtInDelete.StatusCode);
-            await Json(_client, HttpMethod.Post, "api/Roles/delete", admin, new[] { roleId });
-            Assert.DoesNotContain(await Json(_client, HttpMethod.Get, "api/Roles", admin), r => (string)r["name"] == "auditors");
-            Assert.DoesNotContain(await Json(_client, HttpMethod.Get, "api/Entities/tokens", admin), t => (string)t["entityName"] == "Auditors");
+            await SendJson(_client, HttpMethod.Post, "api/Roles/delete", admin, new[] { roleId });
+            Assert.DoesNotContain(await SendJson(_client, HttpMethod.Get, "api/Roles", admin), r => (string)r["name"] == "auditors");
+            Assert.DoesNotContain(await SendJson(_client, HttpMethod.Get, "api/Entities/tokens", admin), t => (string)t["entityName"] == "Auditors");
         }
     }
 }

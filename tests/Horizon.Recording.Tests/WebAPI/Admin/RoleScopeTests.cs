@@ -16,7 +16,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
 
         private async Task SaveDirectoryLogon(string admin, bool enabled)
         {
-            var settings = (JObject)(await Json(_client, HttpMethod.Get, "api/Settings", admin))["serviceSettings"];
+            var settings = (JObject)(await SendJson(_client, HttpMethod.Get, "api/Settings", admin))["serviceSettings"];
             settings["enableLDAP"] = enabled;
             settings["ldapConfig"] = JObject.FromObject(new
             {
@@ -26,14 +26,14 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
                 bindUser = "CN=svc-recording,OU=Service,DC=horizon,DC=test",
                 encryptedPassword = "BindPass1!"
             });
-            await Json(_client, HttpMethod.Post, "api/Settings", admin, settings);
+            await SendJson(_client, HttpMethod.Post, "api/Settings", admin, settings);
         }
 
         private async Task<string[]> SessionsBobSees(string pool)
         {
             string bob = await Token(_client, "bob@horizon.test", "BobPass1!");
-            var listed = await Json(_client, HttpMethod.Get, "api/Sessions", bob);
-            var found = await Json(_client, HttpMethod.Post, "api/Search", bob, new { StartTime = DateTime.UtcNow.AddDays(-2), EndTime = DateTime.UtcNow.AddDays(1), Filter = new object[0], Internal = true, External = true });
+            var listed = await SendJson(_client, HttpMethod.Get, "api/Sessions", bob);
+            var found = await SendJson(_client, HttpMethod.Post, "api/Search", bob, new { StartTime = DateTime.UtcNow.AddDays(-2), EndTime = DateTime.UtcNow.AddDays(1), Filter = new object[0], Internal = true, External = true });
             string[] names = listed.Where(s => ((string)s["farmOrPoolName"]).EndsWith(pool)).Select(s => (string)s["userName"]).OrderBy(n => n).ToArray();
             Assert.Equal(names, found.Where(s => ((string)s["farmOrPoolName"]).EndsWith(pool)).Select(s => (string)s["userName"]).OrderBy(n => n).ToArray());
             return names;
@@ -65,15 +65,15 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
                 roleId = (string)JToken.Parse(await role.Content.ReadAsStringAsync())["uuid"];
                 Assert.Equal(new[] { "carol" }, await SessionsBobSees(pool));
 
-                string permission = (string)(await Json(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin)).Single()["uuid"];
-                await Json(_client, HttpMethod.Put, $"api/Roles/{roleId}/permissions/{permission}", admin, new { AccessLevel = "SELF" });
+                string permission = (string)(await SendJson(_client, HttpMethod.Get, $"api/Roles/{roleId}/permissions", admin)).Single()["uuid"];
+                await SendJson(_client, HttpMethod.Put, $"api/Roles/{roleId}/permissions/{permission}", admin, new { AccessLevel = "SELF" });
                 Assert.Equal(new[] { "bob" }, await SessionsBobSees(pool));
             }
             finally
             {
                 if (roleId != null)
                 {
-                    await Json(_client, HttpMethod.Post, "api/Roles/delete", admin, new[] { roleId });
+                    await SendJson(_client, HttpMethod.Post, "api/Roles/delete", admin, new[] { roleId });
                 }
                 await SaveDirectoryLogon(admin, false);
                 using var db = DBHelpers.GetDBContext();

@@ -45,8 +45,8 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
                 server.WhileRunning(port, client =>
                 {
                     string admin = Token(client, "admin", WebApiHost.AdminPassword).Result;
-                    string folder = (string)Json(client, HttpMethod.Get, "api/Settings", admin).Result["recordingFolder"];
-                    var setup = Json(client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = folder, PortSettings = new { AgentPort = newPort, Acknowledge = true } }).Result;
+                    string folder = (string)SendJson(client, HttpMethod.Get, "api/Settings", admin).Result["recordingFolder"];
+                    var setup = SendJson(client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = folder, PortSettings = new { AgentPort = newPort, Acknowledge = true } }).Result;
                     Assert.True((bool)setup["requiresRestart"], setup.ToString());
 
                     using var moved = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }) { BaseAddress = new Uri($"https://localhost:{newPort}") };

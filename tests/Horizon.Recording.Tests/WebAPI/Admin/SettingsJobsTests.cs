@@ -15,13 +15,13 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task ReadAndChangeSettings()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var settings = await Json(_client, HttpMethod.Get, "api/Settings", admin);
+            var settings = await SendJson(_client, HttpMethod.Get, "api/Settings", admin);
             var view = (JObject)settings["serviceSettings"];
             view["chunkSizeMB"] = (int)view["chunkSizeMB"] + 7;
             view["NotifyUsers"] = false;
-            await Json(_client, HttpMethod.Post, "api/Settings", admin, view);
+            await SendJson(_client, HttpMethod.Post, "api/Settings", admin, view);
 
-            var changed = await Json(_client, HttpMethod.Get, "api/Settings", admin);
+            var changed = await SendJson(_client, HttpMethod.Get, "api/Settings", admin);
             Assert.Equal((int)view["chunkSizeMB"], (int)changed["serviceSettings"]["chunkSizeMB"]);
             Assert.True((bool)changed["serviceSettings"]["notifyUsers"]);
             Assert.Equal((string)settings["recordingFolder"], (string)changed["recordingFolder"]);
@@ -35,10 +35,10 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task TestStoragePaths()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var ok = await Json(_client, HttpMethod.Post, "api/TestStorage", admin, new { StoragePath = _server.Folder });
+            var ok = await SendJson(_client, HttpMethod.Post, "api/TestStorage", admin, new { StoragePath = _server.Folder });
             Assert.True((bool)ok["result"]);
             string missing = Path.Combine(_server.Folder, "missing");
-            var bad = await Json(_client, HttpMethod.Post, "api/TestStorage", admin, new { StoragePath = missing });
+            var bad = await SendJson(_client, HttpMethod.Post, "api/TestStorage", admin, new { StoragePath = missing });
             Assert.False((bool)bad["result"]);
             Assert.Contains(missing, (string)bad["failureReason"]);
         }
@@ -46,7 +46,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         [Fact]
         public async Task AnonymousExportNeedsAdminCredentials()
         {
-            var export = await Json(_client, HttpMethod.Post, "api/AnonServiceConfiguration", body: new { username = "admin", password = WebApiHost.AdminPassword });
+            var export = await SendJson(_client, HttpMethod.Post, "api/AnonServiceConfiguration", body: new { username = "admin", password = WebApiHost.AdminPassword });
             Assert.Contains(export["localUsers"], u => (string)u["userName"] == "viewer");
             Assert.NotNull(export["serviceSettings"]);
             var viewer = await Send(_client, HttpMethod.Post, "api/AnonServiceConfiguration", body: new { username = "viewer", password = WebApiHost.ViewerPassword });
@@ -57,11 +57,11 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task BackupAndAuditTrail()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            var backup = await Json(_client, HttpMethod.Get, "api/BackupDatabase", admin);
+            var backup = await SendJson(_client, HttpMethod.Get, "api/BackupDatabase", admin);
             Assert.Contains(backup["admins"], u => (string)u["userName"] == "admin");
             Assert.Single(backup["settings"]);
 
-            var audit = await Json(_client, HttpMethod.Get, "api/Audit", admin);
+            var audit = await SendJson(_client, HttpMethod.Get, "api/Audit", admin);
             var first = audit.First();
             Assert.Equal("AuditUserRequestedTrail", (string)first["auditType"]);
             Assert.NotEqual("AuditUserRequestedTrail", (string)first["message"]);

@@ -16,15 +16,15 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         public async Task MovesStorageAndRefusesABusyPort()
         {
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
-            string oldFolder = (string)(await Json(_client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];
+            string oldFolder = (string)(await SendJson(_client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];
             string newFolder = Directory.CreateDirectory(Path.Combine(_server.Folder, "moved")).FullName;
 
-            var moved = await Json(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = newFolder + "\n" });
+            var moved = await SendJson(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = newFolder + "\n" });
             Assert.True((bool)moved["result"], moved.ToString());
             Assert.False((bool)moved["requiresRestart"]);
-            Assert.Equal(newFolder, (string)(await Json(_client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"]);
+            Assert.Equal(newFolder, (string)(await SendJson(_client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"]);
 
-            var missing = await Json(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = Path.Combine(_server.Folder, "absent") });
+            var missing = await SendJson(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = Path.Combine(_server.Folder, "absent") });
             Assert.False((bool)missing["storageAction"]["result"]);
             Assert.False((bool)missing["databaseAction"]["result"]);
 
@@ -33,7 +33,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             try
             {
                 int busyPort = ((IPEndPoint)busy.LocalEndpoint).Port;
-                var refused = await Json(_client, HttpMethod.Post, "api/Setup", admin, new
+                var refused = await SendJson(_client, HttpMethod.Post, "api/Setup", admin, new
                 {
                     StorageLocation = oldFolder,
                     PortSettings = new { MultiPortEnabled = false, AgentPort = busyPort, Acknowledge = true }
@@ -48,14 +48,14 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             }
 
             Directory.CreateDirectory(oldFolder);
-            var unacknowledged = await Json(_client, HttpMethod.Post, "api/Setup", admin, new
+            var unacknowledged = await SendJson(_client, HttpMethod.Post, "api/Setup", admin, new
             {
                 StorageLocation = oldFolder,
                 PortSettings = new { MultiPortEnabled = false, AgentPort = _server.Port + 1 }
             });
             Assert.False((bool)unacknowledged["portAction"]["result"]);
 
-            var back = await Json(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = oldFolder });
+            var back = await SendJson(_client, HttpMethod.Post, "api/Setup", admin, new { StorageLocation = oldFolder });
             Assert.True((bool)back["result"], back.ToString());
         }
     
