@@ -42,6 +42,25 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             return await SendJson(client, HttpMethod.Post, "api/Logon", body: new { username = user, password });
         }
 
+        /// <summary>
+        /// Setup refuses to move the storage or the agent port while a session is not Finished or a
+        /// recording not Finalised; other tests of the shared server leave theirs open, so a Setup
+        /// test closes them first.
+        /// </summary>
+        public static void CloseOpenSessions()
+        {
+            using var db = Horizon.Recording.WebAPI.DB.DBHelpers.GetDBContext();
+            foreach (var session in db.Sessions.Where(x => x.ObjectState != Horizon.Recording.WebAPI.DB.SessionState.Finished))
+            {
+                session.ObjectState = Horizon.Recording.WebAPI.DB.SessionState.Finished;
+            }
+            foreach (var recording in db.Recordings.Where(x => x.ObjectState != Horizon.Recording.WebAPI.DB.RecordingState.Finalised))
+            {
+                recording.ObjectState = Horizon.Recording.WebAPI.DB.RecordingState.Finalised;
+            }
+            db.SaveChanges();
+        }
+
         public static async Task<string> Token(HttpClient client, string user, string password)
         {
             return (string)(await Logon(client, user, password))["token"];

@@ -30,6 +30,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         [Fact]
         public async Task SwitchesToPostgreSqlOnANewPortAndBack()
         {
+            CloseOpenSessions();
             var client = _server.Client;
             string admin = await Token(client, "admin", WebApiHost.AdminPassword);
             string folder = (string)(await SendJson(client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];

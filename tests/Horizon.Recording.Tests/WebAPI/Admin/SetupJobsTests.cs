@@ -15,6 +15,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
         [Fact]
         public async Task MovesStorageAndRefusesABusyPort()
         {
+            CloseOpenSessions();
             string admin = await Token(_client, "admin", WebApiHost.AdminPassword);
             string oldFolder = (string)(await SendJson(_client, HttpMethod.Get, "api/Settings", admin))["recordingFolder"];
             string newFolder = Directory.CreateDirectory(Path.Combine(_server.Folder, "moved")).FullName;
