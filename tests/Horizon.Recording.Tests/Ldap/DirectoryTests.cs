@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text;
 using Horizon.Recording.Tests.WebAPI;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
@@ -56,19 +54,8 @@ public class DirectoryTests(WebApiHost server) : IAsyncLifetime
         Assert.Equal(0, start.ExitCode);
     }
 
-    private async Task<HttpResponseMessage> Send(HttpMethod method, string path, string token, object body = null)
-    {
-        var request = new HttpRequestMessage(method, path);
-        if (token != null)
-        {
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        }
-        if (body != null)
-        {
-            request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-        }
-        return await server.Client.SendAsync(request);
-    }
+    private Task<HttpResponseMessage> Send(HttpMethod method, string path, string token, object body = null)
+        => Horizon.Recording.Tests.WebAPI.Admin.AdminApi.Send(server.Client, method, path, token, body);
 
     private async Task<(HttpStatusCode Status, string Token)> Logon(string user, string password)
     {
