@@ -87,17 +87,17 @@ namespace Horizon.Recording.xAgent.Worker
                         return new PipeResponse()
                         {
                             Result = true,
-                            Details = new
+                            Details = new Dictionary<string, object>
                             {
-                                MachineName = Environment.MachineName,
-                                RegisteredName = pairing?.MachineInfo?.Name,
-                                IsTemplate = pairing?.MachineInfo?.IsTemplate ?? false,
-                                ServerURL = pairing?.ConnectionURI,
-                                Connected = token != null,
-                                AgentVersion = typeof(Worker).Assembly.GetName().Version.ToString(),
-                                xDirectoryHelpers.RecordingDirectory,
-                                Sessions = sessions.Count,
-                                RecordingSessions = sessions.Values.Count(x => x.Recorded)
+                                ["MachineName"] = Environment.MachineName,
+                                ["RegisteredName"] = pairing?.MachineInfo?.Name,
+                                ["IsTemplate"] = pairing?.MachineInfo?.IsTemplate ?? false,
+                                ["ServerURL"] = pairing?.ConnectionURI,
+                                ["Connected"] = token != null,
+                                ["AgentVersion"] = typeof(Worker).Assembly.GetName().Version.ToString(),
+                                ["RecordingDirectory"] = xDirectoryHelpers.RecordingDirectory,
+                                ["Sessions"] = sessions.Count,
+                                ["RecordingSessions"] = sessions.Values.Count(x => x.Recorded)
                             }
                         };
                     case RequestType.StartHorizonRecording:
@@ -137,21 +137,21 @@ namespace Horizon.Recording.xAgent.Worker
                         return new PipeResponse()
                         {
                             Result = true,
-                            ConnectorStatistics = new
+                            ConnectorStatistics = new Dictionary<string, object>
                             {
-                                CallbacksReceived = Interlocked.Read(ref callbackCount),
-                                UpdatesSent = updatesSent,
-                                UpdatesRefused = updatesRefused,
-                                UpdatesFailed = updatesFailed,
-                                ChunksUploaded = chunksUploaded,
-                                BytesUploaded = bytesUploaded
+                                ["CallbacksReceived"] = Interlocked.Read(ref callbackCount),
+                                ["UpdatesSent"] = updatesSent,
+                                ["UpdatesRefused"] = updatesRefused,
+                                ["UpdatesFailed"] = updatesFailed,
+                                ["ChunksUploaded"] = chunksUploaded,
+                                ["BytesUploaded"] = bytesUploaded
                             }
                         };
                     case RequestType.GetQueues:
                         return new PipeResponse()
                         {
                             Result = true,
-                            Queues = Enum.GetValues<PendingUpdateType>().ToDictionary(x => x.ToString(), x => sessions.Values.Sum(s => s.Queue.Count(u => u.Type == x)))
+                            Queues = Enum.GetValues<PendingUpdateType>().ToDictionary(x => x.ToString(), x => (object)sessions.Values.Sum(s => s.Queue.Count(u => u.Type == x)))
                         };
                     case RequestType.TestEndpoints:
                         if (rc == null)

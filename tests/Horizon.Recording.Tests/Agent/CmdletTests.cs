@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Management.Automation;
 using System.Text;
+using System.Text.RegularExpressions;
 using Horizon.Recording.Common.Types;
 using Horizon.Recording.Tests.WebAPI;
 using Newtonsoft.Json;
@@ -92,9 +93,9 @@ namespace Horizon.Recording.Tests.Agent
             Process worker = StartWorker(out var log);
             try
             {
-                await Until("(Get-HRStatistics).ToString()", x => x.Contains("\"ChunksUploaded\": 1"), log);
-                Assert.Contains($"\"MachineName\": \"{Environment.MachineName}\"", Text("(Get-HRMachineInfo).ToString()"));
-                Assert.Contains("\"Recording\": 0", Text("(Get-HRQueues).ToString()"));
+                await Until("Get-HRStatistics | Out-String", x => Regex.IsMatch(x, @"ChunksUploaded\s+1\b"), log);
+                Assert.Matches($@"MachineName\s+{Regex.Escape(Environment.MachineName)}", Text("Get-HRMachineInfo | Out-String"));
+                Assert.Matches(@"Recording\s+0\b", Text("Get-HRQueues | Out-String"));
                 Text("Test-HRConnectivity");
             }
             finally

@@ -7,10 +7,10 @@ namespace Horizon.Recording.Common.Types.PipeMessages
     {
         public bool Result { get; set; }
         public string ErrorReason { get; set; }
-        public object Details { get; set; }
+        public Dictionary<string, object> Details { get; set; }
         public List<ActiveSessionDetails> ActiveSessions { get; set; }
-        public object ConnectorStatistics { get; set; }
-        public object Queues { get; set; }
+        public Dictionary<string, object> ConnectorStatistics { get; set; }
+        public Dictionary<string, object> Queues { get; set; }
         public List<string> UntrustedThumbPrints { get; set; }
         public SystemPairingData PairingData { get; set; }
     }
