@@ -101,7 +101,7 @@ namespace Horizon.Recording.WebAPI.DB
 
             if (!context.LocalUsers.Any())
             {
-                if (BootstrapCredentialStore.TryReadAndDeleteBootstrapCredentials(out string adminPassword, out string viewerPassword, out string error))
+                if (BootstrapCredentialStore.TryReadAndDeleteBootstrapCredentials(out string adminPassword, out string viewerPassword, out string error) && !string.IsNullOrEmpty(adminPassword))
                 {
                     context.LocalUsers.Add(new User { UserName = "admin", Description = "Built-in administrator", IsAdmin = true, BuiltIn = true, Password = PasswordHashing.HashPassword(adminPassword) });
                     if (!string.IsNullOrEmpty(viewerPassword))

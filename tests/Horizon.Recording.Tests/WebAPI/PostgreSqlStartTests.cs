@@ -17,8 +17,11 @@ public class PostgreSqlStartTests
     private static readonly string Server = Environment.GetEnvironmentVariable("HREC_TEST_POSTGRES")
         ?? "Host=localhost;Username=horizon;Password=horizon";
 
-    [Fact]
-    public void StartMigratesSeedsAndLetsTheAdministratorLogOn()
+    /// <summary>Also with a recovery-only bootstrap file: the server starts with no local users.</summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void StartMigratesSeedsAndLetsTheAdministratorLogOn(bool builtInAccounts)
     {
         // The server's PostgreSQL context sets Npgsql's timestamp switch; it must be in place
         // before this process first uses Npgsql, as the in-process server shares it.
@@ -42,8 +45,8 @@ public class PostgreSqlStartTests
             var payload = new BootstrapLocalCredentialsPayload
             {
                 CreatedUtc = DateTime.UtcNow,
-                AdministratorPassword = WebApiHost.AdminPassword,
-                ViewerPassword = WebApiHost.ViewerPassword,
+                AdministratorPassword = builtInAccounts ? WebApiHost.AdminPassword : null,
+                ViewerPassword = builtInAccounts ? WebApiHost.ViewerPassword : null,
                 RecoveryPassword = "Recovery!Pass1"
             };
             DpapiProtectedFile.Write(bootstrap, Encoding.UTF8.GetBytes(BootstrapPayloadJson.Serialize(payload)));
@@ -51,8 +54,7 @@ public class PostgreSqlStartTests
             server.WhileRunning(port, client =>
             {
                 var logon = client.PostAsJsonAsync("/api/Logon", new { username = "admin", password = WebApiHost.AdminPassword }).Result;
-                Assert.True(logon.IsSuccessStatusCode);
-                Assert.False(string.IsNullOrEmpty((string)JObject.Parse(logon.Content.ReadAsStringAsync().Result)["token"]));
+                Assert.Equal(builtInAccounts, logon.IsSuccessStatusCode);
             }, "--console");
 
             Assert.False(File.Exists(bootstrap));
