@@ -55,6 +55,10 @@ public class PostgreSqlStartTests
             {
                 var logon = client.PostAsJsonAsync("/api/Logon", new { username = "admin", password = WebApiHost.AdminPassword }).Result;
                 Assert.Equal(builtInAccounts, logon.IsSuccessStatusCode);
+                if (builtInAccounts)
+                {
+                    Assert.False(string.IsNullOrEmpty((string)JObject.Parse(logon.Content.ReadAsStringAsync().Result)["token"]));
+                }
             }, "--console");
 
             Assert.False(File.Exists(bootstrap));
