@@ -34,26 +34,44 @@ namespace Horizon.Recording.Tests.MP4Parser
             return bytes;
         }
 
-        /// <summary>A minimal video MP4 header: one stts entry and one stsz size per frame, times in milliseconds.</summary>
-        internal static byte[] BuildHeader(uint creationTime, uint[] deltas, uint[] sizes, ushort width, ushort height)
+        /// <summary>A minimal video MP4 header: one stsz size per frame, times in milliseconds, and the stts deltas
+        /// in media units, one entry per frame or one per run of equal deltas.</summary>
+        internal static byte[] BuildHeader(uint creationTime, uint[] deltas, uint[] sizes, ushort width, ushort height, uint mediaTimeScale = 1000, bool runs = false)
         {
             byte[] mvhd = Atom("mvhd", new byte[4], U32(creationTime, creationTime, 1000, (uint)deltas.Sum(d => (long)d)), new byte[80]);
+            byte[] mdhd = Atom("mdhd", new byte[4], U32(creationTime, creationTime, mediaTimeScale, 0), new byte[4]);
+            var entries = new List<uint>();
+            foreach (uint delta in deltas.Select(d => (uint)((long)d * mediaTimeScale / 1000)))
+            {
+                if (runs && entries.Count > 0 && entries[^1] == delta)
+                {
+                    entries[^2]++;
+                }
+                else
+                {
+                    entries.AddRange(new[] { 1u, delta });
+                }
+            }
             var visual = new byte[78];
             BinaryPrimitives.WriteUInt16BigEndian(visual.AsSpan(24), width);
             BinaryPrimitives.WriteUInt16BigEndian(visual.AsSpan(26), height);
             byte[] stsd = Atom("stsd", new byte[4], U32(1), Atom("avc1", visual));
-            byte[] stts = Atom("stts", new byte[4], U32((uint)deltas.Length), U32(deltas.SelectMany(d => new uint[] { 1, d }).ToArray()));
+            byte[] stts = Atom("stts", new byte[4], U32((uint)entries.Count / 2), U32(entries.ToArray()));
             byte[] stsz = Atom("stsz", new byte[4], U32(0, (uint)sizes.Length), U32(sizes));
-            byte[] moov = Atom("moov", mvhd, Atom("trak", Atom("mdia", Atom("minf", Atom("stbl", stsd, stts, stsz)))));
+            byte[] moov = Atom("moov", mvhd, Atom("trak", Atom("mdia", mdhd, Atom("minf", Atom("stbl", stsd, stts, stsz)))));
             return Atom("ftyp", Encoding.ASCII.GetBytes("isom"), new byte[] { 0, 0, 2, 0 }, Encoding.ASCII.GetBytes("isom")).Concat(moov).ToArray();
         }
 
-        [Fact]
-        public void EncryptedHeader_GivesSummaryFramesAndActivityWindows()
+        [Theory]
+        [InlineData(1000u, false)]
+        // Equal deltas stored as runs, and deltas in a media timescale apart from the movie's.
+        [InlineData(1000u, true)]
+        [InlineData(90000u, false)]
+        public void EncryptedHeader_GivesSummaryFramesAndActivityWindows(uint mediaTimeScale, bool runs)
         {
             byte[] key = RandomNumberGenerator.GetBytes(16);
             // 1 s, 1 s, then 40 s without a frame (idle past the 30 s default), then 1 s.
-            byte[] header = BuildHeader(3_700_000_000, new uint[] { 1000, 1000, 40000, 1000 }, new uint[] { 500, 20, 30, 40 }, 1920, 1080);
+            byte[] header = BuildHeader(3_700_000_000, new uint[] { 1000, 1000, 40000, 1000 }, new uint[] { 500, 20, 30, 40 }, 1920, 1080, mediaTimeScale, runs);
             string path = Path.Combine(Path.GetTempPath(), "hr-mp4-" + Guid.NewGuid().ToString("N") + ".mp4");
             try
             {

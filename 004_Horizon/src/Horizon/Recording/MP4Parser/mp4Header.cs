@@ -220,7 +220,8 @@ namespace Horizon.Recording.MP4Parser
             ftyp.MajorBrand = ASCII8Encoding.GetString(bytes, 0, bytesread);
             bytes = new byte[size];
             bytesread = stream.Read(bytes, 0, size);
-            ftyp.MinorVersion = UInt32.Parse(this.ConvertToBinaryCodedDecimal(false, bytes));
+            Array.Reverse(bytes);
+            ftyp.MinorVersion = BitConverter.ToUInt32(bytes, 0);
             while (stream.Position - atom.start < atom.size)
             {
                 bytes = new byte[size];
@@ -248,7 +249,7 @@ namespace Horizon.Recording.MP4Parser
             mvhd.TimeScale = BitConverter.ToUInt32(ReadBytesNormalisedBigEndian(stream, 4), 0);
             mvhd.Duration = BitConverter.ToUInt32(ReadBytesNormalisedBigEndian(stream, 4), 0);
             mvhd.Rate = BitConverter.ToUInt32(ReadBytesNormalisedBigEndian(stream, 4), 0);
-            mvhd.Volume = BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0);
+            mvhd.Volume = BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0);
             mvhd.Reserved1 = ReadBytes(stream, 10);
             mvhd.Matrix = ReadBytes(stream, 36);
             ReadBytes(stream, 24);
@@ -279,9 +280,9 @@ namespace Horizon.Recording.MP4Parser
             tkhd.Reserved1 = ReadBytes(stream, 4);
             tkhd.Duration = BitConverter.ToUInt32(ReadBytesNormalisedBigEndian(stream, 4), 0);
             tkhd.Reserved2 = ReadBytes(stream, 8);
-            tkhd.Layer = BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0);
-            tkhd.AlternativeGroup = BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0);
-            tkhd.Volume = BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0);
+            tkhd.Layer = BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0);
+            tkhd.AlternativeGroup = BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0);
+            tkhd.Volume = BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0);
             tkhd.Reserved3 = BitConverter.ToUInt16(ReadBytes(stream, 2), 0);
             tkhd.Matrix = ReadBytes(stream, 36);
             tkhd.Width = BitConverter.ToUInt32(ReadBytesNormalisedBigEndian(stream, 4), 0);
@@ -311,10 +312,10 @@ namespace Horizon.Recording.MP4Parser
             vmhd = new Mp4Header.AtomDefinitions.vmhdAtom(atom);
             vmhd.version = ReadBytes(stream, 1)[0];
             vmhd.flags = ReadBytes(stream, 3);
-            vmhd.GraphicsMode = BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0);
-            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0));
-            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0));
-            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedLittleEndian(stream, 2), 0));
+            vmhd.GraphicsMode = BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0);
+            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0));
+            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0));
+            vmhd.OpColor.Add(BitConverter.ToUInt16(ReadBytesNormalisedBigEndian(stream, 2), 0));
         }
         private void getDref(Stream stream, Mp4Header.AtomDefinitions.atom atom)
         {
@@ -602,7 +603,7 @@ namespace Horizon.Recording.MP4Parser
         {
             IdleDurationSeconds = idle;
             SourceFileName = filename;
-            using (Stream fileStream = new FileStream(filename, FileMode.Open))
+            using (Stream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 Stream stream = null;
                 if (ecbKey != null)
@@ -631,14 +632,16 @@ namespace Horizon.Recording.MP4Parser
                 DurationSeconds = (float)mvhd.Duration / (float)mvhd.TimeScale,
                 HorizontalResolution = avc1.Width,
                 VerticalResolution = avc1.Height,
-                FrameCount = stts.EntryCount
+                FrameCount = stts.SampleCounts.Sum(c => (long)c)
             };
             Summary.calculateStartTime();
         }
         private void GetFrames()
         {
             Frames = new List<FrameSummary>();
-            uint nFrames = this.stts.EntryCount;
+            long nFrames = this.stts.SampleCounts.Sum(c => (long)c);
+            // Sample deltas are in the media's timescale, which may differ from the movie's.
+            uint mediaTimeScale = mdhd != null ? mdhd.TimeScale : mvhd.TimeScale;
 
             // The creation time is the end time of the recording, so step back by its duration to find the start.
             DateTime creationTime = GetDateTime(mvhd.CreationTime);
@@ -656,18 +659,26 @@ namespace Horizon.Recording.MP4Parser
             });
             long timeStamp = 0;
 
-            // Each stts entry is converted to a frame description.
+            // Each sample of each stts entry (a run of samples sharing one delta) is converted to a frame description.
+            int entry = 0;
+            uint entrySamples = 0;
             for (int count = 0; count < nFrames; count++)
             {
                 FrameSummary FrameSummary = new FrameSummary();
                 FrameSummary.FrameStartTimeUTC = creationTime;
-                uint delta = this.stts.SampleDeltas[count];
-                float deltaSeconds = (float)delta / (float)mvhd.TimeScale;
+                while (entrySamples == this.stts.SampleCounts[entry])
+                {
+                    entry++;
+                    entrySamples = 0;
+                }
+                entrySamples++;
+                uint delta = this.stts.SampleDeltas[entry];
+                float deltaSeconds = (float)delta / (float)mediaTimeScale;
                 FrameSummary.FrameEndTimeUTC = creationTime.AddSeconds(deltaSeconds);
                 FrameSummary.FrameDurationTimeSpan = FrameSummary.FrameEndTimeUTC.Subtract(FrameSummary.FrameStartTimeUTC);
                 FrameSummary.FrameSize = stsz.SampleSizes[count];
                 FrameSummary.BestEffortTimeStamp = timeStamp;
-                FrameSummary.BestEffortTimeStampTime = timeStamp / (float)mvhd.TimeScale;
+                FrameSummary.BestEffortTimeStampTime = timeStamp / (float)mediaTimeScale;
                 creationTime = creationTime.AddSeconds(deltaSeconds);
                 timeStamp += (long)delta;
                 Frames.Add(FrameSummary);
