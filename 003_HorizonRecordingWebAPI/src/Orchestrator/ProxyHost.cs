@@ -33,7 +33,9 @@ public sealed class ProxyHost : IManagedServer
     {
         _log.LogInformation("[{Name}] StartAsync: building fresh WebApplication instance.", Config.Name);
 
-        // Clean up any previous instance before building a new one.
+        // Clean up any previous instance before building a new one. Its token is cancelled first,
+        // so a run loop still running sees the stop as planned and reports no exit.
+        await _stopCts.CancelAsync();
         await DisposeAppAsync(ct);
 
         // A fresh token per start keeps an earlier StopAsync from marking the new run as
@@ -82,9 +84,11 @@ public sealed class ProxyHost : IManagedServer
             }
         });
 
-        // Snapshot the current CTS so the Task.Run closure uses the right token even if _stopCts is
-        // replaced later by a subsequent StartAsync().
+        // Snapshot the current CTS, its token and exit source so the Task.Run closure reports to
+        // its own run even if they are replaced (and the CTS disposed) by a subsequent StartAsync().
         var stopCtsSnapshot = _stopCts;
+        var stopToken = _stopCts.Token;
+        var exitTcs = _exitTcs;
 
         // Fire and forget: the exit task, not this Task, carries the outcome. A ct already
         // cancelled here prevents the body from running at all.
@@ -101,21 +105,21 @@ public sealed class ProxyHost : IManagedServer
                     _log.LogWarning("[{Name}] WebApplication exited cleanly without StopAsync (exit code 0). Signalling orchestrator.", Config.Name);
                     // Exit code 0 means an unplanned clean exit, which the supervisor sees as a
                     // completed result rather than a cancellation.
-                    _exitTcs.TrySetResult(0);
+                    exitTcs.TrySetResult(0);
                 }
                 else
                 {
                     _log.LogDebug("[{Name}] WebApplication RunAsync completed after intentional StopAsync.", Config.Name);
                     // A cancelled exit task is how a planned stop is told apart from any
                     // unexpected exit.
-                    _exitTcs.TrySetCanceled(stopCtsSnapshot.Token);
+                    exitTcs.TrySetCanceled(stopToken);
                 }
             }
             catch (OperationCanceledException) when (stopCtsSnapshot.IsCancellationRequested)
             {
                 // Thrown by RunAsync when the host was shut down via StopAsync.
                 _log.LogDebug("[{Name}] WebApplication cancelled during intentional stop.", Config.Name);
-                _exitTcs.TrySetCanceled(stopCtsSnapshot.Token);
+                exitTcs.TrySetCanceled(stopToken);
             }
             catch (Exception ex) when (!stopCtsSnapshot.IsCancellationRequested)
             {
@@ -123,13 +127,13 @@ public sealed class ProxyHost : IManagedServer
                 _log.LogError(ex, "[{Name}] WebApplication threw an unhandled exception. Signalling orchestrator (exit code 1).", Config.Name);
                 // A crash is reported as exit code 1 and also recorded in the exception history.
                 Metadata.RecordException(ex, exitCode: 1);
-                _exitTcs.TrySetResult(1);
+                exitTcs.TrySetResult(1);
             }
             catch (Exception ex)
             {
                 // Exception arrived during an intentional stop — swallow it for restart-policy purposes.
                 _log.LogDebug(ex, "[{Name}] Exception during intentional stop (ignored for restart policy).", Config.Name);
-                _exitTcs.TrySetCanceled(stopCtsSnapshot.Token);
+                exitTcs.TrySetCanceled(stopToken);
             }
         }, ct);
 
