@@ -55,7 +55,8 @@ public sealed class ProxyPathRegistry
                     }
 
                     // Same template with overlapping HTTP methods: an equal target is a duplicate
-                    // registration and is dropped; a differing target throws.
+                    // registration and is dropped when the earlier one covers all its methods (a
+                    // wider set is kept for its extra methods); a differing target throws.
                     var duplicate = false;
                     foreach (var entry in targets)
                     {
@@ -69,8 +70,11 @@ public sealed class ProxyPathRegistry
                                 $"Route '{normalized}' is registered with conflicting ProxyTargets " +
                                 $"({entry.Target} vs {attr.Target}) for overlapping HTTP methods.");
                         }
-                        duplicate = true;            // exact dup, drop the second registration
-                        break;
+                        if (entry.Methods is null || (methodSet is not null && methodSet.IsSubsetOf(entry.Methods)))
+                        {
+                            duplicate = true;        // covered dup, drop the second registration
+                            break;
+                        }
                     }
 
                     if (!duplicate)
@@ -107,8 +111,9 @@ public sealed class ProxyPathRegistry
     }
 
     /// <summary>
-    /// Match ordering: the first entry with an exact segment-count match wins; otherwise, the
-    /// longest shorter template that matches the request as a prefix is returned.
+    /// Match ordering: among entries with an exact segment-count match, as in routing, a literal
+    /// segment beats a parameter at the first place they differ, else the first entry wins;
+    /// otherwise, the longest shorter template that matches the request as a prefix is returned.
     /// Returns null when nothing matches or the registry is not populated.
     /// </summary>
     public ProxyTarget? Lookup(string requestPath, string method)
@@ -124,14 +129,22 @@ public sealed class ProxyPathRegistry
             : normalized.Split('/');
 
         // The first pass takes only entries with exactly as many segments as the request.
+        string[]? exactSegments = null;
+        ProxyTarget? exactTarget = null;
         foreach (var (segments, methods, target) in _entries)
         {
             if (segments.Length == parts.Length &&
                     MethodMatches(methods, method) &&
-                    SegmentsMatch(segments, parts))
+                    SegmentsMatch(segments, parts) &&
+                    (exactSegments is null || IsMoreLiteral(segments, exactSegments)))
             {
-                return target;
+                exactSegments = segments;
+                exactTarget = target;
             }
+        }
+        if (exactSegments is not null)
+        {
+            return exactTarget;
         }
 
         // Fallback: among shorter templates, the one with the most segments wins, e.g. "api/x" (2)
@@ -178,6 +191,26 @@ public sealed class ProxyPathRegistry
             }
         }
         return true;
+    }
+
+    // The same test as in SegmentsMatch: only a whole segment in braces is a parameter.
+    private static bool IsParameter(string segment)
+    {
+        return segment.Length >= 2 && segment[0] == '{' && segment[^1] == '}';
+    }
+
+    // True when, at the first segment where one of two equally long templates has a parameter and
+    // the other a literal, the literal one is the first.
+    private static bool IsMoreLiteral(string[] segments, string[] other)
+    {
+        for (var i = 0; i < segments.Length; i++)
+        {
+            if (IsParameter(segments[i]) != IsParameter(other[i]))
+            {
+                return !IsParameter(segments[i]);
+            }
+        }
+        return false;
     }
 
     public static bool IsApiRequestPath(string? requestPath)
