@@ -78,8 +78,7 @@ public sealed class ServerOrchestrator {
         int exitCode;
         try {
             // Only cancellation counts as an intentional stop; any other exception from
-            // AwaitExitAsync escapes this fire-and-forget task and is never observed, so the
-            // server gets no restart and no Failed state.
+            // AwaitExitAsync leaves the server's state unknown, so it is marked Failed below.
             exitCode = await server.AwaitExitAsync();
         }
         catch( OperationCanceledException ) {
@@ -87,6 +86,12 @@ public sealed class ServerOrchestrator {
             _log.LogInformation(
                 "Monitor for '{ServerName}' ending — intentional stop (StopAsync). State={State}.",
                 server.Config.Name, server.Metadata.State );
+            return;
+        }
+        catch( Exception ex ) {
+            _log.LogError( ex, "Waiting for the exit of '{ServerName}' failed. Marking as Failed.", server.Config.Name );
+            server.Metadata.State = ServerState.Failed;
+            server.Metadata.RecordException( ex );
             return;
         }
 
