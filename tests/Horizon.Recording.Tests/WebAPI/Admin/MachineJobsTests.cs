@@ -25,6 +25,9 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             var clone = await SendJson(_client, HttpMethod.Post, "api/RegisterClone", body: new { Name = "clone-01", IsTemplate = true, RefreshToken = (string)template["refreshToken"] });
             Assert.False((bool)clone["machineInfo"]["isTemplate"]);
             Assert.Equal((string)clone["token"]["refreshToken"], (string)clone["machineInfo"]["refreshToken"]);
+            await SendJson(_client, HttpMethod.Post, "api/RegisterClone", body: new { Name = "clone-01", IsTemplate = true, RefreshToken = (string)template["refreshToken"] });
+            var notClone = await Send(_client, HttpMethod.Post, "api/RegisterClone", body: new { Name = "vdi-01", IsTemplate = true, RefreshToken = (string)template["refreshToken"] });
+            Assert.Equal(HttpStatusCode.Unauthorized, notClone.StatusCode);
             var notTemplate = await Send(_client, HttpMethod.Post, "api/RegisterClone", body: new { Name = "clone-02", IsTemplate = false, RefreshToken = (string)template["refreshToken"] });
             Assert.Equal(HttpStatusCode.Unauthorized, notTemplate.StatusCode);
 

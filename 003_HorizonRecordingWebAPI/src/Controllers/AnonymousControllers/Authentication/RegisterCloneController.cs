@@ -54,12 +54,18 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.Authenticati
                 var existingMachine = _context.Machines.Where(x => x.Name.ToLower() == value.Name.ToLower() && x.IsTemplate == false).FirstOrDefault();
                 if (existingMachine == null)
                 {
-                    var newMachine = _context.Machines.Add(new Machine() { IsTemplate = false, Name = value.Name });
+                    // A clone keeps its template's refresh token, the link that a re-registration is checked against.
+                    var newMachine = _context.Machines.Add(new Machine() { IsTemplate = false, Name = value.Name, RefreshToken = ParentMachine.RefreshToken });
                     await _context.SaveChangesAsync();
                     newMachine.Reload();
                     existingMachine = newMachine.Entity;
 
                     LogManager.GetCurrentClassLogger().Debug("Machine: {0} registered as a clone of {1}.", value.Name, ParentMachine.Name);
+                }
+                else if (existingMachine.RefreshToken != ParentMachine.RefreshToken)
+                {
+                    LogManager.GetCurrentClassLogger().Warn("Machine: {0} attempted to register as a clone of {1} but is not one of its clones", value.Name, ParentMachine.Name);
+                    return Unauthorized();
                 }
                 else
                 {
