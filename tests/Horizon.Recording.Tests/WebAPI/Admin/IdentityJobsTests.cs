@@ -17,7 +17,7 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             string token = (string)logon["token"], refresh = (string)logon["refreshToken"];
 
             var refreshed = await SendJson(_client, HttpMethod.Post, "api/RefreshToken", body: new { refreshToken = refresh });
-            Assert.Equal(refresh, (string)refreshed["refreshToken"]["refreshToken"]);
+            Assert.Equal(refresh, (string)refreshed["refreshToken"]);
             string newToken = (string)refreshed["token"];
 
             var cookie = new HttpRequestMessage(HttpMethod.Get, "api/GetDownloadCookie");

@@ -51,7 +51,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.Authenticati
 
                 await _context.SaveChangesAsync();
 
-                return Ok(new { token = tokenString, refreshToken = value });               
+                return Ok(new { token = tokenString, refreshToken = value.refreshToken });               
             }
 
             Response.Headers.Add("unableToRefreshToken", "unableToRefreshToken");
