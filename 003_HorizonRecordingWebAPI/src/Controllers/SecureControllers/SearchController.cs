@@ -74,10 +74,10 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                     SessionList = SessionList.Where(x => x.UserName.ToLower().Contains(filter.Value.ToLower())).ToList();
 
                 if (filter.FilterType == SearchFilterType.Pool)
-                    SessionList = SessionList.Where(x => x.FarmOrPoolName.ToLower() == filter.Value.ToLower()).ToList();
+                    SessionList = SessionList.Where(x => x.FarmOrPoolName?.ToLower() == filter.Value.ToLower()).ToList();
 
                 if (filter.FilterType == SearchFilterType.Launch)
-                    SessionList = SessionList.Where(x => x.LaunchID.ToLower() == filter.Value.ToLower()).ToList();
+                    SessionList = SessionList.Where(x => x.LaunchID?.ToLower() == filter.Value.ToLower()).ToList();
             }
 
             // Handling for the internal and external flags. 

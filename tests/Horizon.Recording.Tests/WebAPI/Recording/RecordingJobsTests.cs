@@ -148,6 +148,14 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Equal(ids.SessionID, (await TestAgent.Send<List<Session>>(client, HttpMethod.Post, "api/Search", adminToken, TestAgent.Json(query))).Single().ID);
             query.Internal = false;
             Assert.Empty(await TestAgent.Send<List<Session>>(client, HttpMethod.Post, "api/Search", adminToken, TestAgent.Json(query)));
+            // A session without pool or launch resource in the range is skipped by those filters.
+            await (await TestAgent.Register(client, adminToken)).Open(NewUser(), null, null);
+            query.Internal = true;
+            foreach (var filter in query.Filter.Skip(1).ToList())
+            {
+                query.Filter = new List<SearchFilter> { filter };
+                Assert.Contains(await TestAgent.Send<List<Session>>(client, HttpMethod.Post, "api/Search", adminToken, TestAgent.Json(query)), s => s.ID == ids.SessionID);
+            }
             Assert.Contains("PoolA-" + user, (await Get<SearchParameters>("api/SearchParameter")).HostingParent);
             Assert.Contains("PoolA-" + user, await Get<List<string>>("api/PoolList"));
             Assert.Contains("DeskA", await Get<List<string>>("api/ResourceList"));
