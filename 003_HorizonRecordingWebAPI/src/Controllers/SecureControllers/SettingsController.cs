@@ -78,7 +78,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
 
                 DB.ServiceSettings dbServiceSettings = await _context.ServiceSettings.FirstOrDefaultAsync();
 
-                // Stored settings are read only to carry over the LDAP config and recordings
+                // Stored settings are read only to carry over the LDAP password and recordings
                 // folder; every other field comes from the request.
                 var splitRecordingSettings = JsonConvert.DeserializeObject<DBServiceSettings>(dbServiceSettings.ServiceConfigJson);
 
@@ -107,8 +107,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 };
 
                 // A non-empty password from the request is treated as a new plaintext password to
-                // encrypt; an empty one means keep the stored LDAP config whole, including its
-                // host and other fields, not just the password.
+                // encrypt; an empty one (the settings GET hands out none) keeps the stored password,
+                // while the other LDAP fields come from the request.
                 if (value.ldapConfig.EncryptedPassword.Length > 0)
                 {
                     // Take the new password from the GUI and encrypt it
@@ -120,7 +120,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 else
                 {
                     // Keep the old password
-                    dbSettings.LDAPConfig = splitRecordingSettings.LDAPConfig;
+                    dbSettings.LDAPConfig = value.ldapConfig;
+                    dbSettings.LDAPConfig.EncryptedPassword = splitRecordingSettings.LDAPConfig?.EncryptedPassword;
                 }
 
                 // The recordings folder is always copied from the stored settings, so a posted

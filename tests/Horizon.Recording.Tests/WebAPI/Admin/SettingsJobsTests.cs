@@ -1,4 +1,8 @@
 using System.Net;
+using Horizon.Recording.WebAPI.DB;
+using Horizon.Recording.WebAPI.Helpers;
+using Horizon.Recording.WebAPI.Models;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Horizon.Recording.Tests.WebAPI.Admin.AdminApi;
@@ -25,6 +29,19 @@ namespace Horizon.Recording.Tests.WebAPI.Admin
             Assert.Equal((int)view["chunkSizeMB"], (int)changed["serviceSettings"]["chunkSizeMB"]);
             Assert.True((bool)changed["serviceSettings"]["notifyUsers"]);
             Assert.Equal((string)settings["recordingFolder"], (string)changed["recordingFolder"]);
+
+            // The page shows the LDAP password empty: an edit that leaves it so keeps the stored one.
+            view["ldapConfig"]["encryptedPassword"] = "Bind-Passw0rd";
+            await SendJson(_client, HttpMethod.Post, "api/Settings", admin, view);
+            view["ldapConfig"]["encryptedPassword"] = "";
+            view["ldapConfig"]["server"] = "ldap.example.test";
+            await SendJson(_client, HttpMethod.Post, "api/Settings", admin, view);
+            Assert.Equal("ldap.example.test", (string)(await SendJson(_client, HttpMethod.Get, "api/Settings", admin))["serviceSettings"]["ldapConfig"]["server"]);
+            using (var db = DBHelpers.GetDBContext())
+            {
+                string stored = JsonConvert.DeserializeObject<DBServiceSettings>(db.ServiceSettings.First().ServiceConfigJson).LDAPConfig.EncryptedPassword;
+                Assert.Equal("Bind-Passw0rd", Encryption.DecryptStringFromBase64String(stored));
+            }
 
             view.Remove("ldapConfig");
             var refused = await Send(_client, HttpMethod.Post, "api/Settings", admin, view);
