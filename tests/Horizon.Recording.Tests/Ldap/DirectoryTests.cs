@@ -163,5 +163,6 @@ public class DirectoryTests(WebApiHost server) : IAsyncLifetime
         {
             Assert.Equal(1, (int)await Json(await Send(HttpMethod.Delete, "/api/Group/" + RecordedUsersSid, _admin)));
         }
+        Assert.Contains(await Json(await Send(HttpMethod.Get, "/api/Audit", _admin)), a => (string)a["auditType"] == "AuditADGroupRemoval");
     }
 }

@@ -66,7 +66,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             var groups = await _context.RecordingGroups.Where(x => x.SID == id).ToListAsync();
             if (groups.Count() > 0)
             {
-                await _context.AuditTrail.AddAsync(new AuditItem() { Time = DateTime.UtcNow, EventType = AuditType.ADGroupRemoval, AuditType = "AuditADGroupAdd", UserName = userid });
+                await _context.AuditTrail.AddAsync(new AuditItem() { Time = DateTime.UtcNow, EventType = AuditType.ADGroupRemoval, AuditType = "AuditADGroupRemoval", UserName = userid });
                 // The audit entry is saved separately before the removal, so it persists even if
                 // the removal fails.
                 await _context.SaveChangesAsync();
