@@ -363,7 +363,7 @@ namespace Horizon.Recording.WebAPI.Controllers
             }
             catch (Exception e)
             {
-                NLog.LogManager.GetCurrentClassLogger().Info("Could not validate the accessibility of the storage directory: ", e.ToString());
+                NLog.LogManager.GetCurrentClassLogger().Info("Could not validate the accessibility of the storage directory: {0}", e.ToString());
                 DirectoryAccessible = false;
             }
             // Each window is widened by 12 hours on both sides so recordings near the edges are

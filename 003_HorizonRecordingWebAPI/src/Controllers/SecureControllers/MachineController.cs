@@ -115,6 +115,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 catch (Exception e)
                 {
                     LogManager.GetCurrentClassLogger().Error("Failed to delete auth token: {0}, error: {1}", machine.ID, e.ToString());
+                    ResponseList.RemoveAll(x => x.id == machine.ID);
                     ResponseList.Add(new MachineTaskResponse()
                     {
                         id = machine.ID,

@@ -137,11 +137,10 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers.Rbac
                     })
                     .ToListAsync();
 
-                // An empty list is returned here, not the { entity, roles } object built below, so
-                // callers get two response shapes for a found entity.
+                // A found entity without permissions gets the same { entity, roles } shape, with no roles.
                 if (permRoles.Count == 0)
                 {
-                    return Ok(new List<object>());
+                    return Ok(new { entity = entity.Name, roles = new List<object>() });
                 }
 
                 var permIds = permRoles.Select(r => r.PermissionId).Distinct().ToList();

@@ -141,8 +141,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers.Rbac
             });
             await _context.SaveChangesAsync();
 
-            // The location points at the list action, while the body carries the created role.
-            return CreatedAtAction(nameof(Get), new { roleId = createdRole.Uuid }, createdRole);
+            // The location points at the created role, and the body carries it.
+            return CreatedAtAction(nameof(GetById), new { roleId = createdRole.Uuid }, createdRole);
         }
 
         [HttpPost]
