@@ -51,7 +51,7 @@ namespace Horizon.Recording.WebAPI.EventCounter
 
         private PollingCounter WrittenThroughputMBSec;
 
-        private IncrementingPollingCounter UploadTasks;
+        private PollingCounter UploadTasks;
 
         /// <summary>
         /// Self-describing format lets ETW and EventPipe tools read the counters without a
@@ -88,9 +88,8 @@ namespace Horizon.Recording.WebAPI.EventCounter
             ConversionsSec = new IncrementingPollingCounter("Conversion Rate", this, () => _Conversions) {  DisplayName = "Conversions", DisplayRateTimeScale = TimeSpan.FromSeconds(1) };
             Conversions = new PollingCounter("Total Completed Conversions", this, () => _Conversions) { DisplayName  = "Conversions Complete" };
 
-            // The upload count goes up and down, so this IncrementingPollingCounter reports net
-            // change per interval, which can be negative.
-            UploadTasks = new IncrementingPollingCounter("Active Data Uploads", this, () => _UploadTasks) { DisplayName = "Active Data Uploads" };
+            // The upload count goes up and down, so it is polled as the number in progress.
+            UploadTasks = new PollingCounter("Active Data Uploads", this, () => _UploadTasks) { DisplayName = "Active Data Uploads" };
         }
 
         #endregion
