@@ -331,10 +331,10 @@ namespace Horizon.Recording.WebAPI.Scheduler
                     if (recs.Where(x => x.ObjectState != RecordingState.Finalised).Count() == 0)
                     {
                         // This session has no unfinished recordings. (Should be finalised and can't manually finalise a session, have to force complete.)
-                        if (recs.Where(x => DateTime.Now.Subtract(x.LastUpdate).TotalMinutes < ServiceConfig.DeadSessionTimeoutMinutes).Count() == 0)
+                        if (recs.Where(x => now.Subtract(x.LastUpdate).TotalMinutes < ServiceConfig.DeadSessionTimeoutMinutes).Count() == 0)
                         {
                             // this session has had no updates within the dead session timeout, force update.
-                            DateTime endDate = recs.OrderBy(x => DateTime.Now.Subtract(x.LastUpdate).TotalSeconds).First().EndTime;
+                            DateTime endDate = recs.OrderBy(x => now.Subtract(x.LastUpdate).TotalSeconds).First().EndTime;
 
                             LogManager.GetCurrentClassLogger().Warn("Marking recording session {0} as finished manually. With End Date: {1}", activeSession.ID, endDate.ToString());
 
@@ -484,7 +484,9 @@ namespace Horizon.Recording.WebAPI.Scheduler
                                 foreach (string session in Directory.GetDirectories(directory))
                                 {
                                     DirectoryInfo sessionDirectory = new(session);
-                                    int dCount = await context.Sessions.CountAsync(x => x.ID == Convert.ToInt32(sessionDirectory.Name));
+                                    // A folder not named by a session ID is left as it is.
+                                    if (!int.TryParse(sessionDirectory.Name, out int sessionID)) continue;
+                                    int dCount = await context.Sessions.CountAsync(x => x.ID == sessionID);
                                     if (dCount <= 0)
                                     {
                                         LogManager.GetCurrentClassLogger().Warn("Session Directory: {0} has no matching sessions. Deleting", session);

@@ -98,6 +98,33 @@ public class BackgroundJobTests(WebApiHost server)
     }
 
     [Fact]
+    public async Task DirtyRecordingCleanupClosesSessionsIdlePastTheTimeoutInAnyTimeZone()
+    {
+        using var db = DBHelpers.GetDBContext();
+        string root = await DirectoryHelpers.GetRecordingRoot(db);
+        var idle = AddSession(db, "closing", DateTime.UtcNow.AddHours(-3), SessionState.ActiveWithFinishedRecordings);
+        AddRecording(db, root, idle, RecordingState.Finalised, DateTime.UtcNow.AddHours(-2), withParts: false);
+        var recent = AddSession(db, "closing", DateTime.UtcNow, SessionState.ActiveWithFinishedRecordings);
+        AddRecording(db, root, recent, RecordingState.Finalised, DateTime.UtcNow, withParts: false);
+
+        // Times are stored in UTC, while the server's clock runs nine hours ahead of it.
+        string zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            new SchedulerCore.DirtyRecordingCleanupJob().Execute();
+            Eventually(() => Read(x => x.Sessions.Single(s => s.ID == idle.ID).ObjectState) == SessionState.Finished);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+        Assert.Equal(SessionState.ActiveWithFinishedRecordings, Read(x => x.Sessions.Single(s => s.ID == recent.ID).ObjectState));
+    }
+
+    [Fact]
     public void TokenManagerRemovesExpiredTokensAndStaleMachines()
     {
         using var db = DBHelpers.GetDBContext();
