@@ -191,6 +191,21 @@ namespace Horizon.Recording.WebAPI.Controllers
             return totalBytesRead;
 
         }
+        /// <summary>
+        /// The key of an encrypted recording's files, derived from the server's recording key and
+        /// the IV stored with the recording, as RecordingController derived it; null for a
+        /// recording stored as plain MP4.
+        /// </summary>
+        public static async Task<byte[]?> GetRecordingKey(AppDBContext context, byte[]? iv)
+        {
+            if (iv == null) return null;
+            var settings = await context.ServiceSettings.FirstOrDefaultAsync();
+            // Disposing clears the password array, so it is given a copy of the stored key.
+            using (var pdb = new System.Security.Cryptography.PasswordDeriveBytes((byte[])settings.RecordingKey.Clone(), iv))
+            {
+                return pdb.GetBytes(16);
+            }
+        }
         public static async Task<System.IO.Stream?> GetFileStreamLock(string path, System.IO.FileAccess FileAccess, System.IO.FileMode FileMode, byte[]? ecbKey)
         {
             int RetryCount = 0;
@@ -570,7 +585,7 @@ namespace Horizon.Recording.WebAPI.Controllers
                     {
                         if (System.IO.File.Exists(mp4FilePath))
                         {
-                            var mp4Header = new mp4Header(mp4FilePath, _recording.IV);
+                            var mp4Header = new mp4Header(mp4FilePath, await GetRecordingKey(_context, _recording.IV));
                             Activity = mp4Header.Activity;
                             System.IO.File.WriteAllText(ActivityFilePath, Newtonsoft.Json.JsonConvert.SerializeObject(Activity, Newtonsoft.Json.Formatting.Indented));
                             NLog.LogManager.GetCurrentClassLogger().Info("Creating a recording summary on the fly for recording: {0} in path: {1}", _recording.ID, ActivityFilePath);

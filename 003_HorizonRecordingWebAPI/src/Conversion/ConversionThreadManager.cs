@@ -102,18 +102,19 @@ namespace Horizon.Recording.WebAPI.Conversion
 
                     // The parts and the final file are all read and written through the
                     // recording's key when it has one, so the final file stays encrypted.
-                    using (Stream output = await ControllerHelpers.GetFileStreamLock(finalPath, FileAccess.Write, FileMode.Create, recording.IV))
+                    byte[] key = await ControllerHelpers.GetRecordingKey(context, recording.IV);
+                    using (Stream output = await ControllerHelpers.GetFileStreamLock(finalPath, FileAccess.Write, FileMode.Create, key))
                     {
                         foreach (string part in new[] { recording.HeaderFileName, recording.RawFileName })
                         {
-                            using (Stream input = await ControllerHelpers.GetFileStreamLock(root + part, FileAccess.Read, FileMode.Open, recording.IV))
+                            using (Stream input = await ControllerHelpers.GetFileStreamLock(root + part, FileAccess.Read, FileMode.Open, key))
                             {
                                 await ControllerHelpers.CopyStreamToStream(input, output, bufferSize);
                             }
                         }
                     }
 
-                    var header = new mp4Header(finalPath, recording.IV);
+                    var header = new mp4Header(finalPath, key);
                     File.WriteAllText(root + recording.RecordingSummaryFileName, JsonConvert.SerializeObject(header.Activity, Formatting.Indented));
                     recording.ScreenActivityTicks = header.Activity.Where(x => x.Status == mp4Header.ActivityStatus.Active).Sum(x => x.Duration.Ticks);
                     recording.ScreenIdleTicks = header.Activity.Where(x => x.Status == mp4Header.ActivityStatus.Idle).Sum(x => x.Duration.Ticks);

@@ -91,7 +91,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             var fileInfo = provider.GetFileInfo(file.Name);
             var readStream = fileInfo.CreateReadStream() ;
             // A null IV means the file is stored as plain MP4 and is streamed as is. Otherwise
-            // GetFileStreamLock is given the IV to produce the stream that gets served.
+            // GetFileStreamLock is given the key derived from the IV to produce the stream that
+            // gets served, and the plain stream is closed.
             if (Recording.IV == null)
             {
                 // The final true enables HTTP range requests, so players can seek and downloads
@@ -100,8 +101,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             }
             else
             {
-
-                var readstream2 = await ControllerHelpers.GetFileStreamLock(file.FullName, FileAccess.Read, FileMode.Open, Recording.IV);
+                readStream.Dispose();
+                var readstream2 = await ControllerHelpers.GetFileStreamLock(file.FullName, FileAccess.Read, FileMode.Open, await ControllerHelpers.GetRecordingKey(_context, Recording.IV));
                 // Encrypted files are stored with a ".bin" name, and the client is offered the
                 // same name ending in ".mp4".
                 return File(readstream2,"video/mp4", fileInfo.Name.Replace(".bin", ".mp4"), true);

@@ -104,7 +104,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             else
             {
                 stream.Dispose();
-                var readstream = await ControllerHelpers.GetFileStreamLock(info.FullName, FileAccess.Read, FileMode.Open, recording.IV);
+                var readstream = await ControllerHelpers.GetFileStreamLock(info.FullName, FileAccess.Read, FileMode.Open, await ControllerHelpers.GetRecordingKey(_context, recording.IV));
                 return File(readstream, new MediaTypeHeaderValue("video/mp4").MediaType, file.Name.Replace(".bin", ".mp4"), true);
             }
         }

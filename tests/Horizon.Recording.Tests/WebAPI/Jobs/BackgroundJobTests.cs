@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Horizon.Recording.Common;
 using Horizon.Recording.Tests.MP4Parser;
+using Horizon.Recording.WebAPI.Controllers;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
 using Horizon.Recording.WebAPI.Scheduler;
@@ -48,11 +49,11 @@ public class BackgroundJobTests(WebApiHost server)
     /// </summary>
     private static (Recording Recording, byte[] Bytes) AddRecording(AppDBContext db, string root, Session session, RecordingState state, DateTime lastUpdate, bool withParts = true)
     {
-        byte[] key = RandomNumberGenerator.GetBytes(16);
+        byte[] iv = RandomNumberGenerator.GetBytes(16);
         byte[] header = Mp4HeaderTests.BuildHeader(3_700_000_000, new uint[] { 1000, 1000, 40000, 1000 }, new uint[] { 4, 4, 4, 4 }, 1280, 720);
         byte[] raw = Mp4HeaderTests.Atom("mdat", RandomNumberGenerator.GetBytes(16));
         session.TotalRecordings++;
-        var recording = new Recording { SessionID = session.ID, ObjectState = state, StartTime = lastUpdate.AddMinutes(-1), LastUpdate = lastUpdate, IV = key };
+        var recording = new Recording { SessionID = session.ID, ObjectState = state, StartTime = lastUpdate.AddMinutes(-1), LastUpdate = lastUpdate, IV = iv };
         db.Recordings.Add(recording);
         db.SaveChanges();
         string folder = DirectoryHelpers.GetSessionFolderPath(session.UserName, session.ID);
@@ -63,6 +64,7 @@ public class BackgroundJobTests(WebApiHost server)
         db.SaveChanges();
         if (withParts)
         {
+            byte[] key = ControllerHelpers.GetRecordingKey(db, iv).Result;
             Directory.CreateDirectory(root + folder);
             foreach (var (name, bytes) in new[] { (recording.HeaderFileName, header), (recording.RawFileName, raw) })
             {

@@ -1,8 +1,10 @@
 using System.Diagnostics.Tracing;
 using System.Net;
 using System.Security.Cryptography;
+using Horizon.Recording.Common;
 using Horizon.Recording.Common.Types;
 using Horizon.Recording.Tests.MP4Parser;
+using Horizon.Recording.Tests.WebAPI.Jobs;
 using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
@@ -125,10 +127,17 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Equal(new[] { ActivityStatus.Active, ActivityStatus.Idle, ActivityStatus.Active }, recording.Activity.Select(a => a.Status));
             string folder = Path.Combine(root, user, ids.SessionID.ToString());
             Assert.True(File.Exists(Path.Combine(folder, ids.SegmentID + "_0_activity.json")));
-            // Recordings are encrypted by default: the final file holds the bytes under the recording's key.
+            // Recordings are encrypted by default: the final file holds the bytes under the recording's
+            // key, which its row does not hold: its IV alone does not decrypt them.
             byte[] stored = File.ReadAllBytes(Path.Combine(folder, ids.SegmentID + "_0.bin"));
             Assert.Equal(mp4.Length, stored.Length);
             Assert.NotEqual(mp4, stored);
+            byte[] decrypted = new byte[stored.Length];
+            using (var db = DBHelpers.GetDBContext())
+            {
+                new SeekableCryptoStream(new MemoryStream(stored), db.Recordings.Single(x => x.ID == ids.ID).IV).ReadExactly(decrypted);
+            }
+            Assert.NotEqual(mp4, decrypted);
         }
 
         [Fact]
@@ -159,6 +168,9 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
             Assert.Equal(mp4[..100], await part.Content.ReadAsByteArrayAsync());
             Assert.Equal(mp4, await (await Raw(HttpMethod.Get, "api/Download/" + ids.ID)).Content.ReadAsByteArrayAsync());
+            // The download leaves no handle open on the recording's file.
+            string final = Path.Combine(root, user, ids.SessionID.ToString(), ids.SegmentID + "_0.bin");
+            BackgroundJobTests.Eventually(() => !new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Any(f => f.LinkTarget == final), 2);
             string vtt = await (await Raw(HttpMethod.Get, "api/DownloadVTT/" + ids.ID)).Content.ReadAsStringAsync();
             Assert.Contains("00:00:02.000 --> 00:00:42.000", vtt);
         }

@@ -62,7 +62,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
 
                     if (dbconfig.EncryptRecordings)
                     {
-                        var aesAlg = Aes.Create();
+                        using var aesAlg = Aes.Create();
                         var InitialFinalisedRecordingDBEntry = await _context.ServiceSettings.FirstOrDefaultAsync();
                         aesAlg.Key = InitialFinalisedRecordingDBEntry.RecordingKey;
 
@@ -73,7 +73,9 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                             aesAlg.Mode = CipherMode.ECB;
                             aesAlg.Padding = PaddingMode.None;
                             aesAlg.Key = pdb.GetBytes(aesAlg.KeySize / 8);
-                            RecordingIV = aesAlg.Key;
+                            // Only the IV is stored: the key is derived again from it when the
+                            // files are read or written (ControllerHelpers.GetRecordingKey).
+                            RecordingIV = aesAlg.IV;
                         }
                     }
 

@@ -274,12 +274,13 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                 RecordingServerEventCounter.Log.AddUploadTask();
                 DateTime HeaderWriteStart = DateTime.Now;
                 NLog.LogManager.GetCurrentClassLogger().Debug("Updating HeaderFile: {0}", headerFilePath);
+                byte[]? key = await ControllerHelpers.GetRecordingKey(_context, dbRecording.IV);
 
                 using (var stream = dataFile.OpenReadStream())
                 {
                     // The header is opened with OpenOrCreate, so each update writes it from offset
                     // zero. The raw file below is opened with Append instead.
-                    using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(headerFilePath, FileAccess.Write, FileMode.OpenOrCreate, dbRecording.IV))
+                    using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(headerFilePath, FileAccess.Write, FileMode.OpenOrCreate, key))
                     {
                         // 5242880 is a 5 MiB copy buffer (5 * 1024 * 1024).
                         long written = await ControllerHelpers.CopyStreamToStream(stream, writeStream, 5242880);
@@ -301,7 +302,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                     {
                         // Raw data is appended, so chunk order in the file relies on the sequence
                         // check above having rejected out-of-order chunks.
-                        using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(rawFilePath, FileAccess.Write, FileMode.Append, dbRecording.IV))
+                        using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(rawFilePath, FileAccess.Write, FileMode.Append, key))
                         {
                             long written = await ControllerHelpers.CopyStreamToStream(stream, writeStream, 5242880);
 

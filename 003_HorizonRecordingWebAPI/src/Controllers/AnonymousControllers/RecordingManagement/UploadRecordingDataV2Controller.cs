@@ -253,8 +253,9 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                 DateTime headerCommit = DateTime.Now;
 
                                 LogManager.GetCurrentClassLogger().Debug("Updating HeaderFile: {0}", headerFile);
+                                byte[]? key = await ControllerHelpers.GetRecordingKey(_context, db_recording.IV);
 
-                                using (Stream stream = await ControllerHelpers.GetFileStreamLock(headerFile, FileAccess.Write, FileMode.OpenOrCreate, db_recording.IV))
+                                using (Stream stream = await ControllerHelpers.GetFileStreamLock(headerFile, FileAccess.Write, FileMode.OpenOrCreate, key))
                                 {
                                     // Update header Data first!
                                     // Set the write position of the file
@@ -275,7 +276,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                 {
                                     LogManager.GetCurrentClassLogger().Debug("Updating RawFile: {0}", rawFile);
 
-                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.Append, db_recording.IV))
+                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.Append, key))
                                     {
                                         long readLen;
                                         rawStream.Seek(0, System.IO.SeekOrigin.Begin);
