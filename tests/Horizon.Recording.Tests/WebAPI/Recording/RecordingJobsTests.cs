@@ -95,17 +95,24 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.True(File.Exists(Path.Combine(folder, "SessionDetails.json")));
             var (header, raw) = Mp4();
 
-            // v1: a skipped sequence is refused, the last chunk completes, a later one is refused.
+            // v1: a repeated first chunk, a chunk without its header and a skipped sequence are
+            // refused, the last chunk completes, a later one is refused.
             Assert.True((await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 0, header, raw[..100])).Result);
+            var repeated = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 0, header, raw[..100]);
+            Assert.Equal((false, FailureResolution.None), (repeated.Result, repeated.FailureResolution));
+            var headless = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 1, null, raw[100..]);
+            Assert.Equal((false, FailureResolution.None), (headless.Result, headless.FailureResolution));
             var skipped = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 2, header, raw[100..]);
             Assert.Equal((false, FailureResolution.None), (skipped.Result, skipped.FailureResolution));
             Assert.True((await agent.UploadV1(ids, RecordingNotification.RecordingComplete, 1, header, raw[100..])).Result);
             var late = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 2, header, raw);
             Assert.Equal((false, FailureResolution.Complete), (late.Result, late.FailureResolution));
 
-            // v2 on a second screen, with user activity.
+            // v2 on a second screen, with user activity; a chunk refused for unreadable activity is
+            // sent again and stored once.
             var second = await agent.Post("api/Recording", new RecordingUpdate { Type = RecordingNotification.Switch, SegmentID = ids.SegmentID, ScreenID = 1, UpdateTime = TestAgent.Time });
             var ids2 = new RecordingUpdate { ID = second.ItemID, SessionID = ids.SessionID, SegmentID = ids.SegmentID };
+            Assert.False((await agent.UploadV2(ids2, RecordingNotification.NewData, 0, header, raw[..100], "not json")).Result);
             Assert.True((await agent.UploadV2(ids2, RecordingNotification.NewData, 0, header, raw[..100], "[{\"action\":\"click\"}]")).Result);
             Assert.True((await agent.UploadV2(ids2, RecordingNotification.End, 1, header, raw[100..])).Result);
             var lateV2 = await agent.UploadV2(ids2, RecordingNotification.NewData, 2, header, raw);
@@ -116,6 +123,7 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             var detail = await Get<SessionDetail>("api/Sessions/" + ids.SessionID);
             Assert.False(detail.isActive);
             Assert.Equal(new long[] { raw.Length, raw.Length }, detail.Recordings.Select(r => r.Size));
+            Assert.Equal(new long[] { raw.Length, raw.Length }, new[] { "_0.raw", "_1.raw" }.Select(f => new FileInfo(Path.Combine(folder, ids.SegmentID + f)).Length));
         }
 
         [Fact]

@@ -75,10 +75,10 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
         private static RecordingUpdate Chunk(RecordingUpdate ids, RecordingNotification type, int sequence, byte[] header, byte[] raw) => new RecordingUpdate
         {
             Type = type, ID = ids.ID, SessionID = ids.SessionID, SegmentID = ids.SegmentID, ChunkSequence = sequence,
-            UpdateTime = Time.AddSeconds(sequence), HeaderDataLength = header.Length, RawDataLength = raw.Length,
+            UpdateTime = Time.AddSeconds(sequence), HeaderDataLength = header?.Length ?? 0, RawDataLength = raw.Length,
         };
 
-        /// <summary>v1: form files UpdateJson (BSON), Header and RawData.</summary>
+        /// <summary>v1: form files UpdateJson (BSON), Header (left out when null) and RawData.</summary>
         public Task<UpdateResponse> UploadV1(RecordingUpdate ids, RecordingNotification type, int sequence, byte[] header, byte[] raw)
         {
             var bson = new MemoryStream();
@@ -89,9 +89,12 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             var form = new MultipartFormDataContent
             {
                 { new ByteArrayContent(bson.ToArray()), "UpdateJson", "update.bson" },
-                { new ByteArrayContent(header), "Header", "header" },
                 { new ByteArrayContent(raw), "RawData", "raw" },
             };
+            if (header != null)
+            {
+                form.Add(new ByteArrayContent(header), "Header", "header");
+            }
             return Send<UpdateResponse>(http, HttpMethod.Post, "api/UploadRecordingData", token, form);
         }
 

@@ -95,6 +95,11 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
             if (dataFile == null)
             {
                 NLog.LogManager.GetCurrentClassLogger().Debug("HeaderFile value is null for update: {0}", JsonConvert.SerializeObject(recordingUpdate, Formatting.None));
+                return new UpdateResponse()
+                {
+                    Result = false,
+                    FailureResolution = FailureResolution.None
+                };
             }
 
             if (rawDataFile == null)
@@ -177,10 +182,11 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
             }
 
             // Sequence rule: the very first push is accepted when both the stored and incoming
-            // sequences are 0. Otherwise the incoming chunk must be exactly one past the stored
-            // value. For example, with 4 stored only 5 is accepted. A repeat of 4, or a jump to 6,
-            // is rejected before anything is written.
-            if (dbRecording.ChunkSequence == 0 && recordingUpdate.ChunkSequence == 0)
+            // sequences are 0 and the recording holds no chunk yet (still Active). Otherwise the
+            // incoming chunk must be exactly one past the stored value. For example, with 4 stored
+            // only 5 is accepted. A repeat of 4 (or of a stored 0), or a jump to 6, is rejected
+            // before anything is written.
+            if (dbRecording.ChunkSequence == 0 && recordingUpdate.ChunkSequence == 0 && dbRecording.ObjectState == RecordingState.Active)
             {
                 NLog.LogManager.GetCurrentClassLogger().Debug("This is the first data push, ignoring sequence check");
             }
@@ -279,7 +285,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                 using (var stream = dataFile.OpenReadStream())
                 {
                     // The header is opened with OpenOrCreate, so each update writes it from offset
-                    // zero. The raw file below is opened with Append instead.
+                    // zero. The raw file below is written from the recording's stored size instead.
                     using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(headerFilePath, FileAccess.Write, FileMode.OpenOrCreate, key))
                     {
                         // 5242880 is a 5 MiB copy buffer (5 * 1024 * 1024).
@@ -300,10 +306,12 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
 
                     using (var stream = rawDataFile.OpenReadStream())
                     {
-                        // Raw data is appended, so chunk order in the file relies on the sequence
-                        // check above having rejected out-of-order chunks.
-                        using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(rawFilePath, FileAccess.Write, FileMode.Append, key))
+                        // Raw data goes after the bytes already saved for this recording, so a chunk
+                        // sent again after a failed request replaces its earlier copy. Chunk order
+                        // relies on the sequence check above having rejected out-of-order chunks.
+                        using (Stream writeStream = await ControllerHelpers.GetFileStreamLock(rawFilePath, FileAccess.Write, FileMode.OpenOrCreate, key))
                         {
+                            writeStream.Seek(dbRecording.RecordingSize, SeekOrigin.Begin);
                             long written = await ControllerHelpers.CopyStreamToStream(stream, writeStream, 5242880);
 
                             NLog.LogManager.GetCurrentClassLogger().Debug("Wrote {0} to rawfile {1}", written, rawFilePath);
@@ -356,8 +364,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                         dbRecording.EndTime = recordingUpdate.UpdateTime.ToUniversalTime();
                         // Only an active recording moves to Finished and is queued for conversion.
                         // The save happens before PendingConversionTable.Add, so the queued ID
-                        // already has Finished stored. In the other branch no save is made here,
-                        // yet the response still reports success.
+                        // already has Finished stored. In the other branch the chunk is saved
+                        // without a state change.
                         if (dbRecording.ObjectState == RecordingState.Active ||
                             dbRecording.ObjectState == RecordingState.ActiveWithChunks)
                         {
@@ -369,6 +377,7 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                         else
                         {
                             NLog.LogManager.GetCurrentClassLogger().Warn("Request to end recording was received, but the recording is not in an active state: {0} - {1}", dbRecording.ObjectState, JsonConvert.SerializeObject(dbRecording, Formatting.None));
+                            await _context.SaveChangesAsync();
                         }
 
                         ret = new UpdateResponse()
@@ -408,7 +417,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
             catch (Exception Exception)
             {
                 // Exceptions during writing or saving end up here. File bytes already written stay
-                // on disk even though the response reports failure.
+                // on disk even though the response reports failure; the chunk sent again
+                // overwrites them.
                 NLog.LogManager.GetCurrentClassLogger().Error("An unhanded exception triggered during the Data Commit Phase: {0} - With Exception: {1}", JsonConvert.SerializeObject(recordingUpdate, Formatting.None), Exception.ToString());
                 return new UpdateResponse()
                 {

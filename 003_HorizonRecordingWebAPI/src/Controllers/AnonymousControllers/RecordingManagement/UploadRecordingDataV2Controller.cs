@@ -168,8 +168,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                             }
 
 
-                            // This is to validate that the first chunk for a request is valid
-                            if (db_recording.ChunkSequence == 0 && update.ChunkSequence == 0)
+                            // This is to validate that the first chunk for a request is valid (no chunk stored yet)
+                            if (db_recording.ChunkSequence == 0 && update.ChunkSequence == 0 && db_recording.ObjectState == RecordingState.Active)
                             {
                                 LogManager.GetCurrentClassLogger().Debug("This is the first data push, ignoring sequence check");
                             }
@@ -276,10 +276,13 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                 {
                                     LogManager.GetCurrentClassLogger().Debug("Updating RawFile: {0}", rawFile);
 
-                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.Append, key))
+                                    // Written after the bytes already saved for this recording, so a chunk
+                                    // sent again after a failed request replaces its earlier copy
+                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.OpenOrCreate, key))
                                     {
                                         long readLen;
                                         rawStream.Seek(0, System.IO.SeekOrigin.Begin);
+                                        stream.Seek(db_recording.RecordingSize, System.IO.SeekOrigin.Begin);
 
                                         readLen = await ControllerHelpers.CopyStreamToStream(rawStream, stream, 5242880);
 
@@ -383,6 +386,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                             else
                                             {
                                                 LogManager.GetCurrentClassLogger().Warn("Request to end recording was received, but the recording is not in an active state: {0} - {1}", db_recording.ObjectState, JsonConvert.SerializeObject(db_recording, Formatting.None));
+
+                                                await _context.SaveChangesAsync();
 
                                                 res = new UpdateResponse { Result = true, ItemID = db_recording.ID };
                                             }
