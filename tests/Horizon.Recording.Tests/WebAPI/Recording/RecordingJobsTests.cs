@@ -1,8 +1,10 @@
 using System.Diagnostics.Tracing;
 using System.Net;
 using System.Security.Cryptography;
+using Horizon.Recording.Common;
 using Horizon.Recording.Common.Types;
 using Horizon.Recording.Tests.MP4Parser;
+using Horizon.Recording.Tests.WebAPI.Jobs;
 using Horizon.Recording.WebAPI.Conversion;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers;
@@ -93,17 +95,24 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.True(File.Exists(Path.Combine(folder, "SessionDetails.json")));
             var (header, raw) = Mp4();
 
-            // v1: a skipped sequence is refused, the last chunk completes, a later one is refused.
+            // v1: a repeated first chunk, a chunk without its header and a skipped sequence are
+            // refused, the last chunk completes, a later one is refused.
             Assert.True((await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 0, header, raw[..100])).Result);
+            var repeated = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 0, header, raw[..100]);
+            Assert.Equal((false, FailureResolution.None), (repeated.Result, repeated.FailureResolution));
+            var headless = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 1, null, raw[100..]);
+            Assert.Equal((false, FailureResolution.None), (headless.Result, headless.FailureResolution));
             var skipped = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 2, header, raw[100..]);
             Assert.Equal((false, FailureResolution.None), (skipped.Result, skipped.FailureResolution));
             Assert.True((await agent.UploadV1(ids, RecordingNotification.RecordingComplete, 1, header, raw[100..])).Result);
             var late = await agent.UploadV1(ids, RecordingNotification.RecordingInProgress, 2, header, raw);
             Assert.Equal((false, FailureResolution.Complete), (late.Result, late.FailureResolution));
 
-            // v2 on a second screen, with user activity.
+            // v2 on a second screen, with user activity; a chunk refused for unreadable activity is
+            // sent again and stored once.
             var second = await agent.Post("api/Recording", new RecordingUpdate { Type = RecordingNotification.Switch, SegmentID = ids.SegmentID, ScreenID = 1, UpdateTime = TestAgent.Time });
             var ids2 = new RecordingUpdate { ID = second.ItemID, SessionID = ids.SessionID, SegmentID = ids.SegmentID };
+            Assert.False((await agent.UploadV2(ids2, RecordingNotification.NewData, 0, header, raw[..100], "not json")).Result);
             Assert.True((await agent.UploadV2(ids2, RecordingNotification.NewData, 0, header, raw[..100], "[{\"action\":\"click\"}]")).Result);
             Assert.True((await agent.UploadV2(ids2, RecordingNotification.End, 1, header, raw[100..])).Result);
             var lateV2 = await agent.UploadV2(ids2, RecordingNotification.NewData, 2, header, raw);
@@ -114,6 +123,7 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             var detail = await Get<SessionDetail>("api/Sessions/" + ids.SessionID);
             Assert.False(detail.isActive);
             Assert.Equal(new long[] { raw.Length, raw.Length }, detail.Recordings.Select(r => r.Size));
+            Assert.Equal(new long[] { raw.Length, raw.Length }, new[] { "_0.raw", "_1.raw" }.Select(f => new FileInfo(Path.Combine(folder, ids.SegmentID + f)).Length));
         }
 
         [Fact]
@@ -125,10 +135,17 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Equal(new[] { ActivityStatus.Active, ActivityStatus.Idle, ActivityStatus.Active }, recording.Activity.Select(a => a.Status));
             string folder = Path.Combine(root, user, ids.SessionID.ToString());
             Assert.True(File.Exists(Path.Combine(folder, ids.SegmentID + "_0_activity.json")));
-            // Recordings are encrypted by default: the final file holds the bytes under the recording's key.
+            // Recordings are encrypted by default: the final file holds the bytes under the recording's
+            // key, which its row does not hold: its IV alone does not decrypt them.
             byte[] stored = File.ReadAllBytes(Path.Combine(folder, ids.SegmentID + "_0.bin"));
             Assert.Equal(mp4.Length, stored.Length);
             Assert.NotEqual(mp4, stored);
+            byte[] decrypted = new byte[stored.Length];
+            using (var db = DBHelpers.GetDBContext())
+            {
+                new SeekableCryptoStream(new MemoryStream(stored), db.Recordings.Single(x => x.ID == ids.ID).IV).ReadExactly(decrypted);
+            }
+            Assert.NotEqual(mp4, decrypted);
         }
 
         [Fact]
@@ -167,6 +184,9 @@ namespace Horizon.Recording.Tests.WebAPI.Recording
             Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
             Assert.Equal(mp4[..100], await part.Content.ReadAsByteArrayAsync());
             Assert.Equal(mp4, await (await Raw(HttpMethod.Get, "api/Download/" + ids.ID)).Content.ReadAsByteArrayAsync());
+            // The download leaves no handle open on the recording's file.
+            string final = Path.Combine(root, user, ids.SessionID.ToString(), ids.SegmentID + "_0.bin");
+            BackgroundJobTests.Eventually(() => !new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Any(f => f.LinkTarget == final), 2);
             string vtt = await (await Raw(HttpMethod.Get, "api/DownloadVTT/" + ids.ID)).Content.ReadAsStringAsync();
             Assert.Contains("00:00:02.000 --> 00:00:42.000", vtt);
         }

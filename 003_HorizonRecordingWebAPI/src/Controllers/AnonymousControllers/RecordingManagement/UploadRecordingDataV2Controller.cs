@@ -168,8 +168,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                             }
 
 
-                            // This is to validate that the first chunk for a request is valid
-                            if (db_recording.ChunkSequence == 0 && update.ChunkSequence == 0)
+                            // This is to validate that the first chunk for a request is valid (no chunk stored yet)
+                            if (db_recording.ChunkSequence == 0 && update.ChunkSequence == 0 && db_recording.ObjectState == RecordingState.Active)
                             {
                                 LogManager.GetCurrentClassLogger().Debug("This is the first data push, ignoring sequence check");
                             }
@@ -253,8 +253,9 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                 DateTime headerCommit = DateTime.Now;
 
                                 LogManager.GetCurrentClassLogger().Debug("Updating HeaderFile: {0}", headerFile);
+                                byte[]? key = await ControllerHelpers.GetRecordingKey(_context, db_recording.IV);
 
-                                using (Stream stream = await ControllerHelpers.GetFileStreamLock(headerFile, FileAccess.Write, FileMode.OpenOrCreate, db_recording.IV))
+                                using (Stream stream = await ControllerHelpers.GetFileStreamLock(headerFile, FileAccess.Write, FileMode.OpenOrCreate, key))
                                 {
                                     // Update header Data first!
                                     // Set the write position of the file
@@ -275,10 +276,13 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                 {
                                     LogManager.GetCurrentClassLogger().Debug("Updating RawFile: {0}", rawFile);
 
-                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.Append, db_recording.IV))
+                                    // Written after the bytes already saved for this recording, so a chunk
+                                    // sent again after a failed request replaces its earlier copy
+                                    using (Stream stream = await ControllerHelpers.GetFileStreamLock(rawFile, FileAccess.Write, FileMode.OpenOrCreate, key))
                                     {
                                         long readLen;
                                         rawStream.Seek(0, System.IO.SeekOrigin.Begin);
+                                        stream.Seek(db_recording.RecordingSize, System.IO.SeekOrigin.Begin);
 
                                         readLen = await ControllerHelpers.CopyStreamToStream(rawStream, stream, 5242880);
 
@@ -382,6 +386,8 @@ namespace Horizon.Recording.WebAPI.Controllers.AnonymousControllers.RecordingMan
                                             else
                                             {
                                                 LogManager.GetCurrentClassLogger().Warn("Request to end recording was received, but the recording is not in an active state: {0} - {1}", db_recording.ObjectState, JsonConvert.SerializeObject(db_recording, Formatting.None));
+
+                                                await _context.SaveChangesAsync();
 
                                                 res = new UpdateResponse { Result = true, ItemID = db_recording.ID };
                                             }
