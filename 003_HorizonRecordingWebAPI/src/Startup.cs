@@ -61,6 +61,9 @@ namespace Horizon.Recording.WebAPI
 
         public IConfiguration Configuration { get; }
 
+        // The addresses a ClusterPeer request may connect to, resolved and checked by its caller.
+        public static readonly HttpRequestOptionsKey<System.Net.IPAddress[]> ClusterPeerAddresses = new("ClusterPeerAddresses");
+
         // SPA regex patterns for all the supported locales to strip them from the API requests when they occur. 
         // Two distinct sets: SpaLocales uses ISO 639-1 + script codes (zh-Hans / zh-Hant);
         // CultureLocales uses BCP 47 (zh-CN / zh-TW) for request localization.
@@ -111,8 +114,29 @@ namespace Horizon.Recording.WebAPI
             // Enable Memory Cache
             services.AddMemoryCache();
 
-            // Register HttpClient factory for ClusterPeer (cross-peer Cluster/Node API calls).
-            services.AddHttpClient("ClusterPeer");
+            // Register HttpClient factory for ClusterPeer (cross-peer Cluster/Node API calls). It
+            // connects only to the addresses the request carries in ClusterPeerAddresses, so a name
+            // that resolves anew after the caller's check cannot lead it elsewhere, and it follows
+            // no redirect; TLS still checks the certificate against the URL's host name.
+            services.AddHttpClient("ClusterPeer").ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
+            {
+                AllowAutoRedirect = false,
+                ConnectCallback = async (context, cancellationToken) =>
+                {
+                    context.InitialRequestMessage.Options.TryGetValue(ClusterPeerAddresses, out var addresses);
+                    var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
+                    try
+                    {
+                        await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, cancellationToken);
+                        return new System.Net.Sockets.NetworkStream(socket, ownsSocket: true);
+                    }
+                    catch
+                    {
+                        socket.Dispose();
+                        throw;
+                    }
+                }
+            });
 
             services.AddControllersWithViews(options => options.Filters.Add<ProxyTargetActionFilter>())
                 .AddNewtonsoftJson(opts =>

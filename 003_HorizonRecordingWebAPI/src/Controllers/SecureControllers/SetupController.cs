@@ -131,10 +131,14 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             client.Timeout = TimeSpan.FromSeconds(ClusterPeerTimeoutSeconds);
 
             using var content = new StringContent(body, Encoding.UTF8, JsonMediaType);
+            // The ClusterPeer client connects only to the addresses checked above and follows no
+            // redirect, so the credentials go to a checked address alone.
+            using var peerRequest = new HttpRequestMessage(HttpMethod.Post, remoteBase + "/" + AnonServiceConfigPath) { Content = content };
+            peerRequest.Options.Set(Startup.ClusterPeerAddresses, peerAddresses);
 
             try
             {
-                using var response = await client.PostAsync(remoteBase + "/" + AnonServiceConfigPath, content);
+                using var response = await client.SendAsync(peerRequest);
                 var json = await response.Content.ReadAsStringAsync();
 
                 if (!response.IsSuccessStatusCode)
