@@ -167,13 +167,13 @@ namespace Horizon.Recording.WebAPI
                 case Models.ServiceSettings.DatabaseType.MSSQL:
                     services.AddDbContext<AppDBContext, MSSQLDBContext>();
 
-                    // MSSQL default: append Encrypt=False to connection string if not already present.
-                    // Stored encrypted.
+                    // MSSQL default: append Encrypt=False to a connection string that sets no
+                    // Encrypt of its own, so an administrator's setting stands. Stored encrypted.
                     var currentConStr = ConnectionStringProtection.GetPlainConnectionString(serviceSettings);
                     const string encryptSuffix = ";Encrypt=False";
-                    // The substring check keeps the append from repeating on every start. The
+                    // The key check also keeps the append from repeating on every start. The
                     // config is re-encrypted and saved only when the suffix was actually added.
-                    if (!currentConStr.Contains(encryptSuffix))
+                    if (!new System.Data.Common.DbConnectionStringBuilder { ConnectionString = currentConStr }.ContainsKey("Encrypt"))
                     {
                         var updatedConStr = currentConStr + encryptSuffix;
                         ConnectionStringProtection.SetEncryptedConnectionString(serviceSettings, updatedConStr);
