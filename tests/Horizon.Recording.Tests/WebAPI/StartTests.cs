@@ -2,8 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using Horizon.Recording.Common.Bootstrap;
 using Horizon.Recording.WebAPI.DB;
+using Horizon.Recording.WebAPI.Helpers.Crypto;
 using Horizon.Recording.WebAPI.Runtime;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,6 +38,36 @@ public class StartTests(WebApiHost server)
         var body = JObject.Parse(await missing.Content.ReadAsStringAsync());
         Assert.Equal("NotFound", (string)body["error"]);
         Assert.Equal("/api/NoSuchThing", (string)body["path"]);
+    }
+
+    /// <summary>
+    /// A value written with the local key before the cluster key existed, one of those (about one in
+    /// 256) whose decryption under the cluster key happens to pass the padding check.
+    /// </summary>
+    [Fact]
+    public void ValueFromBeforeTheClusterKeyOpensWithTheLocalKey()
+    {
+        byte[] legacy = RandomNumberGenerator.GetBytes(32), cluster = RandomNumberGenerator.GetBytes(32), local = RandomNumberGenerator.GetBytes(32);
+        const string secret = "Host=db.example.org;Username=horizon;Password=Secret!Pass1";
+        using var aes = Aes.Create();
+        aes.Key = cluster;
+        string stored;
+        bool paddingPasses;
+        do
+        {
+            stored = new EncryptionService(legacy, local).EncryptStringToBase64String(secret);
+            byte[] bytes = Convert.FromBase64String(stored);
+            try
+            {
+                aes.DecryptCbc(bytes.AsSpan(17), bytes.AsSpan(1, 16));
+                paddingPasses = true;
+            }
+            catch (CryptographicException)
+            {
+                paddingPasses = false;
+            }
+        } while (!paddingPasses);
+        Assert.Equal(secret, new EncryptionService(legacy, cluster, local).DecryptStringFromBase64String(stored));
     }
 
     [Fact]

@@ -20,6 +20,8 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
         /// </summary>
         private const byte V1CipherEnvelopeVersion = 1;
         private const int KeySizeBits = 256;
+        // Throws on bytes that are not UTF-8; every stored v1 value was written as UTF-8 text.
+        private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
         private readonly byte[] _legacyDataKey;
         private readonly byte[] _aesKeyV1;
         private readonly byte[] _localAesKeyV1Fallback;
@@ -149,8 +151,8 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
                     return plain;
                 }
 
-                // A wrong CBC key usually fails on padding, but a garbage result can still pass
-                // the padding check, so the active key may return wrong text without falling back.
+                // A wrong CBC key usually fails on padding; a garbage result that passes it is
+                // almost never UTF-8 text, so it fails too and the fallback key is tried.
                 if (_localAesKeyV1Fallback != null
                     && TryDecryptV1Envelope(allBytes, _localAesKeyV1Fallback, out plain))
                 {
@@ -200,8 +202,8 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
         }
 
         /// <summary>
-        /// Only CryptographicException becomes false; ArgumentException from a short envelope is
-        /// not possible after IsV1Envelope's length rule.
+        /// Only CryptographicException and text that is not UTF-8 become false; ArgumentException
+        /// from a short envelope is not possible after IsV1Envelope's length rule.
         /// </summary>
         private static bool TryDecryptV1Envelope(byte[] allBytes, byte[] key, out string plainText)
         {
@@ -210,7 +212,7 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
                 plainText = DecryptV1Envelope(allBytes, key);
                 return true;
             }
-            catch (CryptographicException)
+            catch (Exception ex) when (ex is CryptographicException or DecoderFallbackException)
             {
                 plainText = string.Empty;
                 return false;
@@ -349,7 +351,7 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
             var decryptor = aes.CreateDecryptor(key, iv);
             using var ms = new MemoryStream(cipherText);
             using var crypto = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
-            using var reader = new StreamReader(crypto);
+            using var reader = new StreamReader(crypto, StrictUtf8);
             return reader.ReadToEnd();
         }
 
