@@ -147,20 +147,24 @@ namespace Horizon.Recording.WebAPI.Helpers.Crypto
             string json = JsonConvert.SerializeObject(payload, Formatting.None);
             byte[] jsonBytes = Encoding.UTF8.GetBytes(json);
             byte[] encryptedBlob = ProtectedData.Protect(jsonBytes, null, DataProtectionScope.LocalMachine);
-            File.WriteAllBytes(keysFilePath, encryptedBlob);
+            // Written beside the keys file and moved over it once restricted, so a failure leaves
+            // the existing file, the only copy of its salts and legacy key, as it was.
+            string pendingPath = keysFilePath + ".new";
+            File.WriteAllBytes(pendingPath, encryptedBlob);
 
             try
             {
-                ApplyRestrictedAcls(keysFilePath);
+                ApplyRestrictedAcls(pendingPath);
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "Failed to restrict ACLs on keys file at {0}.", keysFilePath);
+                Log.Error(ex, "Failed to restrict ACLs on keys file at {0}.", pendingPath);
                 // A keys file whose ACLs could not be restricted is deleted rather than left
                 // readable, and the error is rethrown.
-                TryDelete(keysFilePath);
+                TryDelete(pendingPath);
                 throw;
             }
+            File.Move(pendingPath, keysFilePath, true);
         }
 
         private static string? TryGetCurrentIdentityName()
