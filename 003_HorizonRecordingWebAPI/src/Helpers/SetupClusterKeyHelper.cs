@@ -306,7 +306,7 @@ namespace Horizon.Recording.WebAPI.Helpers
         /// <summary>
         /// Returns the node to its per-machine key when SQLite is chosen. Secrets are re-encrypted
         /// under the local key before the cluster salt is removed, because afterwards the cluster
-        /// key cannot be derived.
+        /// key cannot be derived; if that fails, nothing is removed and the result is a failure.
         /// </summary>
         internal static ActionResponse RevertToLocalClusterKey(IStringLocalizer<Resource> localize)
         {
@@ -317,9 +317,10 @@ namespace Horizon.Recording.WebAPI.Helpers
             }
             catch (Exception ex)
             {
-                // A failed migration only logs a warning; the revert still goes ahead and reports
-                // success.
+                // A failed migration stops the revert: the cluster salt stays, so the secrets still
+                // under the cluster key remain readable.
                 Log.Warn(ex, "V1 secret migration before SQLite revert failed.");
+                return new ActionResponse { Result = false, ErrorReason = "Database setup failed." };
             }
 
             Log.Info("SQLite database selected: clearing cluster salt from local keys store");

@@ -604,11 +604,14 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 if (databaseMigrationNeeded && value.dbType == ServiceSettings.DatabaseType.Local)
                 {
                     // The connection string is encrypted after the revert, with the local key the
-                    // next start reads it with; the result of the revert is not checked.
+                    // next start reads it with; it is saved only when the revert succeeded.
                     SetupResponse.ClusterKeyAction = SetupClusterKeyHelper.RevertToLocalClusterKey(_localize);
-                    CurrentConfig.DBType = value.dbType;
-                    ConnectionStringProtection.SetEncryptedConnectionString(CurrentConfig, value.ConnectionString);
-                    ServiceConfiguration.SaveConfig(CurrentConfig);
+                    if (SetupResponse.ClusterKeyAction.Result)
+                    {
+                        CurrentConfig.DBType = value.dbType;
+                        ConnectionStringProtection.SetEncryptedConnectionString(CurrentConfig, value.ConnectionString);
+                        ServiceConfiguration.SaveConfig(CurrentConfig);
+                    }
                 }
                 else
                 {
