@@ -211,6 +211,7 @@ namespace Horizon.Recording.WebAPI.Helpers
                         // under the now active cluster key.
                         EncryptionInitializer.InitializeFromSalt(System.Convert.ToBase64String(salt));
                         V1SecretMigrationHelper.MigrateLocalSaltCiphertextToClusterKey(cryptoContext);
+                        clusterKeyChanged = !wasConfiguredBeforeProvisioning && EncryptionInitializer.HasClusterKey;
                     }
                     else if (databaseMigrationOccurred)
                     {
