@@ -516,8 +516,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                             foreach (var token in _context.AuthTokens)
                             {
                                 // Tokens are saved one at a time so a single failing row is logged
-                                // and skipped without aborting the rest. A failed Add may stay
-                                // tracked, though, and can fail later saves too.
+                                // and skipped without aborting the rest. The failed Add is let go
+                                // of, so it does not fail later saves too.
                                 try
                                 {
                                     targetContext.AuthTokens.Add(new TokenObject { LogonType = token.LogonType, Name = token.Name, RefreshToken = token.RefreshToken, Registered = token.Registered, UserJWT = token.UserJWT });
@@ -525,6 +525,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                                 }
                                 catch (Exception ex)
                                 {
+                                    targetContext.ChangeTracker.Clear();
                                     NLog.LogManager.GetCurrentClassLogger().Error("Failed to migrate token to destination database: {0}", ex.ToString());
                                 }
                             }
@@ -548,6 +549,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                                 }
                                 catch (Exception ex)
                                 {
+                                    targetContext.ChangeTracker.Clear();
                                     NLog.LogManager.GetCurrentClassLogger().Error("Failed to migrate machines to destination database: {0}", ex.ToString());
                                 }
                             }
