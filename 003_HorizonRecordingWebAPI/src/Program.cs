@@ -423,8 +423,9 @@ namespace Horizon.Recording.WebAPI
                 request.CertificateExtensions.Add(sanBuilder.Build());
 
                 // Validity starts one day in the past so clients with a slightly behind clock
-                // still accept it, and runs 730 days, about two years; after that no new
-                // certificate is made while this one still carries the friendly name.
+                // still accept it, and runs 730 days, about two years; after that, on Windows, no
+                // new certificate is made while this one still carries the friendly name (off
+                // Windows an expired file is replaced).
                 var certificate = request.CreateSelfSigned(new DateTimeOffset(DateTime.UtcNow.AddDays(-1)), new DateTimeOffset(DateTime.UtcNow.AddDays(730)));
                 if (OperatingSystem.IsWindows())
                 {
@@ -451,7 +452,12 @@ namespace Horizon.Recording.WebAPI
                 string pfxPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "HorizonSessionRecordingServer.pfx");
                 if (System.IO.File.Exists(pfxPath))
                 {
-                    return X509CertificateLoader.LoadPkcs12FromFile(pfxPath, "");
+                    sslCertificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, "");
+                    // An expired certificate, which HTTPS clients refuse, is replaced below.
+                    if (sslCertificate.NotAfter > DateTime.Now)
+                    {
+                        return sslCertificate;
+                    }
                 }
                 LogManager.GetCurrentClassLogger().Warn("No ssl Certificate found, creating a new one.");
                 sslCertificate = BuildSelfSignedServerCertificate(null);

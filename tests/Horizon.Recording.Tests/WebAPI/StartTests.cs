@@ -3,7 +3,9 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Horizon.Recording.Common.Bootstrap;
+using Horizon.Recording.WebAPI;
 using Horizon.Recording.WebAPI.DB;
 using Horizon.Recording.WebAPI.Helpers.Crypto;
 using Horizon.Recording.WebAPI.Runtime;
@@ -38,6 +40,19 @@ public class StartTests(WebApiHost server)
         var body = JObject.Parse(await missing.Content.ReadAsStringAsync());
         Assert.Equal("NotFound", (string)body["error"]);
         Assert.Equal("/api/NoSuchThing", (string)body["path"]);
+    }
+
+    [Fact]
+    public void AnExpiredCertificateIsReplaced()
+    {
+        string pfx = Path.Combine(server.Folder, "HorizonSessionRecordingServer.pfx");
+        using (var rsa = RSA.Create(2048))
+        {
+            var request = new CertificateRequest($"CN={Environment.MachineName}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            File.WriteAllBytes(pfx, request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-800), DateTimeOffset.UtcNow.AddDays(-70)).Export(X509ContentType.Pfx, ""));
+        }
+        Assert.True(Program.ValidateCertificatePath().NotAfter > DateTime.Now);
+        Assert.True(X509CertificateLoader.LoadPkcs12FromFile(pfx, "").NotAfter > DateTime.Now);
     }
 
     /// <summary>
