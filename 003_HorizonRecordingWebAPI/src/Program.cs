@@ -167,8 +167,7 @@ namespace Horizon.Recording.WebAPI
                 else if (args[i].ToLower().StartsWith("--testdb"))
                 {
                     IsSingular();
-                    TestDB(false, true);
-                    Environment.Exit(0);
+                    Environment.Exit(TestDB(false, true) ? 0 : -1);
                 }
                 else if (args[i].ToLower().StartsWith("--setdbstring"))
                 {
@@ -185,12 +184,12 @@ namespace Horizon.Recording.WebAPI
                         }
                         Horizon.Recording.WebAPI.Helpers.ConnectionStringProtection.SetEncryptedConnectionString(Settings, connStr);
                         ServiceConfiguration.SaveConfig(Settings);
-                        // A failed test saves the previous configuration again, but ConfigModified
-                        // is still set and the process exits 0.
+                        // A failed test saves the previous configuration again and exits with -1.
                         if (!TestDB(true, false))
                         {
                             Console.WriteLine($"Reverting Changes");
                             ServiceConfiguration.SaveConfig(CurrentConfig);
+                            Environment.Exit(-1);
                         }
                         ConfigModified = true;
                     }
