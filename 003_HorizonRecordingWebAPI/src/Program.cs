@@ -167,8 +167,7 @@ namespace Horizon.Recording.WebAPI
                 else if (args[i].ToLower().StartsWith("--testdb"))
                 {
                     IsSingular();
-                    TestDB(false, true);
-                    Environment.Exit(0);
+                    Environment.Exit(TestDB(false, true) ? 0 : -1);
                 }
                 else if (args[i].ToLower().StartsWith("--setdbstring"))
                 {
@@ -185,12 +184,12 @@ namespace Horizon.Recording.WebAPI
                         }
                         Horizon.Recording.WebAPI.Helpers.ConnectionStringProtection.SetEncryptedConnectionString(Settings, connStr);
                         ServiceConfiguration.SaveConfig(Settings);
-                        // A failed test saves the previous configuration again, but ConfigModified
-                        // is still set and the process exits 0.
+                        // A failed test saves the previous configuration again and exits with -1.
                         if (!TestDB(true, false))
                         {
                             Console.WriteLine($"Reverting Changes");
                             ServiceConfiguration.SaveConfig(CurrentConfig);
+                            Environment.Exit(-1);
                         }
                         ConfigModified = true;
                     }
@@ -423,8 +422,9 @@ namespace Horizon.Recording.WebAPI
                 request.CertificateExtensions.Add(sanBuilder.Build());
 
                 // Validity starts one day in the past so clients with a slightly behind clock
-                // still accept it, and runs 730 days, about two years; after that no new
-                // certificate is made while this one still carries the friendly name.
+                // still accept it, and runs 730 days, about two years; after that, on Windows, no
+                // new certificate is made while this one still carries the friendly name (off
+                // Windows an expired file is replaced).
                 var certificate = request.CreateSelfSigned(new DateTimeOffset(DateTime.UtcNow.AddDays(-1)), new DateTimeOffset(DateTime.UtcNow.AddDays(730)));
                 if (OperatingSystem.IsWindows())
                 {
@@ -451,7 +451,12 @@ namespace Horizon.Recording.WebAPI
                 string pfxPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "HorizonSessionRecordingServer.pfx");
                 if (System.IO.File.Exists(pfxPath))
                 {
-                    return X509CertificateLoader.LoadPkcs12FromFile(pfxPath, "");
+                    sslCertificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, "");
+                    // An expired certificate, which HTTPS clients refuse, is replaced below.
+                    if (sslCertificate.NotAfter > DateTime.Now)
+                    {
+                        return sslCertificate;
+                    }
                 }
                 LogManager.GetCurrentClassLogger().Warn("No ssl Certificate found, creating a new one.");
                 sslCertificate = BuildSelfSignedServerCertificate(null);

@@ -131,10 +131,14 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
             client.Timeout = TimeSpan.FromSeconds(ClusterPeerTimeoutSeconds);
 
             using var content = new StringContent(body, Encoding.UTF8, JsonMediaType);
+            // The ClusterPeer client connects only to the addresses checked above and follows no
+            // redirect, so the credentials go to a checked address alone.
+            using var peerRequest = new HttpRequestMessage(HttpMethod.Post, remoteBase + "/" + AnonServiceConfigPath) { Content = content };
+            peerRequest.Options.Set(Startup.ClusterPeerAddresses, peerAddresses);
 
             try
             {
-                using var response = await client.PostAsync(remoteBase + "/" + AnonServiceConfigPath, content);
+                using var response = await client.SendAsync(peerRequest);
                 var json = await response.Content.ReadAsStringAsync();
 
                 if (!response.IsSuccessStatusCode)
@@ -512,8 +516,8 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                             foreach (var token in _context.AuthTokens)
                             {
                                 // Tokens are saved one at a time so a single failing row is logged
-                                // and skipped without aborting the rest. A failed Add may stay
-                                // tracked, though, and can fail later saves too.
+                                // and skipped without aborting the rest. The failed Add is let go
+                                // of, so it does not fail later saves too.
                                 try
                                 {
                                     targetContext.AuthTokens.Add(new TokenObject { LogonType = token.LogonType, Name = token.Name, RefreshToken = token.RefreshToken, Registered = token.Registered, UserJWT = token.UserJWT });
@@ -521,6 +525,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                                 }
                                 catch (Exception ex)
                                 {
+                                    targetContext.ChangeTracker.Clear();
                                     NLog.LogManager.GetCurrentClassLogger().Error("Failed to migrate token to destination database: {0}", ex.ToString());
                                 }
                             }
@@ -544,6 +549,7 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                                 }
                                 catch (Exception ex)
                                 {
+                                    targetContext.ChangeTracker.Clear();
                                     NLog.LogManager.GetCurrentClassLogger().Error("Failed to migrate machines to destination database: {0}", ex.ToString());
                                 }
                             }
@@ -600,11 +606,14 @@ namespace Horizon.Recording.WebAPI.Controllers.SecureControllers
                 if (databaseMigrationNeeded && value.dbType == ServiceSettings.DatabaseType.Local)
                 {
                     // The connection string is encrypted after the revert, with the local key the
-                    // next start reads it with; the result of the revert is not checked.
+                    // next start reads it with; it is saved only when the revert succeeded.
                     SetupResponse.ClusterKeyAction = SetupClusterKeyHelper.RevertToLocalClusterKey(_localize);
-                    CurrentConfig.DBType = value.dbType;
-                    ConnectionStringProtection.SetEncryptedConnectionString(CurrentConfig, value.ConnectionString);
-                    ServiceConfiguration.SaveConfig(CurrentConfig);
+                    if (SetupResponse.ClusterKeyAction.Result)
+                    {
+                        CurrentConfig.DBType = value.dbType;
+                        ConnectionStringProtection.SetEncryptedConnectionString(CurrentConfig, value.ConnectionString);
+                        ServiceConfiguration.SaveConfig(CurrentConfig);
+                    }
                 }
                 else
                 {
