@@ -422,9 +422,8 @@ namespace Horizon.Recording.WebAPI
                 request.CertificateExtensions.Add(sanBuilder.Build());
 
                 // Validity starts one day in the past so clients with a slightly behind clock
-                // still accept it, and runs 730 days, about two years; after that, on Windows, no
-                // new certificate is made while this one still carries the friendly name (off
-                // Windows an expired file is replaced).
+                // still accept it, and runs 730 days, about two years; after that it is replaced
+                // by a new one at the next start.
                 var certificate = request.CreateSelfSigned(new DateTimeOffset(DateTime.UtcNow.AddDays(-1)), new DateTimeOffset(DateTime.UtcNow.AddDays(730)));
                 if (OperatingSystem.IsWindows())
                 {
@@ -472,8 +471,8 @@ namespace Horizon.Recording.WebAPI
                     X509Certificate2Collection certificates = machineStore.Certificates;
                     // Certificates are found only by this friendly name, so it must match the name
                     // set in BuildSelfSignedServerCertificate or a new certificate is created at
-                    // every start.
-                    List<X509Certificate2> originalList = certificates.Cast<X509Certificate2>().Where(x => x.FriendlyName == "HorizonSessionRecordingServer").ToList();
+                    // every start. An expired one, which HTTPS clients refuse, is passed over.
+                    List<X509Certificate2> originalList = certificates.Cast<X509Certificate2>().Where(x => x.FriendlyName == "HorizonSessionRecordingServer" && x.NotAfter > DateTime.Now).ToList();
                     if (originalList.Count > 1)
                     {
                         LogManager.GetCurrentClassLogger().Warn("Multiple Certificates have been found that are applicable for this instance, the first will be used.");
