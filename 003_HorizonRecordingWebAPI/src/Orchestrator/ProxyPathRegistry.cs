@@ -182,10 +182,8 @@ public sealed class ProxyPathRegistry
         for (var i = 0; i < routeSegments.Length; i++)
         {
             var seg = routeSegments[i];
-            // Only a whole segment in braces counts as a parameter; "a{id}" is compared literally.
-            var isParameter = seg.Length >= 2 && seg[0] == '{' && seg[^1] == '}';
             // The caller guarantees pathSegments is at least as long as routeSegments.
-            if (!isParameter && !string.Equals(seg, pathSegments[i], StringComparison.OrdinalIgnoreCase))
+            if (!IsParameter(seg) && !string.Equals(seg, pathSegments[i], StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -193,7 +191,7 @@ public sealed class ProxyPathRegistry
         return true;
     }
 
-    // The same test as in SegmentsMatch: only a whole segment in braces is a parameter.
+    // Only a whole segment in braces counts as a parameter; "a{id}" is compared literally.
     private static bool IsParameter(string segment)
     {
         return segment.Length >= 2 && segment[0] == '{' && segment[^1] == '}';
